@@ -1,0 +1,9 @@
+namespace windows_clementine.Models;
+
+public enum SupportNotificationMode
+{
+    None,
+    InApp,
+    Email,
+    Both
+}

@@ -1,0 +1,8 @@
+namespace windows_clementine.Services;
+
+public enum AppThemeMode
+{
+    System,
+    Light,
+    Dark
+}

@@ -1,0 +1,7 @@
+namespace windows_clementine.Services;
+
+public enum ConnectionMode
+{
+    Auto,
+    Manual
+}

@@ -1,0 +1,8 @@
+namespace windows_clementine.Services;
+
+public enum SplitTunnelMode
+{
+    AllTraffic,
+    BypassSelectedApps,
+    OnlySelectedApps
+}

@@ -1,0 +1,8 @@
+namespace windows_clementine.Services;
+
+public enum WindowCloseBehavior
+{
+    Smart,
+    MinimizeToTray,
+    ExitApplication
+}

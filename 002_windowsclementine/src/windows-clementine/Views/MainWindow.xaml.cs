@@ -1,0 +1,69 @@
+using System.Drawing;
+using System.IO;
+using System.Net.NetworkInformation;
+using System.Net.Http;
+using System.Text.Json;
+using Microsoft.UI.Dispatching;
+using Microsoft.UI.Windowing;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.Win32;
+using QRCoder;
+using DrawingIcon = global::System.Drawing.Icon;
+using SystemDrawingIcon = global::System.Drawing.Icon;
+using DrawingApplication = global::System.Windows.Forms.Application;
+using DrawingStandardIcon = global::System.Windows.Forms.SystemIcons;
+using SelectionChangedEventArgs = Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs;
+using TextBoxTextChangedEventArgs = Microsoft.UI.Xaml.Controls.TextChangedEventArgs;
+using WinRtPoint = Windows.Foundation.Point;
+using WinRtSize = Windows.Foundation.Size;
+using WinRtRect = Windows.Foundation.Rect;
+using DataPackage = Windows.ApplicationModel.DataTransfer.DataPackage;
+using Launcher = Windows.System.Launcher;
+using PickOptions = Windows.Storage.Pickers.PickOptions;
+using windows_clementine.Models;
+using windows_clementine.Services;
+using WinRtClipboard = Windows.ApplicationModel.DataTransfer.Clipboard;
+using VpnConnectionState = windows_clementine.Services.ConnectionState;
+
+namespace windows_clementine;
+
+public sealed partial class MainWindow
+{
+    private sealed record CloseBehaviorOption(WindowCloseBehavior Behavior, string Label);
+    private sealed record SplitTunnelModeOption(SplitTunnelMode Mode, string Label);
+    private sealed record KillSwitchModeOption(KillSwitchMode Mode, string Label);
+    private sealed record RegionalBypassOption(bool BypassRussianSites, bool BypassIranianSites, bool BypassChineseSites, string Label);
+    private sealed record RegionAccountOption(string Region, string Label);
+
+    private sealed record PendingSupportAttachment(
+        string FileName,
+        string MimeType,
+        long SizeBytes,
+        byte[] Bytes);
+
+    private sealed partial class SplitTunnelAppItem : System.ComponentModel.INotifyPropertyChanged {
+        private ImageSource? _icon;
+    }
+
+    private sealed record RunningProcessApp(
+        string DisplayName,
+        string ExecutablePath,
+        ImageSource? Icon = null)
+    {
+        private string SearchText => $"{DisplayName} {ExecutablePath} {Path.GetFileNameWithoutExtension(ExecutablePath)}";
+
+        public bool Matches(string? query)
+        {
+            return string.IsNullOrWhiteSpace(query)
+                || SearchText.Contains(query, StringComparison.CurrentCultureIgnoreCase);
+        }
+    }
+
+    private sealed record ProfileResolvedAddress(
+        string ProfileId,
+        string Address);
+    private sealed record AutoFailoverSweepSelection(
+        VlessProfile TargetProfile,
+        bool KeepCurrentServer);
+}
