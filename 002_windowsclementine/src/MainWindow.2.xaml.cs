@@ -150,7 +150,7 @@ public sealed partial class MainWindow : Window
             var notification = new Windows.UI.Notifications.ToastNotification(xml);
             AppendLog($"Local toast -> notification center: {title}");
             Windows.UI.Notifications.ToastNotificationManager
-                .CreateToastNotifier("Clementine.VPN")
+                .CreateToastNotifier(NotificationIdentity.AppUserModelId)
                 .Show(notification);
         }
         catch (Exception ex)

@@ -21,6 +21,7 @@ using WinFormsClipboard = System.Windows.Forms.Clipboard;
 using windows_clementine.Models;
 using windows_clementine.Services;
 using WinRT.Interop;
+using static Clementine.Tray.NativeInterop;
 
 namespace windows_clementine;
 

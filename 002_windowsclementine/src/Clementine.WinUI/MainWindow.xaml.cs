@@ -31,15 +31,8 @@ using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage.Pickers;
 using Windows.Storage;
 using Windows.System;
-using Windows.Win32;
-using Windows.Win32.Foundation;
 using WinRT.Interop;
 using static Clementine.Tray.NativeInterop;
-using static Windows.Win32.UI.WindowsAndMessaging.MENU_ITEM_FLAGS;
-using static Windows.Win32.UI.WindowsAndMessaging.WINDOW_STYLE;
-using static Windows.Win32.UI.WindowsAndMessaging.WINDOW_EX_STYLE;
-using static Windows.Win32.UI.WindowsAndMessaging.WINDOW_LONG_PTR_INDEX;
-using static Windows.Win32.UI.WindowsAndMessaging.HOT_KEY_MODIFIERS;
 namespace windows_clementine;
 public sealed partial class MainWindow : Window
 {

@@ -1,7 +1,6 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Clementine.FluentIcons;
 using Microsoft.Win32;
 using System;
 using System.Net.NetworkInformation;
