@@ -5,8 +5,8 @@ namespace Clementine.Maintenance;
 
 internal static class UninstallEngine
 {
-    private const string UninstallRegistryPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Clementine";
-    private const string LegacyInnoUninstallRegistryPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\{A6D8F86F-8576-4D8A-B6B3-3FD91C40B0FD}_is1";
+    internal const string UninstallRegistryPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\Clementine";
+    internal const string LegacyInnoUninstallRegistryPath = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\{A6D8F86F-8576-4D8A-B6B3-3FD91C40B0FD}_is1";
 
     public static void Uninstall(MaintenanceOptions options, IProgress<UninstallProgress>? progress)
     {
@@ -68,12 +68,17 @@ internal static class UninstallEngine
         });
     }
 
-    private static void StopProcesses(string processName)
+    internal static void StopProcesses(string processName)
     {
         foreach (var process in Process.GetProcessesByName(processName))
         {
             try
             {
+                if (process.Id == Environment.ProcessId)
+                {
+                    continue;
+                }
+
                 process.Kill(entireProcessTree: true);
                 process.WaitForExit(5000);
             }
