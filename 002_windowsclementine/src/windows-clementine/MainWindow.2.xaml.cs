@@ -797,7 +797,7 @@ public sealed partial class MainWindow
 
             if (showErrors)
             {
-                await ShowMessageAsync(_localization["MessageUpdateTitle"], string.Format(_localization.Get("MessageUpdateBodyFormat"), profiles.Count));
+                await ShowMessageAsync(_localization["MessageUpdateTitle"], string.Format(_localization["MessageUpdateBodyFormat"], profiles.Count));
             }
 
             await RefreshServerPathSetAsync();

@@ -333,7 +333,7 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            ShowSubscriptionMessage(_localization["SubscriptionDeviceRemovedMessage"], isError: false);
+            ShowSubscriptionMessage(_localization["SubscriptionDeviceRemovedSuccess"], isError: false);
             await RefreshSubscriptionManagementAsync(showUserErrors: false);
         }
         catch (AuthApiException exception)
@@ -400,7 +400,7 @@ public sealed partial class MainWindow : Window
             _localization["SubscriptionAdminLimitConfirmTitle"],
             message,
             _localization["SubscriptionAdminLimitConfirmAction"],
-            _localization["Cancel"],
+            _localization["DialogCancel"],
             closeCodeWindowOnPrimaryAction: false);
 
         if (!confirmed)
