@@ -49,7 +49,7 @@ public sealed class UpdateService : IDisposable
 
         _httpClient = new HttpClient(handler)
         {
-            BaseAddress = new Uri("https://api.updates.example/"),
+            BaseAddress = new Uri(Environment.GetEnvironmentVariable("CLEMENTINE_UPDATES_URL") is { Length: > 0 } updatesUrl ? updatesUrl : "https://api.updates.example/"),
             Timeout = TimeSpan.FromMinutes(10)
         };
         _httpClient.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue(
