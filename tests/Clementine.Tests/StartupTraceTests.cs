@@ -7,7 +7,7 @@ public class StartupTraceTests
     [Fact]
     public void Step_RecordsEachStepAndAFailingStepInTheTraceFile()
     {
-        TestPaths.Prepare();
+        TestPaths.Use();
         var marker = Guid.NewGuid().ToString("N");
 
         StartupTrace.Mark($"main enter {marker}");

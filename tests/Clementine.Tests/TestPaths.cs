@@ -3,24 +3,16 @@ using windows_clementine.Services;
 
 namespace windows_clementine.Tests;
 
+// Points AppPaths at a temporary LocalApplicationData and marks its root as hardened (NOTES.md, "Testing on Linux").
 internal static class TestPaths
 {
-    private static readonly object Gate = new();
-    private static bool _prepared;
-
-    /// <summary>Points AppPaths at a temporary data root and marks it hardened (WindowsIdentity throws on Linux).</summary>
-    public static void Prepare()
+    private static readonly Lazy<string> Root = new(() =>
     {
-        lock (Gate)
-        {
-            if (_prepared)
-            {
-                return;
-            }
+        var root = Directory.CreateTempSubdirectory("clementine-tests-").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", root);
+        typeof(AppPaths).GetField("_rootDirectoryHardened", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, true);
+        return root;
+    });
 
-            Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("clementine-tests-").FullName);
-            typeof(AppPaths).GetField("_rootDirectoryHardened", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, true);
-            _prepared = true;
-        }
-    }
+    public static void Use() => _ = Root.Value;
 }
