@@ -232,8 +232,8 @@ namespace windows_clementine
 
                 try
                 {
-                    await _tunRoutingService.DisableAsync(restoreWinDivert: true);
-                    await _tunRoutingService.DisablePinnedServerRouteAsync(restoreWinDivert: true);
+                    await _tunRoutingService.DisableAsync(forceCleanup: true);
+                    await _tunRoutingService.DisablePinnedServerRouteAsync(forceCleanup: true);
                 }
                 catch (Exception ex)
                 {
@@ -747,8 +747,7 @@ namespace windows_clementine
                         ? _coreBalancerCandidates.Select(profile => profile.Host)
                         : activeProfile.TunnelHosts,
                     preferred,
-                    activeDestinationAddress == null ? null : [activeDestinationAddress],
-                    restoreWinDivert: true);
+                    activeDestinationAddress == null ? null : [activeDestinationAddress]);
                 _activeOutboundInterface = preferred;
                 _activeOutboundInterfaceFingerprint = newFingerprint;
                 _lastConnectionMutationUtc = DateTimeOffset.UtcNow;
