@@ -101,6 +101,12 @@ public sealed class AuthConnectedDevice
 
     [JsonPropertyName("isCurrent")]
     public bool IsCurrent { get; init; }
+
+    [JsonIgnore]
+    public bool IsAdmin => string.Equals(Role, "admin", StringComparison.OrdinalIgnoreCase);
+
+    [JsonIgnore]
+    public string DisplayLabel => DeviceName ?? DeviceModel ?? Id;
 }
 
 public sealed class AuthTokens

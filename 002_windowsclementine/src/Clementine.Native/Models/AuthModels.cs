@@ -31,6 +31,40 @@ public sealed class AdminLoginCompleteResponse
     public int? MaxAdminDevices { get; init; }
 }
 
+public sealed class PendingAdminLoginResponse
+{
+    [JsonPropertyName("email")]
+    public string Email { get; init; } = string.Empty;
+
+    [JsonPropertyName("challengeId")]
+    public string ChallengeId { get; init; } = string.Empty;
+
+    [JsonPropertyName("requiresTwoFactor")]
+    public bool RequiresTwoFactor { get; init; }
+
+    /// <summary>"totp" when only the authenticator code is asked; otherwise an e-mail code was sent.</summary>
+    [JsonPropertyName("verificationMethod")]
+    public string VerificationMethod { get; init; } = string.Empty;
+}
+
+public sealed class PendingVerificationResponse
+{
+    [JsonPropertyName("email")]
+    public string Email { get; init; } = string.Empty;
+}
+
+public sealed class PendingPasswordResetResponse
+{
+    [JsonPropertyName("email")]
+    public string Email { get; init; } = string.Empty;
+
+    [JsonPropertyName("challengeId")]
+    public string ChallengeId { get; init; } = string.Empty;
+
+    [JsonPropertyName("requiresTwoFactor")]
+    public bool RequiresTwoFactor { get; init; }
+}
+
 public sealed class PendingEmailChangeResponse
 {
     [JsonPropertyName("status")]
@@ -62,6 +96,19 @@ public sealed class DevicePairingStartResponse
 
     [JsonPropertyName("pollIntervalSeconds")]
     public int PollIntervalSeconds { get; init; } = 3;
+}
+
+public sealed class DevicePairingPollResponse
+{
+    /// <summary>pending, approved or expired.</summary>
+    [JsonPropertyName("status")]
+    public string Status { get; init; } = string.Empty;
+
+    [JsonPropertyName("user")]
+    public AuthUserProfile? User { get; init; }
+
+    [JsonPropertyName("tokens")]
+    public AuthTokens? Tokens { get; init; }
 }
 
 public sealed class DevicePairingLookupResponse
@@ -104,6 +151,9 @@ public sealed class DeviceAdminActionResponse
 
     [JsonPropertyName("maxAdminDevices")]
     public int? MaxAdminDevices { get; init; }
+
+    [JsonPropertyName("demoteTargetDeviceId")]
+    public string? DemoteTargetDeviceId { get; init; }
 }
 
 public sealed class TwoFactorSetupResponse

@@ -65,6 +65,15 @@ public sealed class SubscriptionSummaryResponse
 
     [JsonPropertyName("allowedProviders")]
     public IReadOnlyList<string> AllowedProviders { get; init; } = Array.Empty<string>();
+
+    [JsonPropertyName("isAdmin")]
+    public bool IsAdmin { get; init; }
+
+    [JsonPropertyName("adminCount")]
+    public int AdminCount { get; init; }
+
+    [JsonPropertyName("adminLimit")]
+    public int? AdminLimit { get; init; }
 }
 
 public sealed class SubscriptionQuoteResponse
