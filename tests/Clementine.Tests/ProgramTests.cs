@@ -7,11 +7,11 @@ public class ProgramTests
     [Fact]
     public void ArgumentsBecomeOptions()
     {
-        var options = Program.ParseArguments(
+        var options = Clementine.Maintenance.Program.ParseArguments(
             ["Update", "--dir", "/opt/Clementine", "--setup", "/tmp/setup", "--desktop-shortcut", "--remove-app-data", "--launch"]);
 
         Assert.Equal(new MaintenanceOptions(MaintenanceAction.Update, "/opt/Clementine", "/tmp/setup", true, true, true), options);
-        Assert.Equal(MaintenanceAction.Uninstall, Program.ParseArguments(["uninstall"]).Action);
+        Assert.Equal(MaintenanceAction.Uninstall, Clementine.Maintenance.Program.ParseArguments(["uninstall"]).Action);
     }
 
     [Theory]
@@ -22,6 +22,6 @@ public class ProgramTests
     [InlineData("1")]
     public void WrongArgumentsAreRefused(params string[] args)
     {
-        Assert.Equal(2, Program.Main(args));
+        Assert.Equal(2, Clementine.Maintenance.Program.Main(args));
     }
 }
