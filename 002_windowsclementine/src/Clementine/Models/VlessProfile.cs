@@ -41,6 +41,9 @@ public sealed class VlessProfile
     public string? HysteriaHopPorts { get; init; }
     public string? HysteriaHopInterval { get; init; }
 
+    /// <summary>The core inbound this node is served on, when the subscription names one.</summary>
+    public string? InboundTag { get; init; }
+
     /// <summary>
     /// Route for the gaming lane; null for every other profile.
     /// </summary>
