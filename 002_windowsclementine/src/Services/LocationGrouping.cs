@@ -1,5 +1,3 @@
-using System.Text;
-
 namespace windows_clementine.Services;
 
 /// <summary>
@@ -8,11 +6,10 @@ namespace windows_clementine.Services;
 /// </summary>
 public static class LocationGrouping
 {
-    private static readonly string[] VariantSuffixes = [" reserve", " backup", " резерв"];
-
     public static string BuildGroupId(string? flagEmoji, string? routeHint, string displayName)
     {
-        return $"location:{flagEmoji?.Trim()}|{Normalize(BaseName(displayName))}|{Normalize(routeHint ?? string.Empty)}";
+        return $"location:{flagEmoji?.Trim()}|{CountryVisualService.NormalizeGroupKey(BaseName(displayName))}|" +
+               CountryVisualService.NormalizeGroupKey(routeHint ?? string.Empty);
     }
 
     public static string SortKey(string[] displayNames)
@@ -37,41 +34,5 @@ public static class LocationGrouping
         }).ToArray();
     }
 
-    private static string BaseName(string displayName)
-    {
-        var current = displayName.Trim();
-        while (true)
-        {
-            var result = current.TrimEnd('⚡', ' ');
-            var suffix = VariantSuffixes.FirstOrDefault(item => result.EndsWith(item, StringComparison.OrdinalIgnoreCase));
-            if (suffix is not null)
-            {
-                result = result[..^suffix.Length].TrimEnd();
-            }
-
-            var lastSpace = result.LastIndexOf(' ');
-            if (lastSpace > 0 && int.TryParse(result[(lastSpace + 1)..], out _) && result[..lastSpace].Any(char.IsLetter))
-            {
-                result = result[..lastSpace].TrimEnd();
-            }
-
-            if (result == current)
-            {
-                return result.Length == 0 ? displayName.Trim() : result;
-            }
-
-            current = result;
-        }
-    }
-
-    private static string Normalize(string value)
-    {
-        var builder = new StringBuilder(value.Length);
-        foreach (var character in value.Where(char.IsLetterOrDigit))
-        {
-            builder.Append(char.ToLowerInvariant(character));
-        }
-
-        return builder.Length > 0 ? builder.ToString() : value.Trim().ToLowerInvariant();
-    }
+    private static string BaseName(string displayName) => CountryVisualService.StripLegacyVariantMarkers(displayName);
 }

@@ -187,7 +187,7 @@ public static class CountryVisualService
         return result.ToString();
     }
 
-    private static string NormalizeGroupKey(string value)
+    internal static string NormalizeGroupKey(string value)
     {
         var result = new StringBuilder(value.Length);
         foreach (var character in value)
@@ -201,7 +201,7 @@ public static class CountryVisualService
         return result.Length == 0 ? value.Trim().ToLowerInvariant() : result.ToString();
     }
 
-    private static string StripLegacyVariantMarkers(string value)
+    internal static string StripLegacyVariantMarkers(string value)
     {
         var current = StripVariantSuffix(value);
         while (true)
