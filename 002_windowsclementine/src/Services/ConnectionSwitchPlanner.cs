@@ -13,12 +13,11 @@ public static class ConnectionSwitchPlanner
         VlessProfile active,
         IReadOnlyList<VlessProfile> runningPool)
     {
-        var running = runningPool.ToArray();
-        if (LiveTunnelPool.FindSameNode(running, active) is null)
+        if (LiveTunnelPool.FindSameNode(runningPool, active) is null)
         {
             return [];
         }
 
-        return candidates.Where(candidate => LiveTunnelPool.FindSameNode(running, candidate) is not null).ToArray();
+        return candidates.Where(candidate => LiveTunnelPool.FindSameNode(runningPool, candidate) is not null).ToArray();
     }
 }
