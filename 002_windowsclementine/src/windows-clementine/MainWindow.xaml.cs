@@ -291,7 +291,7 @@ public sealed partial class MainWindow
             if (IsTunInterfaceAppearanceFailure(exception))
             {
                 var recovery = XrayService.DecideTunStartupRecovery(tunStartupRecoveryAttempt, _xrayService.UsesFallbackTunInterface);
-                if (recovery == TunStartupRecovery.NotApplicable)
+                if (recovery == TunStartupRecovery.GiveUp)
                 {
                     throw new TunAdapterUnavailableException(exception.Message, exception);
                 }

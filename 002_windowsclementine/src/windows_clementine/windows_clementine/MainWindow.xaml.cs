@@ -143,7 +143,7 @@ namespace windows_clementine
 
         private async Task QueryCoreAdvancedInfoSnapshotAsync()
         {
-            if (!_isConnected || !_xrayService.IsProcessRunning)
+            if (!_isConnected || !_xrayService.IsRunning)
             {
                 return;
             }
