@@ -274,11 +274,13 @@ public static class CountryVisualService
         return null;
     }
 
-    private static string GetRoutePrefix(AppLanguage language)
+    private static string GetRoutePrefix(AppLanguage language) => language switch
     {
-        _ = language;
-        return "via";
-    }
+        AppLanguage.Russian => "через",
+        AppLanguage.Chinese => "经",
+        AppLanguage.Arabic => "عبر",
+        _ => "via"
+    };
 
     private static string StripVariantSuffix(string value)
     {
@@ -321,10 +323,7 @@ public static class CountryVisualService
         private string ArabicName { get; }
 
         public string GetDisplayName(AppLanguage language)
-        {
-            _ = language;
-            return EnglishName;
-        }
+            => StructuredLocationRemark.PickName(language, EnglishName, RussianName, ChineseName, ArabicName);
 
         public string GetRouteDisplayName(AppLanguage language)
         {

@@ -37,9 +37,13 @@ public sealed class AuthApiService : IDisposable
     private bool _disposed;
 
     public AuthApiService()
-        : this(new Uri(Environment.GetEnvironmentVariable("CLEMENTINE_API_URL") is { Length: > 0 } url ? url.TrimEnd('/') + "/" : DefaultBaseAddress))
+        : this(ConfiguredBaseAddress)
     {
     }
+
+    /// <summary>The account server: <c>CLEMENTINE_API_URL</c> when set, else the production address.</summary>
+    internal static Uri ConfiguredBaseAddress
+        => new(Environment.GetEnvironmentVariable("CLEMENTINE_API_URL") is { Length: > 0 } url ? url.TrimEnd('/') + "/" : DefaultBaseAddress);
 
     internal AuthApiService(Uri baseAddress)
     {

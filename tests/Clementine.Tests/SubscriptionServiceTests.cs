@@ -1,0 +1,114 @@
+using System.Net;
+using System.Net.Sockets;
+using windows_clementine.Models;
+using windows_clementine.Services;
+
+namespace windows_clementine.Tests;
+
+// Names depend on the process-wide LocalizationService.Current, so these run in its non-parallel collection.
+[Collection(nameof(LocalizationService))]
+public sealed class SubscriptionServiceTests : IClassFixture<AccountServerFixture>, IDisposable
+{
+    private const string Frankfurt = "vless://11111111-2222-3333-4444-555555555555@de1.example.net:443?security=reality&pbk=PK&sid=ab&fp=chrome&type=grpc&serviceName=svc" +
+                                     "#🇩🇪|frankfurt-moscow|Frankfurt via Moscow|Франкфурт через Москву|法兰克福经莫斯科|فرانكفورت عبر موسكو";
+    private const string FrankfurtReserve = "vless://66666666-2222-3333-4444-555555555555@de2.example.net:8443?security=tls&sni=cdn.example.net&alpn=h2,http/1.1" +
+                                            "#🇩🇪|frankfurt-moscow|Frankfurt via Moscow reserve|Франкфурт через Москву резерв||";
+    private const string Amsterdam = "hysteria2://secret@nl.example.net:4443?sni=nl.example.net&obfs=salamander&obfs-password=pw&insecure=1&mport=20000-30000#🇳🇱 Amsterdam 2";
+
+    private readonly AccountServerFixture _fx;
+    private readonly SubscriptionService _service = new(_ => Task.FromResult<string?>(null), new Uri("http://127.0.0.1:1/"));
+
+    public SubscriptionServiceTests(AccountServerFixture fx)
+    {
+        _fx = fx;
+        TestPaths.Use();
+        LocalizationService.Current.SetLanguage(AppLanguage.English);
+    }
+
+    public void Dispose()
+    {
+        _service.Dispose();
+        LocalizationService.Current.SetLanguage(AppLanguage.System);
+    }
+
+    [Fact]
+    public async Task Refresh_LoadsTheSignedInAccountsList_GroupedByLocation()
+    {
+        var (email, session) = await _fx.SignUpAsync();
+        _fx.Server.SetServerLinks(email, Frankfurt, FrankfurtReserve, Amsterdam);
+        using var service = new SubscriptionService(_ => Task.FromResult<string?>(session.Tokens.AccessToken), _fx.Server.BaseAddress);
+
+        var profiles = await service.RefreshAsync();
+
+        var groups = profiles.GroupBy(profile => profile.EffectiveLocationKey).ToArray();
+        Assert.Equal([2, 1], groups.Select(group => group.Count()));
+        Assert.True(groups[0].Last().IsReserve);
+        Assert.Equal(["Frankfurt via Moscow", "Amsterdam"],
+            LocationGrouping.BuildTitles(groups.Select(group => new LocationGroupSource(group.First().LocationFlagEmoji, group.First().RouteHint, group.Select(p => p.DisplayName).ToArray())).ToArray()));
+    }
+
+    [Fact]
+    public async Task Refresh_WithoutAValidSession_IsRefused()
+    {
+        using var signedOut = new SubscriptionService(_ => Task.FromResult<string?>("not-a-token"), _fx.Server.BaseAddress);
+
+        var error = await Assert.ThrowsAsync<AuthApiException>(signedOut.RefreshAsync);
+
+        Assert.Equal(HttpStatusCode.Unauthorized, error.StatusCode);
+    }
+
+    [Fact]
+    public async Task CachedList_IsUsedWhenTheServerCannotBeReached_AndGoesWhenCleared()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        using var offline = new SubscriptionService(_ => Task.FromResult<string?>("token"), new Uri($"http://127.0.0.1:{closedPort}/"));
+        await offline.SaveCachedProfilesAsync(offline.ParseProfiles(Frankfurt + "\n" + Amsterdam));
+
+        await Assert.ThrowsAsync<HttpRequestException>(offline.RefreshAsync);
+        Assert.Equal([Frankfurt, Amsterdam], (await offline.LoadCachedProfilesAsync()).Select(profile => profile.OriginalLink));
+
+        await offline.ClearCachedPayloadAsync(CancellationToken.None);
+        Assert.Empty(await offline.LoadCachedProfilesAsync());
+    }
+
+    [Fact]
+    public void StructuredRemark_GivesCountryFlagAndRouteHint()
+    {
+        var profile = Assert.Single(_service.ParseProfiles(Frankfurt));
+
+        Assert.Equal(("DE", "🇩🇪", "via Moscow", "Frankfurt", "frankfurtmoscow"),
+            (profile.CountryCode, profile.LocationFlagEmoji, profile.RouteHint, profile.DisplayName, profile.LocationKey));
+        Assert.Equal(("reality", "grpc", "svc", "PK", "ab", "chrome"),
+            (profile.Security, profile.NetworkType, profile.Path, profile.PublicKey, profile.ShortId, profile.Fingerprint));
+    }
+
+    [Fact]
+    public void MalformedLines_AreSkipped_WithoutLosingTheRest()
+    {
+        var payload = string.Join("\r\n", Frankfurt, "not a link", "vless://no-port@de.example.net#x", "trojan://pw@de.example.net:443#x", "vless://de.example.net:443#no-id", Amsterdam);
+
+        var profiles = _service.ParseProfiles(payload);
+
+        Assert.Equal([Frankfurt, Amsterdam], profiles.Select(profile => profile.OriginalLink));
+        var hysteria = profiles[1];
+        Assert.Equal((VlessProfile.HysteriaProtocol, "secret", "salamander", "pw", "20000-30000", true, "NL"),
+            (hysteria.Protocol, hysteria.HysteriaAuth, hysteria.HysteriaObfsType, hysteria.HysteriaObfsPassword, hysteria.HysteriaHopPorts, hysteria.AllowInsecure, hysteria.CountryCode));
+    }
+
+    [Fact]
+    public void Names_FollowALanguageSwitch()
+    {
+        var profiles = _service.ParseProfiles(Frankfurt + "\n" + Amsterdam);
+
+        LocalizationService.Current.SetLanguage(AppLanguage.Russian);
+        var relocalized = _service.RelocalizeProfiles(profiles);
+
+        Assert.Equal(["Frankfurt", "Amsterdam 2"], profiles.Select(profile => profile.DisplayName));
+        Assert.Equal(["Франкфурт", "Амстердам 2"], relocalized.Select(profile => profile.DisplayName));
+        Assert.Equal("через Москву", relocalized[0].RouteHint);
+        Assert.Equal(profiles.Select(profile => profile.OriginalLink), relocalized.Select(profile => profile.OriginalLink));
+    }
+}
