@@ -99,7 +99,7 @@ public sealed class SubscriptionService : IDisposable
 
     private static VlessProfile? TryParseLink(string link, AppLanguage language)
     {
-        if (!Uri.TryCreate(link, UriKind.Absolute, out var uri) || uri.Port is <= 0 or > 65535 || string.IsNullOrEmpty(uri.UserInfo))
+        if (!Uri.TryCreate(link, UriKind.Absolute, out var uri) || uri.Port <= 0 || string.IsNullOrEmpty(uri.UserInfo))
         {
             return null;
         }
