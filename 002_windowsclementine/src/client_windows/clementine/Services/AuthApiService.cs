@@ -59,6 +59,9 @@ public sealed class AuthApiService : IDisposable
             ApplicationVersionService.UserAgentVersion));
     }
 
+    /// <summary>The account server's address; the live channel is opened under it.</summary>
+    internal Uri BaseAddress => _httpClient.BaseAddress!;
+
     public void SetPreferredLocale(string locale) => _preferredLocale = locale;
 
     public Task<PendingVerificationResponse> RegisterAsync(string email, string password, string locale, CancellationToken cancellationToken = default)
@@ -146,6 +149,69 @@ public sealed class AuthApiService : IDisposable
 
     public Task<DeviceAdminActionResponse> DemoteManagedDeviceAsync(string accessToken, string deviceId, CancellationToken cancellationToken = default)
         => SendAsync<DeviceAdminActionResponse>(HttpMethod.Post, $"devices/{Uri.EscapeDataString(deviceId)}/demote", accessToken, null, cancellationToken);
+
+    public Task<SubscriptionSummaryResponse> GetSubscriptionSummaryAsync(string accessToken, CancellationToken cancellationToken = default)
+        => SendAsync<SubscriptionSummaryResponse>(HttpMethod.Get, "subscription", accessToken, null, cancellationToken);
+
+    public Task<SubscriptionQuoteResponse> GetSubscriptionQuoteAsync(string accessToken, int deviceLimit, string provider, string currency, CancellationToken cancellationToken = default)
+        => SendAsync<SubscriptionQuoteResponse>(
+            HttpMethod.Get,
+            $"subscription/quote?deviceLimit={deviceLimit}&provider={Uri.EscapeDataString(provider)}&currency={Uri.EscapeDataString(currency)}",
+            accessToken,
+            null,
+            cancellationToken);
+
+    public Task<SubscriptionCheckoutResponse> CreateSubscriptionCheckoutAsync(string accessToken, int deviceLimit, string provider, string currency, CancellationToken cancellationToken = default)
+        => SendAsync<SubscriptionCheckoutResponse>(HttpMethod.Post, "subscription/checkout", accessToken, new { deviceLimit, provider, currency }, cancellationToken);
+
+    public Task<SubscriptionOrderStatusResponse> GetSubscriptionOrderStatusAsync(string accessToken, string orderId, CancellationToken cancellationToken = default)
+        => SendAsync<SubscriptionOrderStatusResponse>(HttpMethod.Get, $"subscription/orders/{Uri.EscapeDataString(orderId)}", accessToken, null, cancellationToken);
+
+    public Task<SupportMessagesResponse> GetSupportMessagesAsync(string accessToken, bool markAsRead, CancellationToken cancellationToken = default)
+        => SendAsync<SupportMessagesResponse>(HttpMethod.Get, $"support/messages?markAsRead={(markAsRead ? "true" : "false")}", accessToken, null, cancellationToken);
+
+    public Task PostSupportMessageAsync(
+        string accessToken,
+        string body,
+        string? attachmentFileName = null,
+        string? attachmentMimeType = null,
+        byte[]? attachmentBytes = null,
+        CancellationToken cancellationToken = default)
+    {
+        var attachment = attachmentBytes is null
+            ? null
+            : new SupportAttachmentUpload
+            {
+                FileName = attachmentFileName ?? "attachment",
+                MimeType = attachmentMimeType ?? "application/octet-stream",
+                Bytes = attachmentBytes
+            };
+        return SendAsync(HttpMethod.Post, "support/messages", accessToken, new { body, attachment }, cancellationToken);
+    }
+
+    public Task<SupportNotificationPreferencesResponse> UpdateSupportPreferencesAsync(string accessToken, SupportNotificationMode mode, CancellationToken cancellationToken = default)
+    {
+        var wireMode = mode switch
+        {
+            SupportNotificationMode.None => "none",
+            SupportNotificationMode.InApp => "in_app",
+            SupportNotificationMode.Email => "email",
+            _ => "both"
+        };
+        return SendAsync<SupportNotificationPreferencesResponse>(HttpMethod.Put, "support/preferences", accessToken, new { mode = wireMode }, cancellationToken);
+    }
+
+    public Task<NotificationListResponse> GetNotificationsAsync(string accessToken, CancellationToken cancellationToken = default)
+        => SendAsync<NotificationListResponse>(HttpMethod.Get, "notifications", accessToken, null, cancellationToken);
+
+    public Task<NotificationPreferences> GetNotificationPreferencesAsync(string accessToken, CancellationToken cancellationToken = default)
+        => SendAsync<NotificationPreferences>(HttpMethod.Get, "notifications/preferences", accessToken, null, cancellationToken);
+
+    public Task<NotificationPreferences> UpdateNotificationPreferencesAsync(string accessToken, NotificationPreferences preferences, CancellationToken cancellationToken = default)
+        => SendAsync<NotificationPreferences>(HttpMethod.Put, "notifications/preferences", accessToken, preferences, cancellationToken);
+
+    public Task SendConnectionTelemetryAsync(string accessToken, IReadOnlyList<ConnectionAttemptReport> attempts, CancellationToken cancellationToken = default)
+        => SendAsync(HttpMethod.Post, "telemetry/connections", accessToken, new { attempts }, cancellationToken);
 
     private Task SendAsync(HttpMethod method, string path, string? accessToken, object? body, CancellationToken cancellationToken)
         => SendAsync<JsonElement?>(method, path, accessToken, body, cancellationToken, readBody: false);
