@@ -43,6 +43,7 @@ public sealed partial class MainWindow : Window
     private readonly LocalizationService _localization = LocalizationService.Current;
     private readonly AuthApiService _authApiService = new();
     private readonly AuthSessionManager _authSessionManager;
+    private readonly LiveEventsClient _liveEventsClient;
     private readonly AuthSessionStore _authSessionStore = new();
     private readonly DeviceIdentityService _deviceIdentityService = new();
     private readonly Microsoft.UI.System.ThemeSettings? _themeSettings;

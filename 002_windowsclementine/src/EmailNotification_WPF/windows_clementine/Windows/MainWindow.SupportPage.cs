@@ -8,6 +8,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using windows_clementine.Models;
+using windows_clementine.Services;
 using WinUiVisibility = Microsoft.UI.Xaml.Visibility;
 
 namespace windows_clementine;
@@ -98,7 +99,7 @@ public sealed partial class MainWindow
         }
 
         var messageBody = SupportComposerTextBox.Text?.Trim();
-        if (string.IsNullOrWhiteSpace(messageBody))
+        if (string.IsNullOrWhiteSpace(messageBody) && _selectedSupportAttachment is null)
         {
             return;
         }
@@ -115,10 +116,10 @@ public sealed partial class MainWindow
         {
             await _authApiService.PostSupportMessageAsync(
                 accountSession,
-                messageBody,
+                messageBody ?? string.Empty,
                 _selectedSupportAttachment?.FileName,
                 _selectedSupportAttachment?.MimeType,
-                null);
+                _selectedSupportAttachment?.Bytes);
 
             StartSupportSendCooldown();
             SupportComposerTextBox.Text = string.Empty;
