@@ -52,7 +52,9 @@ public sealed class LocalizationServiceTests : IDisposable
     public static TheoryData<Exception, string> Failures => new()
     {
         { new HttpRequestException("dns"), "No internet connection. Check your network and try again." },
+        { new UpdateServiceException("stalled", isConnectivityFailure: true), "No internet connection. Check your network and try again." },
         { new TaskCanceledException(), "The operation took too long. Try again." },
+        { new TunAdapterUnavailableException("wintun", new IOException()), "Windows could not create the VPN network adapter. Restart your computer and connect again. If the error comes back, contact support." },
         { new InvalidOperationException("Already localized."), "Already localized." },
         { new AuthApiException("down", isConnectivityFailure: true), "Couldn’t reach Clementine. Check your internet connection and try again." },
         { new ArgumentException("x"), "Something went wrong. The details are in the log." },

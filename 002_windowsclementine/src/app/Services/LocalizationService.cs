@@ -92,8 +92,10 @@ public sealed partial class LocalizationService
         AuthApiException or InvalidOperationException => TranslateServerError(exception),
         HttpRequestException or SocketException => this["ErrorNetworkUnavailable"],
         { InnerException: HttpRequestException or SocketException } => this["ErrorNetworkUnavailable"],
+        UpdateServiceException { IsConnectivityFailure: true } => this["ErrorNetworkUnavailable"],
         TimeoutException or TaskCanceledException => this["ErrorTimeout"],
         UnauthorizedAccessException => this["ErrorAccessDenied"],
+        TunAdapterUnavailableException => this["ErrorTunAdapterUnavailable"],
         IOException { HResult: unchecked((int)0x80070070) or unchecked((int)0x80070027) } => this["ErrorDiskFull"],
         IOException => this["ErrorFileAccess"],
         _ => GenericError
