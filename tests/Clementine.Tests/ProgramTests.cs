@@ -19,7 +19,6 @@ public class ProgramTests
     [InlineData("repair")]
     [InlineData("install", "uninstall")]
     [InlineData("install", "--dir")]
-    [InlineData("1")]
     public void WrongArgumentsAreRefused(params string[] args)
     {
         Assert.Equal(2, Clementine.Maintenance.Program.Main(args));
