@@ -111,7 +111,9 @@ public class XrayServiceTests
             _ = AnswerOnceAsync(proxy, proxyAnswer);
         }
 
-        var result = await XrayService.ProbeThroughProxyAsync(profile, port, TimeSpan.FromMilliseconds(500), CancellationToken.None);
+        // Only the silent proxy needs a short timeout; the others get room for a cold first HTTP request.
+        var timeout = proxyAnswer == "silent" ? TimeSpan.FromMilliseconds(500) : TimeSpan.FromSeconds(10);
+        var result = await XrayService.ProbeThroughProxyAsync(profile, port, timeout, CancellationToken.None);
 
         Assert.Same(profile, result.Profile);
         Assert.Equal(success, result.Success);
