@@ -31,6 +31,16 @@ public sealed class AccountServerFixture : IAsyncLifetime
 
     public static string NewHwid() => Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
 
+    /// <summary>A loopback address whose port nothing listens on.</summary>
+    public static Uri ClosedPortAddress()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return new Uri($"http://127.0.0.1:{port}/");
+    }
+
     public async Task<(string Email, AuthSessionResponse Session)> SignUpAsync(string? hwid = null)
     {
         var email = NewEmail();
@@ -268,11 +278,7 @@ public sealed class AuthApiServiceTests(AccountServerFixture fx)
     [Fact]
     public async Task ClosedPort_IsAConnectivityFailure()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        using var api = new AuthApiService(new Uri($"http://127.0.0.1:{port}/"));
+        using var api = new AuthApiService(AccountServerFixture.ClosedPortAddress());
 
         var ex = await Assert.ThrowsAsync<AuthApiException>(() => api.GetCurrentUserAsync("token"));
 

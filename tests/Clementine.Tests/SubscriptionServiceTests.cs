@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using windows_clementine.Models;
 using windows_clementine.Services;
 
@@ -60,11 +59,7 @@ public sealed class SubscriptionServiceTests : IClassFixture<AccountServerFixtur
     [Fact]
     public async Task CachedList_IsUsedWhenTheServerCannotBeReached_AndGoesWhenCleared()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var closedPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        using var offline = new SubscriptionService(_ => Task.FromResult<string?>("token"), new Uri($"http://127.0.0.1:{closedPort}/"));
+        using var offline = new SubscriptionService(_ => Task.FromResult<string?>("token"), AccountServerFixture.ClosedPortAddress());
         await offline.SaveCachedProfilesAsync(offline.ParseProfiles(Frankfurt + "\n" + Amsterdam));
 
         await Assert.ThrowsAsync<HttpRequestException>(offline.RefreshAsync);
