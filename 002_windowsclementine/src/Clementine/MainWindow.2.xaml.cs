@@ -229,16 +229,6 @@ namespace windows_clementine
             Support
         }
 
-        private enum ShellVisualState
-        {
-            NotAuthenticated,
-            Auto,
-            Manual,
-            Account,
-            AppSettings,
-            Support
-        }
-
         private enum SubscriptionDevicePlatformKind
         {
             Unknown,

@@ -24,7 +24,6 @@ using Windows.Storage.Pickers;
 using WinRT.Interop;
 using windows_clementine.Models;
 using windows_clementine.Services;
-using windows_clementine.Services.Interfaces;
 using System.Net.NetworkInformation;
 
 namespace windows_clementine
@@ -292,6 +291,5 @@ namespace windows_clementine
 
         private sealed record ThemeModeOption(AppThemeMode Mode, string Label);
         private sealed record LanguageOption(AppLanguage Language, string Label);
-        private sealed partial record CloseBehaviorOption(WindowCloseBehavior Behavior, string Label);
     }
 }

@@ -47,7 +47,7 @@ public static class SplitTunnelNaming
         return new SplitTunnelAddPlan(toAdd, alreadyPresent);
     }
 
-    private static string GetBaseName(string path)
+    internal static string GetBaseName(string path)
     {
         var name = Path.GetFileNameWithoutExtension(path);
         return string.IsNullOrWhiteSpace(name) ? path : name;

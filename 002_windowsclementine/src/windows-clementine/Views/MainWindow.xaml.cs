@@ -12,7 +12,7 @@ using QRCoder;
 using DrawingIcon = global::System.Drawing.Icon;
 using SystemDrawingIcon = global::System.Drawing.Icon;
 using DrawingApplication = global::System.Windows.Forms.Application;
-using DrawingStandardIcon = global::System.Windows.Forms.SystemIcons;
+using DrawingStandardIcon = global::System.Drawing.SystemIcons;
 using SelectionChangedEventArgs = Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs;
 using TextBoxTextChangedEventArgs = Microsoft.UI.Xaml.Controls.TextChangedEventArgs;
 using WinRtPoint = Windows.Foundation.Point;
@@ -20,11 +20,9 @@ using WinRtSize = Windows.Foundation.Size;
 using WinRtRect = Windows.Foundation.Rect;
 using DataPackage = Windows.ApplicationModel.DataTransfer.DataPackage;
 using Launcher = Windows.System.Launcher;
-using PickOptions = Windows.Storage.Pickers.PickOptions;
 using windows_clementine.Models;
 using windows_clementine.Services;
 using WinRtClipboard = Windows.ApplicationModel.DataTransfer.Clipboard;
-using VpnConnectionState = windows_clementine.Services.ConnectionState;
 
 namespace windows_clementine;
 
@@ -42,8 +40,44 @@ public sealed partial class MainWindow
         long SizeBytes,
         byte[] Bytes);
 
+    [WinRT.GeneratedBindableCustomProperty]
     private sealed partial class SplitTunnelAppItem : System.ComponentModel.INotifyPropertyChanged {
         private ImageSource? _icon;
+        private string _displayName;
+
+        public SplitTunnelAppItem(string path)
+        {
+            Path = path;
+            BaseName = SplitTunnelNaming.GetBaseName(path);
+            _displayName = BaseName;
+        }
+
+        public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+
+        public string Path { get; }
+
+        public string BaseName { get; }
+
+        public string DisplayName
+        {
+            get => _displayName;
+            set
+            {
+                _displayName = value;
+                PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(DisplayName)));
+            }
+        }
+
+        /// <summary>Loaded after the row is shown; the change notice lets the late icon appear.</summary>
+        public ImageSource? Icon
+        {
+            get => _icon;
+            set
+            {
+                _icon = value;
+                PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(Icon)));
+            }
+        }
     }
 
     private sealed record RunningProcessApp(

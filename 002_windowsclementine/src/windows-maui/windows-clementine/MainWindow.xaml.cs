@@ -414,32 +414,6 @@ public sealed partial class MainWindow
             _localization["SecurityTwoFactorDisabledMessage"]);
     }
 
-    private static async Task<ImageSource?> CreateQrCodeImageAsync(string payload)
-    {
-        try
-        {
-            return await Task.Run(() =>
-            {
-                using QRCoder.QRCodeGenerator qrGenerator = new();
-                using QRCoder.QRCodeData qrCodeData = qrGenerator.CreateQrCode(payload, QRCoder.QRCodeGenerator.ECCLevel.Q);
-                byte[] pngBytes = new QRCoder.PngByteQRCode(qrCodeData).GetGraphic(8);
-                InMemoryRandomAccessStream stream = new();
-                using System.IO.Stream outputStream = stream.AsStreamForWrite();
-                outputStream.Write(pngBytes, 0, pngBytes.Length);
-                outputStream.Flush();
-                stream.Seek(0);
-
-                BitmapImage image = new();
-                image.SetSource(stream);
-                return (ImageSource)image;
-            });
-        }
-        catch
-        {
-            return null;
-        }
-    }
-
     private static string? NormalizeOptionalText(string? value)
     {
         string? normalized = value?.Trim();

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using windows_clementine.Models;
 using windows_clementine.Services;
 using UiColors = Microsoft.UI.Colors;
-using UiRect = Microsoft.UI.Xaml.Rect;
+using UiRect = Windows.Foundation.Rect;
 
 using WinRT.Interop;
 using Windows.Graphics;
@@ -257,7 +257,7 @@ namespace windows_clementine
             }
         }
 
-        private static async Task<ImageSource> CreateQrCodeImageAsync(string payload)
+        private static async Task<ImageSource?> CreateQrCodeImageAsync(string payload)
         {
             if (string.IsNullOrWhiteSpace(payload))
             {

@@ -1,0 +1,99 @@
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Markup;
+using Microsoft.UI.Xaml.XamlTypeInfo;
+using Microsoft.Windows.AppLifecycle;
+using windows_clementine.Services;
+using Windows.ApplicationModel.Activation;
+
+namespace windows_clementine;
+
+/// <summary>
+/// The application, in code (no App.xaml): the control resources, the window, and the signals of the single-instance guard.
+/// </summary>
+public sealed partial class App : Application, IXamlMetadataProvider
+{
+    private readonly XamlControlsXamlMetaDataProvider _xamlMetadataProvider = new();
+    private readonly object _signalLock = new();
+    private MainWindow? _window;
+    private bool _pendingActivation;
+    private bool _pendingShutdown;
+
+    public App()
+    {
+        UnhandledException += (_, e) => CrashReportService.Report(e.Exception, "Application.UnhandledException");
+        AppDomain.CurrentDomain.UnhandledException +=
+            (_, e) => CrashReportService.Report(e.ExceptionObject as Exception, "AppDomain.UnhandledException");
+    }
+
+    protected override void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
+    {
+        Resources.MergedDictionaries.Add(new XamlControlsResources());
+
+        var launchedFromStartup = Environment.GetCommandLineArgs()
+            .Any(argument => string.Equals(argument, "--startup", StringComparison.OrdinalIgnoreCase));
+        // The window shows itself, or stays in the tray on a silent start.
+        var window = new MainWindow(launchedFromStartup);
+        window.AppClosed += (_, _) => Exit();
+
+        bool shutdown, activation;
+        lock (_signalLock)
+        {
+            _window = window;
+            shutdown = _pendingShutdown;
+            activation = _pendingActivation;
+        }
+
+        if (shutdown || activation)
+        {
+            HandlePrimaryInstanceSignal(shutdown);
+        }
+
+        Program.FlushPendingSingleInstanceSignals(this);
+    }
+
+    /// <summary>Called off the UI thread; a signal that comes before the window is replayed once it exists.</summary>
+    public void HandlePrimaryInstanceSignal(bool requestShutdown)
+    {
+        MainWindow? window;
+        lock (_signalLock)
+        {
+            window = _window;
+            if (window == null)
+            {
+                _pendingShutdown |= requestShutdown;
+                _pendingActivation = !_pendingShutdown;
+                return;
+            }
+        }
+
+        if (requestShutdown)
+        {
+            window.HandleExternalShutdownRequest();
+        }
+        else
+        {
+            window.HandleExternalActivationRequest();
+        }
+    }
+
+    /// <summary>A launch redirected to this instance: as in Main, --shutdown quits and --startup signals nothing.</summary>
+    public void HandleActivatedArguments(AppActivationArguments activationArguments)
+    {
+        var arguments = (activationArguments.Data as ILaunchActivatedEventArgs)?.Arguments ?? string.Empty;
+        if (arguments.Contains("--shutdown", StringComparison.OrdinalIgnoreCase))
+        {
+            HandlePrimaryInstanceSignal(requestShutdown: true);
+        }
+        else if (!arguments.Contains("--startup", StringComparison.OrdinalIgnoreCase))
+        {
+            HandlePrimaryInstanceSignal(requestShutdown: false);
+        }
+    }
+
+    public IXamlType GetXamlType(Type type) => _xamlMetadataProvider.GetXamlType(type);
+
+    public IXamlType GetXamlType(string fullName) => _xamlMetadataProvider.GetXamlType(fullName);
+
+    public XmlnsDefinition[] GetXmlnsDefinitions() => _xamlMetadataProvider.GetXmlnsDefinitions();
+}
