@@ -92,18 +92,4 @@ public sealed class SubscriptionServiceTests : IClassFixture<AccountServerFixtur
         Assert.Equal((VlessProfile.HysteriaProtocol, "secret", "salamander", "pw", "20000-30000", true, "NL"),
             (hysteria.Protocol, hysteria.HysteriaAuth, hysteria.HysteriaObfsType, hysteria.HysteriaObfsPassword, hysteria.HysteriaHopPorts, hysteria.AllowInsecure, hysteria.CountryCode));
     }
-
-    [Fact]
-    public void Names_FollowALanguageSwitch()
-    {
-        var profiles = _service.ParseProfiles(Frankfurt + "\n" + Amsterdam);
-
-        LocalizationService.Current.SetLanguage(AppLanguage.Russian);
-        var relocalized = _service.RelocalizeProfiles(profiles);
-
-        Assert.Equal(["Frankfurt", "Amsterdam 2"], profiles.Select(profile => profile.DisplayName));
-        Assert.Equal(["Франкфурт", "Амстердам 2"], relocalized.Select(profile => profile.DisplayName));
-        Assert.Equal("через Москву", relocalized[0].RouteHint);
-        Assert.Equal(profiles.Select(profile => profile.OriginalLink), relocalized.Select(profile => profile.OriginalLink));
-    }
 }

@@ -6,8 +6,8 @@ namespace windows_clementine.Services;
 
 /// <summary>
 /// The signed-in account's server list: vless and hysteria2 links, one a line, fetched from the account server
-/// with the stored session's access token, cached in <see cref="AppPaths.SubscriptionCachePath"/>, and named in the
-/// current language through the links' location remarks.
+/// with the stored session's access token, cached in <see cref="AppPaths.SubscriptionCachePath"/>, and named through
+/// the links' location remarks.
 /// </summary>
 public sealed class SubscriptionService : IDisposable
 {

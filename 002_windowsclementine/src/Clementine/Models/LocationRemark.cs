@@ -12,18 +12,8 @@ public sealed class StructuredLocationRemark
     public string ArabicName { get; init; } = string.Empty;
 
     public string GetDisplayName(AppLanguage language)
-        => PickName(language, EnglishName, RussianName, ChineseName, ArabicName);
-
-    /// <summary>The name in <paramref name="language"/>; English where that one is missing.</summary>
-    internal static string PickName(AppLanguage language, string english, string russian, string chinese, string arabic)
     {
-        var name = language switch
-        {
-            AppLanguage.Russian => russian,
-            AppLanguage.Chinese => chinese,
-            AppLanguage.Arabic => arabic,
-            _ => english
-        };
-        return string.IsNullOrWhiteSpace(name) ? english : name;
+        _ = language;
+        return EnglishName;
     }
 }

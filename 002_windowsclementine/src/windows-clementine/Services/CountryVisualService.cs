@@ -274,13 +274,11 @@ public static class CountryVisualService
         return null;
     }
 
-    private static string GetRoutePrefix(AppLanguage language) => language switch
+    private static string GetRoutePrefix(AppLanguage language)
     {
-        AppLanguage.Russian => "через",
-        AppLanguage.Chinese => "经",
-        AppLanguage.Arabic => "عبر",
-        _ => "via"
-    };
+        _ = language;
+        return "via";
+    }
 
     private static string StripVariantSuffix(string value)
     {
@@ -323,7 +321,10 @@ public static class CountryVisualService
         private string ArabicName { get; }
 
         public string GetDisplayName(AppLanguage language)
-            => StructuredLocationRemark.PickName(language, EnglishName, RussianName, ChineseName, ArabicName);
+        {
+            _ = language;
+            return EnglishName;
+        }
 
         public string GetRouteDisplayName(AppLanguage language)
         {
