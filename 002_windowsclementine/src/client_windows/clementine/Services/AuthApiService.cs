@@ -30,7 +30,7 @@ public sealed class AuthApiException : Exception
 
 public sealed class AuthApiService : IDisposable
 {
-    private const string DefaultBaseAddress = "https://api.clementinevpn.com/";
+    private const string DefaultBaseAddress = "https://api.account.example/";
     private static readonly JsonSerializerOptions JsonOptions = new(JsonSerializerDefaults.Web);
     private readonly HttpClient _httpClient;
     private string? _preferredLocale;
@@ -41,7 +41,7 @@ public sealed class AuthApiService : IDisposable
     {
     }
 
-    /// <summary>The account server: <c>CLEMENTINE_API_URL</c> when set, else the production address.</summary>
+    /// <summary>The account server: <c>CLEMENTINE_API_URL</c> when set, else the program's own address.</summary>
     internal static Uri ConfiguredBaseAddress
         => new(Environment.GetEnvironmentVariable("CLEMENTINE_API_URL") is { Length: > 0 } url ? url.TrimEnd('/') + "/" : DefaultBaseAddress);
 
