@@ -64,6 +64,7 @@ public sealed partial class AccountServer
         _app.UseWebSockets();
         _app.Map("/live", (RequestDelegate)ServeLiveChannelAsync);
         _app.MapGet("/pay/{id}", () => "Clementine payment stand-in: nothing is charged here; the order stays pending.");
+        _app.MapGet("/receipts/{id}", () => "Clementine receipt stand-in: no payment provider issued a receipt here.");
         MapFeature("GET", "subscription", (_, s) => Summary(s));
         MapFeature("GET", "subscription/quote", (r, s) => PriceOrder(RequireAdmin(s).User, r).View);
         MapFeature("POST", "subscription/checkout", (r, s) => Checkout(r, RequireAdmin(s)));
@@ -72,7 +73,7 @@ public sealed partial class AccountServer
         MapFeature("GET", "support/messages", (r, s) => SupportThread(r, s));
         MapFeature("POST", "support/messages", (r, s) => PostSupportMessage(r, s));
         MapFeature("PUT", "support/preferences", (r, s) => SetSupportMode(r, s));
-        MapFeature("GET", "notifications", (_, s) => new { notifications = State(s.User).Notifications.AsEnumerable().Reverse(), unreadCount = State(s.User).Notifications.Count });
+        MapFeature("GET", "notifications", (_, s) => new { notifications = State(s.User).Notifications.AsEnumerable().Reverse() });
         MapFeature("GET", "notifications/preferences", (_, s) => State(RequireAdmin(s).User).NotificationPreferences);
         MapFeature("PUT", "notifications/preferences", (r, s) => SaveNotificationPreferences(r, RequireAdmin(s)));
         MapFeature("POST", "telemetry/connections", (r, s) => ReceiveTelemetry(r, s));
