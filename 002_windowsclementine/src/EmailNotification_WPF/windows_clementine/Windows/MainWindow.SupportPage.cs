@@ -99,7 +99,7 @@ public sealed partial class MainWindow
         }
 
         var messageBody = SupportComposerTextBox.Text?.Trim();
-        if (string.IsNullOrWhiteSpace(messageBody) && _selectedSupportAttachment is null)
+        if (string.IsNullOrWhiteSpace(messageBody))
         {
             return;
         }
@@ -116,7 +116,7 @@ public sealed partial class MainWindow
         {
             await _authApiService.PostSupportMessageAsync(
                 accountSession,
-                messageBody ?? string.Empty,
+                messageBody,
                 _selectedSupportAttachment?.FileName,
                 _selectedSupportAttachment?.MimeType,
                 _selectedSupportAttachment?.Bytes);
