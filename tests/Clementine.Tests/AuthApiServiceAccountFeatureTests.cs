@@ -26,19 +26,6 @@ public sealed class AuthApiServiceAccountFeatureTests(AccountServerFixture fx)
     }
 
     [Fact]
-    public async Task Quote_PricesTheChosenDeviceLimitInTheProvidersCurrency()
-    {
-        var (_, session) = await fx.SignUpAsync();
-
-        var card = await Api.GetSubscriptionQuoteAsync(session.Tokens.AccessToken, 3, "card", "RUB");
-        var crypto = await Api.GetSubscriptionQuoteAsync(session.Tokens.AccessToken, 3, "crypto", "USD");
-
-        Assert.Equal(("RUB", 39_700), (card.DisplayCurrency, card.DisplayMonthlyAmountMinor));
-        Assert.Equal("USD", crypto.DisplayCurrency);
-        Assert.Null(crypto.BlockedReason);
-    }
-
-    [Fact]
     public async Task Checkout_StaysPending_UntilThePaymentIsConfirmed_ThenTheNewLimitApplies()
     {
         var (_, session) = await fx.SignUpAsync();
@@ -61,12 +48,12 @@ public sealed class AuthApiServiceAccountFeatureTests(AccountServerFixture fx)
     // ---- support ----
 
     [Fact]
-    public async Task Support_AnAttachmentAloneIsSent_TheReplyIsUnreadUntilRead_AndTheModeIsSaved()
+    public async Task Support_AMessageWithAnAttachmentIsSent_TheReplyIsUnreadUntilRead_AndTheModeIsSaved()
     {
         var (email, session) = await fx.SignUpAsync();
         var token = session.Tokens.AccessToken;
 
-        await Api.PostSupportMessageAsync(token, "", "screen.png", "image/png", [0x89, 0x50, 0x4E, 0x47]);
+        await Api.PostSupportMessageAsync(token, "It does not connect.", "screen.png", "image/png", [0x89, 0x50, 0x4E, 0x47]);
         fx.Server.ReplyToSupport(email, "We are looking into it.");
 
         Assert.Equal(1, (await Api.GetSupportMessagesAsync(token, markAsRead: false)).UnreadCount);

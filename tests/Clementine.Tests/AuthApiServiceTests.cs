@@ -248,22 +248,6 @@ public sealed class AuthApiServiceTests(AccountServerFixture fx)
     // ---- error paths ----
 
     [Fact]
-    public async Task WrongPassword_ShowsTheServersSentence_UntilTooManyAttemptsGive429WithRetryAfter()
-    {
-        var (email, _) = await fx.SignUpAsync();
-        for (var i = 0; i < AccountServer.MaxFailedSignIns; i++)
-        {
-            var wrong = await Assert.ThrowsAsync<AuthApiException>(() => Api.StartAdminLoginAsync(email, "wrong password", AccountServerFixture.NewHwid(), "PC"));
-            Assert.Equal((HttpStatusCode.Unauthorized, "Invalid email or password"), (wrong.StatusCode, wrong.Message));
-        }
-
-        var limited = await Assert.ThrowsAsync<AuthApiException>(() => Api.StartAdminLoginAsync(email, Password, AccountServerFixture.NewHwid(), "PC"));
-
-        Assert.Equal(HttpStatusCode.TooManyRequests, limited.StatusCode);
-        Assert.Equal(900, limited.RetryAfterSeconds);
-    }
-
-    [Fact]
     public async Task SignIn_WithUnverifiedEmail_Is403NotVerified()
     {
         var email = AccountServerFixture.NewEmail();

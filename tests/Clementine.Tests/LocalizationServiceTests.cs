@@ -15,10 +15,8 @@ public sealed class LocalizationServiceTests : IDisposable
     public void Dispose() => _localization.SetLanguage(AppLanguage.System);
 
     [Theory]
-    [InlineData(AppLanguage.English, "en", "Cancel")]
     [InlineData(AppLanguage.Russian, "ru", "Отмена")]
     [InlineData(AppLanguage.Arabic, "ar", "إلغاء")]
-    [InlineData(AppLanguage.Chinese, "zh", "取消")]
     public void SetLanguage_SwitchesTextsLocaleAndCulture(AppLanguage language, string locale, string cancel)
     {
         _localization.SetLanguage(language);

@@ -12,7 +12,7 @@ public static class StartupTrace
 {
     private static readonly object WriteLock = new();
 
-    public static string TracePath => Path.Combine(AppPaths.LogsDirectory, "startup-trace.log");
+    private static string TracePath => Path.Combine(AppPaths.LogsDirectory, "startup-trace.log");
 
     public static void Mark(string message)
     {

@@ -126,7 +126,7 @@ public sealed class TunRoutingService
     public bool IsInterfaceStillUsable(int interfaceIndex) =>
         GetPhysicalInterfaces().Any(candidate => candidate.InterfaceIndex == interfaceIndex);
 
-    internal static OutboundInterfaceInfo? SelectPreferred(IEnumerable<OutboundInterfaceInfo> candidates) =>
+    private static OutboundInterfaceInfo? SelectPreferred(IEnumerable<OutboundInterfaceInfo> candidates) =>
         candidates.OrderBy(candidate => candidate.InterfaceTypePriority).ThenBy(candidate => candidate.InterfaceIndex).FirstOrDefault();
 
     /// <summary>Pins every node's IPv4 address (/32) to the physical gateway; replaces earlier pins.</summary>
