@@ -59,6 +59,8 @@ namespace windows_clementine
                 CloseButtonText = _localization["ButtonLater"],
                 DefaultButton = ContentDialogButton.Primary
             };
+            void ApplyAdminLimitDeviceSelection() => dialog.IsPrimaryButtonEnabled = dialog.IsSecondaryButtonEnabled =
+                !string.IsNullOrWhiteSpace((comboBox.SelectedItem as ComboBoxItem)?.Tag as string);
             comboBox.SelectionChanged += (_, _) => ApplyAdminLimitDeviceSelection();
             ApplyAdminLimitDeviceSelection();
 
@@ -86,7 +88,7 @@ namespace windows_clementine
             }
 
             var resolvedSession = BuildSessionFromAdminLoginResponse(finalResponse);
-            await ApplyAuthenticatedSessionAsync(resolvedSession, statusMessage: true);
+            await ApplyAuthenticatedSessionAsync(resolvedSession, refreshProfiles: true);
             AppendLog($"Signed in as {resolvedSession.User.Email}.");
         }
 
@@ -113,6 +115,8 @@ namespace windows_clementine
                 CloseButtonText = _localization["ButtonLater"],
                 DefaultButton = ContentDialogButton.Primary
             };
+            void ApplyAdminLimitDeviceSelection() => dialog.IsPrimaryButtonEnabled = dialog.IsSecondaryButtonEnabled =
+                !string.IsNullOrWhiteSpace((comboBox.SelectedItem as ComboBoxItem)?.Tag as string);
             comboBox.SelectionChanged += (_, _) => ApplyAdminLimitDeviceSelection();
             ApplyAdminLimitDeviceSelection();
 
