@@ -235,7 +235,7 @@ public sealed partial class MainWindow : Window
         }
         catch (AuthApiException ex)
         {
-            await HandleSubscriptionApiExceptionAsync(ex);
+            await HandleSubscriptionApiExceptionAsync(ex, showUserErrors: false);
         }
     }
 

@@ -168,6 +168,7 @@ public sealed partial class MainWindow
             _settings = await _settingsStore.LoadAsync();
             _ = SyncAutoStartStateFromWindowsAsync();
             _localization.SetLanguage(_settings.Language);
+            _authApiService.SetPreferredLocale(_localization.GetApiLocale());
             ApplyStaticText();
             PopulateSettingsControls();
             ApplyRequestedTheme();

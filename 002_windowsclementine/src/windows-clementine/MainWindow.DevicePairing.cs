@@ -27,7 +27,7 @@ public sealed partial class MainWindow
             start = await _authApiService.StartDevicePairingAsync(
                 GetCurrentHardwareId(),
                 GetCurrentDeviceName(),
-                cancellationToken: default);
+                cancellationToken: cts.Token);
         }
         catch (Exception ex)
         {
@@ -117,7 +117,7 @@ public sealed partial class MainWindow
                         _localization["AuthJoiningMemberStatus"],
                         async () =>
                         {
-                            await ApplyAuthenticatedSessionAsync(session, saveToHistory: true);
+                            await ApplyAuthenticatedSessionAsync(session, refreshProfiles: true);
                             AppendLog($"Joined {session.User.Email} via device pairing.");
                         });
                     return;

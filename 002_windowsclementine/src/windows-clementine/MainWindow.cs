@@ -83,12 +83,12 @@ public sealed partial class MainWindow
         if (IsAuthenticatedAdminLoginResponse(response))
         {
             var session = BuildSessionFromAdminLoginResponse(response);
-            await ApplyAuthenticatedSessionAsync(session, saveToHistory: true);
+            await ApplyAuthenticatedSessionAsync(session, refreshProfiles: true);
             AppendLog($"Signed in as {session.User.Email}.");
             return;
         }
 
-        await ResolveAdminLimitThroughDialogAsync(response);
+        await HandleAdminLoginLimitResponseAsync(response);
     }
 
     private async Task StartPasswordResetAsync()
@@ -252,7 +252,7 @@ public sealed partial class MainWindow
             GetCurrentHardwareId(),
             GetCurrentDeviceName());
 
-        await ApplyAuthenticatedSessionAsync(session, saveToHistory: true);
+        await ApplyAuthenticatedSessionAsync(session, refreshProfiles: true);
         AppendLog($"Email verified and signed in as {session.User.Email}.");
     }
 
@@ -278,7 +278,7 @@ public sealed partial class MainWindow
         await ResetSignedOutStateAsync(
             signedInEmail,
             _localization["AuthSignedOutMessage"],
-            clearHistoryAccessTokens: false);
+            isError: false);
 
         if (!string.IsNullOrWhiteSpace(refreshToken))
         {

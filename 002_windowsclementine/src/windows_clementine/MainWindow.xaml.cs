@@ -329,7 +329,7 @@ public sealed partial class MainWindow : Window
                 await ResetSignedOutStateAsync(
                     _authSession?.User.Email,
                     _localization["SubscriptionCurrentDeviceRemovedMessage"],
-                    showHomeStep: true);
+                    isError: false);
                 return;
             }
 
@@ -522,7 +522,7 @@ public sealed partial class MainWindow : Window
                 ? _localization["SubscriptionCurrentDeviceRemovedMessage"]
                 : _localization["AuthSessionExpiredMessage"];
 
-            await ResetSignedOutStateAsync(preservedEmail ?? _authSession?.User.Email, resetMessage, showHomeStep: true);
+            await ResetSignedOutStateAsync(preservedEmail ?? _authSession?.User.Email, resetMessage, isError: true);
             return;
         }
 

@@ -41,7 +41,7 @@ namespace windows_clementine;
 
 public sealed partial class MainWindow : UiWindow
 {
-    private (string? VerificationCode, string? TotpCode) ResolveSecondFactorInput(string rawValue)
+    private (string? TotpCode, string? RecoveryCode) ResolveSecondFactorInput(string rawValue)
     {
         var value = rawValue.Trim();
         if (string.IsNullOrWhiteSpace(value))
@@ -157,7 +157,7 @@ public sealed partial class MainWindow : UiWindow
         }
         _authScreen = screen;
         _pendingVerificationEmail = screen == AuthScreen.VerifyEmail ? _pendingVerificationEmail : string.Empty;
-        if (screen is not (AuthScreen.AdminLoginCode or AuthScreen.AdminLoginTotp))
+        if (screen is not (AuthScreen.SignInCode or AuthScreen.SignInTotp))
         {
             _pendingAdminLoginEmail = string.Empty;
             _pendingAdminLoginChallengeId = string.Empty;
@@ -268,7 +268,7 @@ public sealed partial class MainWindow : UiWindow
             return;
         }
 
-        SetAuthScreen(_pendingAdminLoginTotpOnly ? AuthScreen.SignIn : AuthScreen.AdminLoginCode);
+        SetAuthScreen(_pendingAdminLoginTotpOnly ? AuthScreen.SignIn : AuthScreen.SignInCode);
     }
 
     private void OnAuthForgotPasswordClicked(object sender, RoutedEventArgs e)

@@ -713,7 +713,7 @@ public sealed partial class MainWindow
             _pendingAdminLoginChallengeId = pendingAdminLogin.ChallengeId;
             _pendingAdminLoginRequiresTwoFactor = pendingAdminLogin.RequiresTwoFactor;
             _pendingAdminLoginTotpOnly = pendingAdminLogin.VerificationMethod == "totp";
-            _authScreen = _pendingAdminLoginTotpOnly ? AuthScreen.AdminTwoFactor : AuthScreen.AdminVerify;
+            _authScreen = _pendingAdminLoginTotpOnly ? AuthScreen.SignInTotp : AuthScreen.SignInCode;
             AuthSignInEmailTextBox.Text = pendingAdminLogin.Email;
             AuthForgotPasswordEmailTextBox.Text = pendingAdminLogin.Email;
             ClearAuthSensitiveInputs();
