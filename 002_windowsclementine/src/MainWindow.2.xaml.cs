@@ -733,7 +733,7 @@ public sealed partial class MainWindow : Window
         await SetShellSectionAsync(section);
         if (_isConnected)
             return;
-        if (GetPrimaryAction() != PrimaryAction.Connect)
+        if (GetPrimaryAction() != PrimaryActionKind.Connect)
             return;
 
         await RunBusyActionAsync(_localization["StatusConnecting"], () => ConnectAsync());

@@ -58,6 +58,13 @@ public static class Program
             return 0;
         }
 
+        // --shutdown only asks a running instance to quit; with none running it starts nothing.
+        if (_shutdownLaunchRequested)
+        {
+            StartupTrace.Mark("no running instance to shut down, exiting");
+            return 0;
+        }
+
         var redirected = false;
         StartupTrace.Step("DecideRedirection", () => redirected = DecideRedirection());
         if (!redirected)

@@ -42,11 +42,11 @@ public sealed partial class MainWindow
 
         var modeChanged = false;
         // While a connection action is running, the connection mode is not changed.
-        if (_isBusy && section is ShellSection.Main or ShellSection.Manual)
+        if (_isBusy && section is ShellSection.Auto or ShellSection.Manual)
         {
             AppendLog($"Mode switch to {section} was ignored: a connection action is in progress.");
         }
-        else if (section == ShellSection.Main && _settings.ConnectionMode != ConnectionMode.Auto)
+        else if (section == ShellSection.Auto && _settings.ConnectionMode != ConnectionMode.Auto)
         {
             _settings.ConnectionMode = ConnectionMode.Auto;
             ResetAutoFailoverHealthState(forceNetworkSnapshot: true);

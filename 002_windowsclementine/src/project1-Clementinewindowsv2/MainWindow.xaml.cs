@@ -127,19 +127,19 @@ namespace windows_clementine
         }
 
         private readonly record struct ShellSectionVisuals(
-            Microsoft.UI.Xaml.Visibility LoginPanelVisibility,
-            Microsoft.UI.Xaml.Visibility ExtendedSectionsVisibility,
-            double MainStackSpacing,
-            Microsoft.UI.Xaml.Visibility SupportOverlayVisibility,
-            Microsoft.UI.Xaml.Visibility PlanCardVisibility,
-            Microsoft.UI.Xaml.Visibility AccountCardVisibility,
-            Microsoft.UI.Xaml.Visibility SubscriptionUrlVisibility,
-            Microsoft.UI.Xaml.Visibility ConnectionModeVisibility,
-            Microsoft.UI.Xaml.Visibility ConnectSectionVisibility,
-            Microsoft.UI.Xaml.Visibility ManualSelectionVisibility,
-            Microsoft.UI.Xaml.Visibility ServerActionsVisibility,
-            Microsoft.UI.Xaml.Visibility AdvancedVisibility,
-            Microsoft.UI.Xaml.Visibility SubscriptionImportVisibility);
+            Microsoft.UI.Xaml.Visibility Navigation,
+            Microsoft.UI.Xaml.Visibility SectionHeader,
+            double HeaderSpacerHeight,
+            Microsoft.UI.Xaml.Visibility HeaderActions,
+            Microsoft.UI.Xaml.Visibility AutoPanel,
+            Microsoft.UI.Xaml.Visibility ManualPanel,
+            Microsoft.UI.Xaml.Visibility ProfilesList,
+            Microsoft.UI.Xaml.Visibility SettingsScroll,
+            Microsoft.UI.Xaml.Visibility AccountPanel,
+            Microsoft.UI.Xaml.Visibility AppSettingsPanel,
+            Microsoft.UI.Xaml.Visibility SupportPanel,
+            Microsoft.UI.Xaml.Visibility FooterActions,
+            Microsoft.UI.Xaml.Visibility PingProfilesButton);
 
         private static readonly IReadOnlyDictionary<ShellVisualState, ShellSectionVisuals> ShellSectionLayouts =
             new Dictionary<ShellVisualState, ShellSectionVisuals>

@@ -172,7 +172,7 @@ public sealed partial class MainWindow
             PopulateSettingsControls();
             ApplyRequestedTheme();
             UpdateUiState();
-            CheckForUpdatesAsync(force: false);
+            CheckForUpdatesAsync(userInitiated: false);
 
             if (!await TryRestoreAuthSessionAsync())
             {
@@ -192,7 +192,7 @@ public sealed partial class MainWindow
                 force: true,
                 maxAge: LaunchSubscriptionMaxAge,
                 showErrors: false);
-            EnsureManualSelectionRestoredIfNeeded(showErrors: false);
+            EnsureManualSelectionRestoredIfNeeded(false);
 
             await HandleStartupLaunchAsync();
         }

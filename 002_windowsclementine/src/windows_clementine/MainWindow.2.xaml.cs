@@ -264,7 +264,7 @@ public sealed partial class MainWindow
             AppPaths.EnsureDirectories();
             Process.Start(new ProcessStartInfo
             {
-                FileName = AppPaths.RootDirectory,
+                FileName = AppPaths.LogsDirectory,
                 UseShellExecute = true
             });
         }
@@ -315,7 +315,7 @@ public sealed partial class MainWindow
         _ = DispatcherQueue.TryEnqueue(() =>
         {
             RestoreWindow();
-            EnsureSubscriptionFreshAsync(force: false, timeout: TimeSpan.FromSeconds(90));
+            EnsureSubscriptionFreshAsync(force: false, maxAge: TimeSpan.FromSeconds(90), showErrors: false);
         });
     }
 
@@ -324,7 +324,7 @@ public sealed partial class MainWindow
         _ = DispatcherQueue.TryEnqueue(() =>
         {
             RestoreWindow();
-            EnsureSubscriptionFreshAsync(force: false, timeout: TimeSpan.FromSeconds(90));
+            EnsureSubscriptionFreshAsync(force: false, maxAge: TimeSpan.FromSeconds(90), showErrors: false);
         });
     }
 

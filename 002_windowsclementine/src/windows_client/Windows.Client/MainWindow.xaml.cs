@@ -109,8 +109,8 @@ public sealed partial class MainWindow : Window
     private DateTimeOffset _lastUplinkChangeUtc = DateTimeOffset.MinValue;
     private DateTimeOffset _lastAutoFailoverRequestUtc = DateTimeOffset.MinValue;
     private DateTimeOffset _supportSendCooldownUntilUtc = DateTimeOffset.MinValue;
-    private double _minimumWindowWidth = MinimumWindowBaseWidth;
-    private double _minimumWindowHeight = MinimumWindowBaseHeight;
+    private int _minimumWindowWidth = MinimumWindowBaseWidth;
+    private int _minimumWindowHeight = MinimumWindowBaseHeight;
     private VlessProfile[] _coreBalancerCandidates = Array.Empty<VlessProfile>();
     private VlessProfile[] _runningTunnelPool = Array.Empty<VlessProfile>();
     private string _coreSelectedServerId;
