@@ -173,7 +173,7 @@ public sealed partial class MainWindow
             PopulateSettingsControls();
             ApplyRequestedTheme();
             UpdateUiState();
-            CheckForUpdatesAsync(force: false);
+            CheckForUpdatesAsync(userInitiated: false);
 
             if (!await TryRestoreAuthSessionAsync())
             {
@@ -193,7 +193,7 @@ public sealed partial class MainWindow
                 force: true,
                 maxAge: LaunchSubscriptionMaxAge,
                 showErrors: false);
-            EnsureManualSelectionRestoredIfNeeded(showErrors: false);
+            EnsureManualSelectionRestoredIfNeeded(false);
 
             await HandleStartupLaunchAsync();
         }
