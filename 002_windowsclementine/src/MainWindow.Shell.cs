@@ -26,8 +26,8 @@ public sealed partial class MainWindow
     private const int DefaultWindowMaxWidth = 1280;
     private const int DefaultWindowMaxHeight = 960;
 
-    private const string PrivacyPolicyUrl = "https://clementinevpn.com/privacy";
-    private const string TermsOfServiceUrl = "https://clementinevpn.com/terms";
+    private const string PrivacyPolicyUrl = "https://account.example/privacy";
+    private const string TermsOfServiceUrl = "https://account.example/terms";
     private const long LogRotationThresholdBytes = 5L * 1024 * 1024;
 
     private readonly AppWindow _appWindow;
