@@ -121,6 +121,8 @@ public sealed partial class MainWindow
             DevicesUsageText = BuildDevicesUsageText(summaryConnectedDevicesCount, summaryDeviceLimit),
             CurrentDeviceLimitText = BuildCurrentDeviceLimitText(summaryDeviceLimit),
             SelectedDeviceLimit = selectedDeviceLimit,
+            MinDeviceLimit = NormalizeSubscriptionSelectedDeviceLimit(summary, 1),
+            MaxDeviceLimit = NormalizeSubscriptionSelectedDeviceLimit(summary, int.MaxValue),
             PendingPaymentUrl = summary?.PendingCheckout?.PaymentUrl,
             LatestReceiptUrl = summary?.LatestReceipt?.ReceiptUrl,
             CheckoutActionText = BuildCheckoutActionText(resolvedStatus),
