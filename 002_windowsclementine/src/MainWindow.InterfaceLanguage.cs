@@ -287,7 +287,7 @@ public sealed partial class MainWindow
 
         if (!string.IsNullOrWhiteSpace(quote.BlockedReason))
         {
-            return quote.BlockedReason;
+            return _localization.TranslateServerError(quote.BlockedReason);
         }
 
         if (quote.DisplayAmountMinor == null || quote.DisplayMonthlyAmountMinor == null)

@@ -385,7 +385,7 @@ public sealed partial class MainWindow : Window
     {
         var summary = await _authApiService.GetSubscriptionSummaryAsync(accessToken);
         var admins = summary.Devices.Where(d => d.IsAdmin).ToList();
-        var maxAdmins = Math.Min(24, (summary.CurrentDeviceLimit ?? 1024) / 2);
+        var maxAdmins = response.MaxAdminDevices ?? Math.Min(24, (summary.CurrentDeviceLimit ?? 1024) / 2);
 
         if (admins.Count < maxAdmins)
         {
@@ -549,15 +549,12 @@ public sealed partial class MainWindow : Window
         {
             User = _authSession.User with
             {
-                Status = summary.Status,
-                CurrentDeviceLimit = summary.CurrentDeviceLimit,
+                SubscriptionStatus = summary.Status,
+                DeviceLimit = summary.CurrentDeviceLimit,
                 ConnectedDevicesCount = summary.ConnectedDevicesCount,
                 CurrentDeviceId = summary.CurrentDeviceId,
-                CurrentPeriodEnd = summary.CurrentPeriodEnd,
-                AllowedProviders = [.. summary.AllowedProviders],
-                IsAdmin = summary.IsAdmin,
-                AdminCount = summary.AdminCount,
-                AdminLimit = summary.AdminLimit
+                SubscriptionExpiresAt = summary.CurrentPeriodEnd,
+                IsAdminDevice = summary.IsAdmin
             }
         };
 
@@ -565,7 +562,7 @@ public sealed partial class MainWindow : Window
 
         try
         {
-            await _authSessionStore.SaveAsync(updatedSession);
+            await _authSessionManager.PersistCurrentSessionAsync();
         }
         catch
         {
