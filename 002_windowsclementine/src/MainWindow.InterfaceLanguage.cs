@@ -121,6 +121,8 @@ public sealed partial class MainWindow
             DevicesUsageText = BuildDevicesUsageText(summaryConnectedDevicesCount, summaryDeviceLimit),
             CurrentDeviceLimitText = BuildCurrentDeviceLimitText(summaryDeviceLimit),
             SelectedDeviceLimit = selectedDeviceLimit,
+            MinDeviceLimit = NormalizeSubscriptionSelectedDeviceLimit(summary, 1),
+            MaxDeviceLimit = NormalizeSubscriptionSelectedDeviceLimit(summary, int.MaxValue),
             PendingPaymentUrl = summary?.PendingCheckout?.PaymentUrl,
             LatestReceiptUrl = summary?.LatestReceipt?.ReceiptUrl,
             CheckoutActionText = BuildCheckoutActionText(resolvedStatus),
@@ -285,7 +287,7 @@ public sealed partial class MainWindow
 
         if (!string.IsNullOrWhiteSpace(quote.BlockedReason))
         {
-            return quote.BlockedReason;
+            return _localization.TranslateServerError(quote.BlockedReason);
         }
 
         if (quote.DisplayAmountMinor == null || quote.DisplayMonthlyAmountMinor == null)
