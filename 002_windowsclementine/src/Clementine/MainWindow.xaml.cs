@@ -146,7 +146,7 @@ namespace windows_clementine
 
             ShowLocalToast(
                 _localization["SupportNotificationTitle"],
-                string.IsNullOrWhiteSpace(body) ? _localization["SupportDialogLoadFailed"] : body);
+                string.IsNullOrWhiteSpace(body) ? _localization["SupportDialogLoadFailed"] : body, isWarning: false);
         }
 
         private bool IsSupportSendCooldownActive()

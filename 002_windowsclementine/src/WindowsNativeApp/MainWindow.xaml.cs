@@ -92,7 +92,7 @@ public sealed partial class MainWindow
 
         if (section == ShellSection.Support)
         {
-            await LoadSupportPageAsync(forceRefresh: false, forceChatScroll: true);
+            await LoadSupportPageAsync(showUserErrors: false);
         }
     }
 

@@ -155,7 +155,13 @@ public sealed partial class MainWindow : Window
         _authSessionManager = new AuthSessionManager(_authApiService, _authSessionStore, _deviceIdentityService);
         _liveEventsClient = new LiveEventsClient(
             _authApiService,
-            _ => EnsureValidAccountSessionAsync(),
+            async _ =>
+            {
+                // Asked from the live channel's thread; the session belongs to the UI thread.
+                string? accessToken = null;
+                await EnqueueOnUiAsync(async () => accessToken = await EnsureValidAccountSessionAsync());
+                return accessToken;
+            },
             HandleLiveAuthorizationFailureAsync,
             HandleLiveEventAsync,
             AppendLog,
