@@ -175,7 +175,12 @@ public sealed partial class MainWindow
     private async Task HandleSupportMessageCreatedEventAsync(LiveEventEnvelope envelope)
     {
         var message = ReadLiveEventPayload<SupportMessageItem>(envelope.Payload, "message");
-        var isNewReply = message is not null && IsSupportReply(message) && _shownSupportMessageIds.Add(message.Id);
+        if (message is not null && !IsSupportReply(message))
+        {
+            return; // the user's own message: sending it already reloaded the chat
+        }
+
+        var isNewReply = message is not null && _shownSupportMessageIds.Add(message.Id);
         var pageInFront = _currentShellSection == ShellSection.Support && IsMainWindowActivelyVisible();
         if (_currentShellSection == ShellSection.Support)
         {
