@@ -1,6 +1,8 @@
+using Microsoft.UI;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Markup;
+using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.XamlTypeInfo;
 using Microsoft.Windows.AppLifecycle;
 using windows_clementine.Services;
@@ -29,6 +31,7 @@ public sealed partial class App : Application, IXamlMetadataProvider
     protected override void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
     {
         Resources.MergedDictionaries.Add(new XamlControlsResources());
+        AddAppResources();
 
         var launchedFromStartup = Environment.GetCommandLineArgs()
             .Any(argument => string.Equals(argument, "--startup", StringComparison.OrdinalIgnoreCase));
@@ -50,6 +53,32 @@ public sealed partial class App : Application, IXamlMetadataProvider
         }
 
         Program.FlushPendingSingleInstanceSignals(this);
+    }
+
+    /// <summary>The keys the window and its controls read, on the WinUI styles.</summary>
+    private void AddAppResources()
+    {
+        Resources["SpacingXSmall"] = 4d;
+        Resources["SpacingSmall"] = 8d;
+        Resources["SpacingLarge"] = 16d;
+        Resources["SegmentedModeButtonStyle"] = Resources["DefaultButtonStyle"];
+        Resources["SegmentedModeButtonActiveStyle"] = Resources["AccentButtonStyle"];
+        var capsule = new Style(typeof(Button)) { BasedOn = (Style)Resources["AccentButtonStyle"] };
+        capsule.Setters.Add(new Setter(Control.CornerRadiusProperty, new CornerRadius(16)));
+        Resources["CapsulePrimaryButtonStyle"] = capsule;
+        Resources["SettingsItemLabelTextStyle"] = Resources["BodyStrongTextBlockStyle"];
+        Resources["SettingsItemDescriptionTextStyle"] = Resources["CaptionTextBlockStyle"];
+        // Read by theme name (GetThemedBrush), so keyed "Light" and "Dark".
+        Resources.ThemeDictionaries["Light"] = new ResourceDictionary
+        {
+            ["SupportDayDividerBackgroundBrush"] = new SolidColorBrush(ColorHelper.FromArgb(0x14, 0, 0, 0)),
+            ["SupportDayDividerForegroundBrush"] = new SolidColorBrush(ColorHelper.FromArgb(0x9E, 0, 0, 0))
+        };
+        Resources.ThemeDictionaries["Dark"] = new ResourceDictionary
+        {
+            ["SupportDayDividerBackgroundBrush"] = new SolidColorBrush(ColorHelper.FromArgb(0x1F, 0xFF, 0xFF, 0xFF)),
+            ["SupportDayDividerForegroundBrush"] = new SolidColorBrush(ColorHelper.FromArgb(0xC8, 0xFF, 0xFF, 0xFF))
+        };
     }
 
     /// <summary>Called off the UI thread; a signal that comes before the window is replayed once it exists.</summary>
