@@ -61,13 +61,13 @@ public sealed partial class App : Application, IXamlMetadataProvider
         Resources["SpacingXSmall"] = 4d;
         Resources["SpacingSmall"] = 8d;
         Resources["SpacingLarge"] = 16d;
-        Resources["SegmentedModeButtonStyle"] = Resources["DefaultButtonStyle"];
-        Resources["SegmentedModeButtonActiveStyle"] = Resources["AccentButtonStyle"];
-        var capsule = new Style(typeof(Button)) { BasedOn = (Style)Resources["AccentButtonStyle"] };
+        Resources["SegmentedModeButtonStyle"] = BasedOn(typeof(Button), "DefaultButtonStyle");
+        Resources["SegmentedModeButtonActiveStyle"] = BasedOn(typeof(Button), "AccentButtonStyle");
+        var capsule = BasedOn(typeof(Button), "AccentButtonStyle");
         capsule.Setters.Add(new Setter(Control.CornerRadiusProperty, new CornerRadius(16)));
         Resources["CapsulePrimaryButtonStyle"] = capsule;
-        Resources["SettingsItemLabelTextStyle"] = Resources["BodyStrongTextBlockStyle"];
-        Resources["SettingsItemDescriptionTextStyle"] = Resources["CaptionTextBlockStyle"];
+        Resources["SettingsItemLabelTextStyle"] = BasedOn(typeof(TextBlock), "BodyStrongTextBlockStyle");
+        Resources["SettingsItemDescriptionTextStyle"] = BasedOn(typeof(TextBlock), "CaptionTextBlockStyle");
         // Read by theme name (GetThemedBrush), so keyed "Light" and "Dark".
         Resources.ThemeDictionaries["Light"] = new ResourceDictionary
         {
@@ -80,6 +80,8 @@ public sealed partial class App : Application, IXamlMetadataProvider
             ["SupportDayDividerForegroundBrush"] = new SolidColorBrush(ColorHelper.FromArgb(0xC8, 0xFF, 0xFF, 0xFF))
         };
     }
+
+    private Style BasedOn(Type targetType, string styleKey) => new(targetType) { BasedOn = (Style)Resources[styleKey] };
 
     /// <summary>Called off the UI thread; a signal that comes before the window is replayed once it exists.</summary>
     public void HandlePrimaryInstanceSignal(bool requestShutdown)
