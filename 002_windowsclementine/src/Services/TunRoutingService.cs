@@ -17,6 +17,11 @@ namespace windows_clementine.Services;
 /// </summary>
 public sealed class TunRoutingService
 {
+    /// <summary>Loopback ports handed to <see cref="XrayService.PrepareAsync"/> for its local inbounds (proxy mode / TUN mode).</summary>
+    public const int NormalSocksPort = 10808;
+    public const int NormalHttpPort = 10809;
+    public const int TunSocksPort = 10818;
+    public const int TunHttpPort = 10819;
     private const string OnLinkNextHop = "0.0.0.0";
     private static readonly string[] DefaultRoutePrefixes = ["0.0.0.0/1", "128.0.0.0/1"];
     private static readonly TimeSpan TunAppearanceTimeout = TimeSpan.FromSeconds(20);
