@@ -111,8 +111,8 @@ public sealed partial class MainWindow : Window
     private DateTimeOffset _supportSendCooldownUntilUtc = DateTimeOffset.MinValue;
     private double _minimumWindowWidth = MinimumWindowBaseWidth;
     private double _minimumWindowHeight = MinimumWindowBaseHeight;
-    private VlessProfile[] _coreBalancerCandidates = Array.Empty<VlessProfile>();
-    private VlessProfile[] _runningTunnelPool = Array.Empty<VlessProfile>();
+    private IReadOnlyList<VlessProfile> _coreBalancerCandidates = Array.Empty<VlessProfile>();
+    private IReadOnlyList<VlessProfile> _runningTunnelPool = Array.Empty<VlessProfile>();
     private string _coreSelectedServerId;
     private bool _coreMalfunction;
     private string _perServerRiskLabel;
@@ -178,6 +178,7 @@ public sealed partial class MainWindow : Window
 
         SystemBackdrop = new MicaBackdrop { Kind = MicaKind.BaseAlt };
         ProfilesListView.ItemsSource = _serverRows;
+        AdvancedPingProfilesButton.Click += OnPingProfilesButtonClicked;
         SplitTunnelAppsListView.ItemsSource = _splitTunnelApps;
         InitializeSubscriptionManagementControls();
 
