@@ -217,7 +217,7 @@ public sealed partial class MainWindow : Window
         var targetProfile = ResolveResumeReconnectTargetProfile();
         if (targetProfile is null)
         {
-            AbandonResumeReconnectWithoutTarget("VPN restore after resume.", attemptedConnect: false);
+            AbandonResumeReconnectWithoutTarget("VPN restore after resume.", restoreWasExpected: false);
             return;
         }
 
@@ -278,12 +278,12 @@ public sealed partial class MainWindow : Window
                         if (!_isConnected)
                             _activeProfile = null;
 
-                        AbandonResumeReconnectWithoutTarget($"VPN restore attempt {attempt}/{ResumeReconnectMaxAttempts}.", attemptedConnect: true);
+                        AbandonResumeReconnectWithoutTarget($"VPN restore attempt {attempt}/{ResumeReconnectMaxAttempts}.", restoreWasExpected: true);
                         return;
                     }
 
                     AppendLog($"Preparing VPN restore after resume (attempt {attempt}/{ResumeReconnectMaxAttempts}).");
-                    await StopConnectionInfrastructureAsync(restartAmneziaWg: false);
+                    await StopConnectionInfrastructureAsync();
                     _disconnectRequested = false;
 
                     if (_settings.ConnectionMode == ConnectionMode.Auto)
@@ -307,17 +307,17 @@ public sealed partial class MainWindow : Window
                         else
                         {
                             AppendLog($"Restoring VPN after resume using auto mode via {autoProfile.DisplayName} (attempt {attempt}/{ResumeReconnectMaxAttempts}).");
-                            SelectProfile(autoProfile, startReachabilityCheck: false, reloadConfiguration: false);
-                            await ConnectAsync(autoProfile, resetRepairAttempt: attempt > 1, logReachabilityResult: false);
+                            SelectProfile(autoProfile, false, false);
+                            await ConnectAsync(autoProfile);
                         }
                     }
                     else
                     {
                         AppendLog($"Restoring VPN after resume using {targetProfile.DisplayName} (attempt {attempt}/{ResumeReconnectMaxAttempts}).");
                         if (_profiles.Count == 0 || _profiles.Contains(targetProfile))
-                            SelectProfile(targetProfile, startReachabilityCheck: false, reloadConfiguration: false);
+                            SelectProfile(targetProfile, false, false);
 
-                        await ConnectAsync(targetProfile, resetRepairAttempt: attempt > 1, logReachabilityResult: false);
+                        await ConnectAsync(targetProfile);
                     }
 
                     if (_isConnected && _activeProfile is not null)
@@ -362,7 +362,7 @@ public sealed partial class MainWindow : Window
             CancelConnectionWarmup();
             _lastConnectionMutationUtc = DateTimeOffset.UtcNow;
 
-            var pendingProfile = ResolveResumeReconnectTargetProfile(persistExternalSelection: false);
+            var pendingProfile = ResolveResumeReconnectTargetProfile();
             if (pendingProfile is null)
             {
                 _activeProfile = null;
@@ -612,7 +612,7 @@ public sealed partial class MainWindow : Window
             try
             {
                 var pngBytes = await Task.Run(() => TryExtractExecutableIconPng(app.ExecutablePath));
-                var icon = pngBytes is not null ? await CreateBitmapImageAsync(pngBytes) : null;
+                var icon = pngBytes is not null ? await CreateImageSourceFromPngBytesAsync(pngBytes) : null;
                 return app with { Icon = icon };
             }
             finally

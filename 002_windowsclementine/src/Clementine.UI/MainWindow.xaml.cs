@@ -381,7 +381,7 @@ public sealed partial class MainWindow : Window
         }
 
         SaveManualSelectionStateForCurrentMode(restoredProfile);
-        SelectProfile(restoredProfile, triggerConnect: false, selectInList: false);
+        SelectProfile(restoredProfile, false, false);
 
         if (persistSettings)
         {

@@ -250,7 +250,7 @@ public sealed partial class MainWindow : Window
 
         try
         {
-            await EnsureSubscriptionFreshAsync(showStatus: false, maxAge: BackgroundSubscriptionRefreshInterval, allowDuringConnection: false);
+            await EnsureSubscriptionFreshAsync(force: false, maxAge: BackgroundSubscriptionRefreshInterval, showErrors: false);
         }
         catch (Exception ex)
         {
@@ -373,7 +373,7 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            if (_deviceNetworkHealth != ConnectionHealth.Healthy)
+            if (ConnectionHealthClassifier.IsAboutDeviceNetwork(_deviceNetworkHealth))
             {
                 AppendLog($"Auto failover is not scheduled: {DescribeConnectionHealth(_deviceNetworkHealth)}.");
                 ResetAutoFailoverHealthState(clearUiState: true);
@@ -424,7 +424,7 @@ public sealed partial class MainWindow : Window
         return ConnectionHealthClassifier.Classify(new ConnectionHealthObservations(
             HasNetworkTransport: hasTransport,
             DirectInternetReachable: directInternetReachable,
-            TunnelReachable: null,
+            CaptivePortalDetected: null,
             TunnelHealthy: tunnelHealthy));
     }
     private static string DescribeConnectionHealth(ConnectionHealth health) => health switch
@@ -518,7 +518,7 @@ public sealed partial class MainWindow : Window
         _isAutoFailoverConfirmScheduled = true;
         var cancellationToken = _autoFailoverConfirmCts.Token;
 
-        _ = Task.Run(() => RunAutoFailoverConfirmAsync(cancellationToken), cancellationToken);
+        EnqueueOnUiAndForget(() => RunAutoFailoverConfirmAsync(cancellationToken), "Auto failover confirmation failed");
     }
     private async Task RunAutoFailoverConfirmAsync(CancellationToken cancellationToken)
     {
@@ -581,7 +581,7 @@ public sealed partial class MainWindow : Window
 
         await RunAutoFailoverAsync();
     }
-    private void ResetAutoFailoverHealthState(bool clearUiState)
+    private void ResetAutoFailoverHealthState(bool clearUiState = true)
     {
         if (_isAutoFailoverConfirmScheduled || _autoFailoverConfirmCts is not null)
         {

@@ -341,7 +341,7 @@ namespace windows_clementine
 
         private void HandleNetworkAddressChanged()
         {
-            EvaluateDeviceNetworkIfNeeded(verifyOffline: true);
+            EvaluateDeviceNetworkIfNeeded(immediate: true);
 
             if (_startupConnectPendingForNetwork)
             {
@@ -370,7 +370,7 @@ namespace windows_clementine
 
         private void HandleNetworkAvailabilityChanged(bool isAvailable)
         {
-            EvaluateDeviceNetworkIfNeeded(verifyOffline: true);
+            EvaluateDeviceNetworkIfNeeded(immediate: true);
 
             if (!isAvailable)
             {
@@ -455,6 +455,13 @@ namespace windows_clementine
                     }
                     catch (OperationCanceledException)
                     {
+                    }
+                    finally
+                    {
+                        if (ReferenceEquals(_networkChangeReconnectCts, reconnectCancellationSource))
+                        {
+                            _isNetworkReconnectPending = false;
+                        }
                     }
                 },
                 cancellationToken);
@@ -782,7 +789,7 @@ namespace windows_clementine
                 var directBindingInUse = _settings.BypassRussianSites
                     || _settings.BypassIranianSites
                     || _settings.BypassChineseSites
-                    || _settings.SplitTunnelMode != SplitTunnelMode.Disabled;
+                    || _settings.SplitTunnelMode != SplitTunnelMode.AllTraffic;
 
                 if (bindingHasChanged && !directBindingInUse)
                 {

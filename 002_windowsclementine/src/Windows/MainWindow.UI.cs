@@ -97,7 +97,7 @@ public sealed partial class MainWindow
             !(primaryAction == PrimaryActionKind.Connect && (IsSubscriptionExpired() || (selectedProfile == null && manualMode) || hasEmptyOnlySelectedAppsRules));
         PrimaryActionButton.IsEnabled = !_isBusy && canAttemptPrimaryAction;
         AutoActionButton.IsEnabled = PrimaryActionButton.IsEnabled;
-        var showDeviceNetworkIssue = _isConnected && _deviceNetworkHealth != ConnectionHealth.Healthy;
+        var showDeviceNetworkIssue = _isConnected && ConnectionHealthClassifier.IsAboutDeviceNetwork(_deviceNetworkHealth);
         AutoActionIcon.Glyph = showDeviceNetworkIssue
             ? "\uE7BA"
             : primaryAction switch
@@ -143,7 +143,7 @@ public sealed partial class MainWindow
         var showSubscriptionWarningRenewButton = isSubscriptionExpired && HasAuthenticatedSession();
         var showSubscriptionWarningDisableKillSwitchButton =
             isSubscriptionExpired &&
-            _settings.KillSwitchMode != KillSwitchMode.Disabled &&
+            _settings.KillSwitchMode != KillSwitchMode.Off &&
             !_isConnected;
         SubscriptionWarningRenewButton.Content = _localization["SubscriptionWarningRenewAction"];
         SubscriptionWarningRenewButton.Visibility = showSubscriptionWarningRenewButton
@@ -304,7 +304,7 @@ public sealed partial class MainWindow
             : string.Empty;
     }
 
-    private void SetAutoFailoverSwitchingState(string targetDisplayName)
+    private void SetAutoFailoverSwitchingState(string? targetDisplayName)
     {
         _autoFailoverUiStage = AutoFailoverUiStage.Switching;
         _autoFailoverTargetDisplayName = string.IsNullOrWhiteSpace(targetDisplayName)

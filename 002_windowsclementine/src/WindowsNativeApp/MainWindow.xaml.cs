@@ -49,13 +49,13 @@ public sealed partial class MainWindow
         else if (section == ShellSection.Main && _settings.ConnectionMode != ConnectionMode.Auto)
         {
             _settings.ConnectionMode = ConnectionMode.Auto;
-            ResetAutoFailoverHealthState(forceNetworkSnapshot: true);
+            ResetAutoFailoverHealthState();
             modeChanged = true;
         }
         else if (section == ShellSection.Manual && _settings.ConnectionMode != ConnectionMode.Manual)
         {
             _settings.ConnectionMode = ConnectionMode.Manual;
-            ResetAutoFailoverHealthState(forceNetworkSnapshot: true);
+            ResetAutoFailoverHealthState();
             EnsureManualSelectionRestoredIfNeeded(false);
             modeChanged = true;
         }
@@ -304,7 +304,7 @@ public sealed partial class MainWindow
 
                 await EnqueueOnUiAsync(async () =>
                 {
-                    target.Icon = await CreateBitmapImageAsync(iconBytes);
+                    target.Icon = await CreateImageSourceFromPngBytesAsync(iconBytes);
                 });
             });
         }
@@ -446,7 +446,7 @@ public sealed partial class MainWindow
         }
     }
 
-    private void SelectProfile(VlessProfile? profile, bool persistSelection, bool allowConnectedServerSwitch)
+    private void SelectProfile(VlessProfile? profile, bool persistSelection = false, bool allowConnectedServerSwitch = false)
     {
         _selectedProfile = profile;
         ApplySelectedProfileVisualState(profile);

@@ -192,7 +192,7 @@ public sealed partial class MainWindow
                 force: true,
                 maxAge: LaunchSubscriptionMaxAge,
                 showErrors: false);
-            EnsureManualSelectionRestoredIfNeeded(showErrors: false);
+            EnsureManualSelectionRestoredIfNeeded(false);
 
             await HandleStartupLaunchAsync();
         }
@@ -283,7 +283,7 @@ public sealed partial class MainWindow
                 try
                 {
                     SetBusy(true, _localization["StatusConnecting"]);
-                    await ConnectAsync(skipConfigRefresh: false, waitForVisibleConnect: !useSilentStartup);
+                    await ConnectAsync(skipSubscriptionRefresh: false, showUserErrors: !useSilentStartup);
                 }
                 catch (Exception ex)
                 {
@@ -400,7 +400,7 @@ public sealed partial class MainWindow
             try
             {
                 await Task.Delay(delay, cancellationToken);
-                await TryStartupConnectAfterNetworkAsync(cancellationToken);
+                await EnqueueOnUiAsync(() => TryStartupConnectAfterNetworkAsync(cancellationToken));
             }
             catch (OperationCanceledException)
             {
@@ -446,7 +446,7 @@ public sealed partial class MainWindow
                 return;
             }
 
-            await ConnectAsync(skipConfigRefresh: false, waitForVisibleConnect: false);
+            await ConnectAsync(skipSubscriptionRefresh: false, showUserErrors: false);
             if (_isConnected)
             {
                 AppendLog("Silent startup auto-connect completed after network became available.");
@@ -725,7 +725,7 @@ public sealed partial class MainWindow
     {
         if (_profiles.Count > 0)
         {
-            EnsureManualSelectionRestoredIfNeeded(showErrors: false);
+            EnsureManualSelectionRestoredIfNeeded(false);
             return true;
         }
 
@@ -789,6 +789,8 @@ public sealed partial class MainWindow
             var preferredProfileHint = GetSubscriptionSelectionHint();
 
             ApplyProfiles(profiles, preferredProfileHint);
+            _settings.LastSubscriptionRefreshUtc = DateTimeOffset.UtcNow;
+            _subscriptionRefreshWarningKind = SubscriptionRefreshWarningKind.None;
             RefreshProfileAddressCacheAsync(profiles.ToArray());
 
             AppendLog($"Subscription updated: {profiles.Count} servers.");
@@ -801,6 +803,19 @@ public sealed partial class MainWindow
             }
 
             await RefreshServerPathSetAsync();
+
+            // A running balancer saves the list only once the core took it (below).
+            if ((!_isConnected || _coreBalancerCandidates.Count == 0) && profiles.Count > 0)
+            {
+                try
+                {
+                    await _subscriptionService.SaveCachedProfilesAsync(profiles);
+                }
+                catch (Exception ex)
+                {
+                    AppendLog($"Could not cache refreshed subscription: {ex.Message}");
+                }
+            }
 
             if (_isConnected)
             {
@@ -904,6 +919,9 @@ public sealed partial class MainWindow
         {
             _lastLoadFailureWasOffline = IsNetworkRelatedException(ex);
             _lastLoadFailed = !_isConnected || _lastLoadFailureWasOffline;
+            _subscriptionRefreshWarningKind = _profiles.Count > 0
+                ? SubscriptionRefreshWarningKind.UsingLastKnownList
+                : SubscriptionRefreshWarningKind.NoSavedList;
             AppendLog($"Subscription update error: {ex.Message}");
 
             if (showErrors)
@@ -983,7 +1001,7 @@ public sealed partial class MainWindow
             AppendLog("Rebuilding the tunnel for the refreshed server list" + (targetProfile is null ? " (auto mode picks the target)." : $" via {targetProfile.DisplayName}."));
             await StopConnectionInfrastructureAsync(false, null);
             _disconnectRequested = false;
-            await ConnectAsync(targetProfile, skipConfigRefresh: true, waitForVisibleConnect: false);
+            await ConnectAsync(targetProfile, skipSubscriptionRefresh: true, showUserErrors: false);
         }
         catch (Exception ex)
         {

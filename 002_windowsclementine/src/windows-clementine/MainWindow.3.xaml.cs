@@ -62,7 +62,7 @@ public sealed partial class MainWindow : Window
         }
 
         SaveManualSelectionSnapshot(variant.Profile);
-        SelectProfile(variant.Profile, persistSelection: false, updateVariantExpansion: true);
+        SelectProfile(variant.Profile, persistSelection: false, allowConnectedServerSwitch: true);
         await PersistSettingsSilentlyAsync();
     }
 

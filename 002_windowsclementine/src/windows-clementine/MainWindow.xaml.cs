@@ -64,7 +64,7 @@ public sealed partial class MainWindow
 
         if (!skipSubscriptionRefresh && IsSubscriptionStale(ConnectSubscriptionMaxAge))
         {
-            await RefreshProfilesAsync(forceAuthRefresh: false);
+            await RefreshProfilesAsync(showErrors: false);
             Lap("subscription refresh");
         }
 
@@ -80,7 +80,7 @@ public sealed partial class MainWindow
             explicitProfile = refreshedMatch;
         }
 
-        if (connectionMode == ConnectionMode.Automatic)
+        if (connectionMode == ConnectionMode.Auto)
         {
             if (explicitProfile?.Gaming is not null)
             {
@@ -90,7 +90,7 @@ public sealed partial class MainWindow
         }
 
         var cleanedBeforeTargetSelection = false;
-        if (explicitProfile is null && connectionMode == ConnectionMode.Automatic)
+        if (explicitProfile is null && connectionMode == ConnectionMode.Auto)
         {
             await CleanupPreviousRuntimeAndRoutesAsync(restoreDisconnectRequested: true);
             cleanedBeforeTargetSelection = true;
@@ -104,21 +104,21 @@ public sealed partial class MainWindow
         }
 
         var selectedProfile = connectTarget;
-        if (explicitProfile is null && connectionMode == ConnectionMode.Automatic)
+        if (explicitProfile is null && connectionMode == ConnectionMode.Auto)
         {
             Lap("Auto target selection");
         }
 
         if (selectedProfile is null)
         {
-            var noReachableServerMessage = connectionMode == ConnectionMode.Automatic
+            var noReachableServerMessage = connectionMode == ConnectionMode.Auto
                 ? _localization["ErrorNoReachableServerMessage"]
                 : _localization["ErrorServerRequired"];
             RecordConnectionAttemptFailure("no_route");
             throw new InvalidOperationException(noReachableServerMessage);
         }
 
-        SelectProfile(selectedProfile, userInitiated: false, promptForConnection: false);
+        SelectProfile(selectedProfile, false, false);
         TrackConnectionAttemptTarget(selectedProfile);
         RecordConnectionAttemptTarget(selectedProfile);
 
@@ -247,7 +247,7 @@ public sealed partial class MainWindow
                 _activeOutboundInterfaceFingerprint = BuildOutboundInterfaceFingerprint(outboundInterface);
                 StartConnectionMetrics(_pendingConnectionProbeLatency);
                 _pendingConnectionProbeLatency = null;
-                ResetAutoFailoverHealthState(probeProfile: true);
+                ResetAutoFailoverHealthState();
                 _lastConnectionMutationUtc = DateTimeOffset.UtcNow;
                 _startupConnectPendingForNetwork = false;
                 _startupConnectFailed = false;
@@ -352,7 +352,7 @@ public sealed partial class MainWindow
             if (!string.Equals(selectedProfile.OriginalLink, resolvedProfile.OriginalLink, StringComparison.Ordinal))
             {
                 SaveAutomaticLocationSelection(resolvedProfile);
-                SelectProfile(resolvedProfile, userInitiated: false, promptForConnection: false);
+                SelectProfile(resolvedProfile, false, false);
             }
 
             return resolvedProfile;
@@ -382,7 +382,7 @@ public sealed partial class MainWindow
         }
 
         AppendLog("Auto mode did not find a reachable server in the current list. Refreshing the subscription once and retrying.");
-        await RefreshProfilesAsync(forceAuthRefresh: false);
+        await RefreshProfilesAsync(showErrors: false);
 
         selected = await TrySelectAutoProfileFromCurrentListAsync(userCountryCode);
         if (selected is not null)
@@ -424,7 +424,7 @@ public sealed partial class MainWindow
         _activeConnectionMode = null;
         _activeOutboundInterfaceFingerprint = null;
         _activeOutboundInterface = null;
-        ResetAutoFailoverHealthState(probeProfile: true);
+        ResetAutoFailoverHealthState();
         ClearConnectionMetrics();
         CancelConnectionWarmup();
         _lastConnectionMutationUtc = DateTimeOffset.UtcNow;
@@ -484,7 +484,7 @@ public sealed partial class MainWindow
         return _profiles.Count == 0 ? PrimaryActionKind.Retry : PrimaryActionKind.Connect;
     }
 
-    private async Task StopConnectionInfrastructureAsync(bool clearActiveProfile, string logMessage)
+    private async Task StopConnectionInfrastructureAsync(bool clearActiveProfile = false, string? logMessage = null)
     {
         ClearCoreBalancerState();
         _isConnected = false;
@@ -492,7 +492,7 @@ public sealed partial class MainWindow
         await CleanupPreviousRuntimeAndRoutesAsync(restoreDisconnectRequested: false);
         await ReaffirmKillSwitchIfEngagedAsync();
         _activeOutboundInterfaceFingerprint = null;
-        ResetAutoFailoverHealthState(probeProfile: true);
+        ResetAutoFailoverHealthState();
         CancelConnectionWarmup();
         _lastConnectionMutationUtc = DateTimeOffset.UtcNow;
 
@@ -539,7 +539,7 @@ public sealed partial class MainWindow
 
     private void SchedulePostConnectRefresh()
     {
-        if (_settings.ConnectionMode != ConnectionMode.Automatic || !HasAuthenticatedSession())
+        if (_settings.ConnectionMode != ConnectionMode.Auto || !HasAuthenticatedSession())
         {
             return;
         }
@@ -555,7 +555,7 @@ public sealed partial class MainWindow
         {
             try
             {
-                await RefreshProfilesAsync(forceAuthRefresh: false);
+                await RefreshProfilesAsync(showErrors: false);
             }
             catch (Exception exception)
             {

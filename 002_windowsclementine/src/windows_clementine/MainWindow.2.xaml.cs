@@ -116,7 +116,7 @@ public sealed partial class MainWindow
             cancellation = _telemetryPollCts;
         }
 
-        CancelAndDispose(previousCancellation);
+        CancelAndDispose(ref previousCancellation);
 
         try
         {
@@ -227,7 +227,7 @@ public sealed partial class MainWindow
         if (_settings.ConnectionMode != targetMode)
         {
             _settings.ConnectionMode = targetMode;
-            ResetAutoFailoverHealthState(resetSuccessfulSince: true);
+            ResetAutoFailoverHealthState();
             await PersistSettingsSilentlyAsync();
         }
 
@@ -240,7 +240,7 @@ public sealed partial class MainWindow
             await RunBusyActionAsync(_localization["StatusSwitchingServer"], async () =>
             {
                 await DisconnectAsync();
-                await ConnectAsync(userInitiated: true);
+                await ConnectAsync(showUserErrors: true);
             });
             return;
         }
@@ -248,11 +248,11 @@ public sealed partial class MainWindow
         switch (GetPrimaryAction())
         {
             case PrimaryActionKind.Connect:
-                await RunBusyActionAsync(_localization["StatusConnecting"], () => ConnectAsync(userInitiated: true));
+                await RunBusyActionAsync(_localization["StatusConnecting"], () => ConnectAsync(showUserErrors: true));
                 break;
 
             case PrimaryActionKind.Retry:
-                await RunBusyActionAsync(_localization["StatusConnecting"], () => RetryConnectionAsync(suppressProfileErrorPopup: true));
+                await RunBusyActionAsync(_localization["StatusConnecting"], () => RetryConnectionAsync(showUserErrors: false));
                 break;
         }
     }
@@ -287,7 +287,7 @@ public sealed partial class MainWindow
             if (_settings.ConnectionMode != ConnectionMode.Manual)
             {
                 _settings.ConnectionMode = ConnectionMode.Manual;
-                ResetAutoFailoverHealthState(resetSuccessfulSince: true);
+                ResetAutoFailoverHealthState();
                 _ = PersistSettingsSilentlyAsync();
             }
 
@@ -315,7 +315,7 @@ public sealed partial class MainWindow
         _ = DispatcherQueue.TryEnqueue(() =>
         {
             RestoreWindow();
-            EnsureSubscriptionFreshAsync(force: false, timeout: TimeSpan.FromSeconds(90));
+            EnsureSubscriptionFreshAsync(force: false, maxAge: ConnectSubscriptionMaxAge, showErrors: false);
         });
     }
 
@@ -324,7 +324,7 @@ public sealed partial class MainWindow
         _ = DispatcherQueue.TryEnqueue(() =>
         {
             RestoreWindow();
-            EnsureSubscriptionFreshAsync(force: false, timeout: TimeSpan.FromSeconds(90));
+            EnsureSubscriptionFreshAsync(force: false, maxAge: ConnectSubscriptionMaxAge, showErrors: false);
         });
     }
 
@@ -347,12 +347,7 @@ public sealed partial class MainWindow
 
     private void ScheduleServerSwitch(VlessProfile targetProfile)
     {
-        _serverSwitchCts?.Cancel();
-        _serverSwitchCts?.Dispose();
-
-        var switchCancellationSource = new CancellationTokenSource();
-        _serverSwitchCts = switchCancellationSource;
-        _ = Task.Run(async () => await Task.Delay(ServerSwitchDelay, switchCancellationSource.Token), switchCancellationSource.Token);
+        ScheduleServerSwitchReconnect(targetProfile);
     }
 
     private async Task SwitchServerAsync(VlessProfile targetProfile)
@@ -364,9 +359,9 @@ public sealed partial class MainWindow
 
         AppendLog($"Switching server to {targetProfile.DisplayName}.");
         SelectProfile(targetProfile, false, false);
-        await StopConnectionInfrastructureAsync(restoreProxy: false);
+        await StopConnectionInfrastructureAsync();
         _disconnectRequested = false;
-        await ConnectAsync(targetProfile, userInitiated: true);
+        await ConnectAsync(targetProfile, showUserErrors: true);
     }
 
     private async Task RunAutoFailoverAsync()
@@ -405,7 +400,7 @@ public sealed partial class MainWindow
 
         if (await WaitForCoreFailoverAsync(failedProfile))
         {
-            ResetAutoFailoverHealthState(resetSuccessfulSince: true);
+            ResetAutoFailoverHealthState();
             return;
         }
 
@@ -414,7 +409,7 @@ public sealed partial class MainWindow
             _settings.ConnectionMode != ConnectionMode.Auto ||
             !NodeLinkIdentity.SameNode(_activeProfile?.OriginalLink, failedProfile.OriginalLink))
         {
-            ResetAutoFailoverHealthState(resetSuccessfulSince: true);
+            ResetAutoFailoverHealthState();
             return;
         }
 
@@ -451,7 +446,7 @@ public sealed partial class MainWindow
             if (HasPendingNetworkRecovery())
             {
                 AppendLog("Auto mode ignored the failover sweep result because a network restore is already pending.");
-                ResetAutoFailoverHealthState(resetSuccessfulSince: true);
+                ResetAutoFailoverHealthState();
                 return;
             }
 
@@ -460,7 +455,7 @@ public sealed partial class MainWindow
                 if (await _xrayService.CheckCurrentConnectionAsync(CancellationToken.None, false))
                 {
                     AppendLog("Auto mode kept the current server: it answered during the sweep and the tunnel came back on its own.");
-                    ResetAutoFailoverHealthState(resetSuccessfulSince: true);
+                    ResetAutoFailoverHealthState();
                     return;
                 }
 
@@ -469,7 +464,7 @@ public sealed partial class MainWindow
                 _lastReconnectAttemptUtc = DateTimeOffset.UtcNow;
                 _resumeReconnectPending = true;
                 _resumeReconnectProfileId = failedProfile.OriginalLink;
-                ResetAutoFailoverHealthState(resetSuccessfulSince: true);
+                ResetAutoFailoverHealthState();
                 ScheduleResumeReconnect("The tunnel stayed dead while the current server kept answering.");
                 return;
             }
@@ -484,16 +479,16 @@ public sealed partial class MainWindow
                 return;
             }
 
-            await StopConnectionInfrastructureAsync(restoreProxy: false);
+            await StopConnectionInfrastructureAsync();
             _disconnectRequested = false;
 
-            SelectProfile(replacementProfile, deferUiStateUpdate: true, false);
+            SelectProfile(replacementProfile, false, false);
             SetAutoFailoverSwitchingState(replacementProfile.DisplayName);
             SetBusy(true, _localization.Format("AutoFailoverSwitchingMessage", replacementProfile.DisplayName));
-            await ConnectAsync(replacementProfile, true, userInitiated: false);
+            await ConnectAsync(replacementProfile, true, showUserErrors: false);
             if (_isConnected)
             {
-                ResetAutoFailoverHealthState(resetSuccessfulSince: true);
+                ResetAutoFailoverHealthState();
             }
         }
         catch (Exception exception)
@@ -533,7 +528,7 @@ public sealed partial class MainWindow
     private async Task<AutoFailoverSweepSelection> SelectAutoFailoverProfileByFullSweepAsync(
         IReadOnlyList<VlessProfile> candidates,
         VlessProfile currentProfile,
-        OutboundInterfaceInfo outboundInterface,
+        OutboundInterfaceInfo? outboundInterface,
         string probeKind,
         VlessProfile? preferredProfile = null,
         string? userCountryCode = null)
@@ -647,7 +642,7 @@ public sealed partial class MainWindow
         _activeConnectionMode = null;
         _activeOutboundInterfaceFingerprint = null;
         _activeOutboundInterface = null;
-        ResetAutoFailoverHealthState(resetSuccessfulSince: true);
+        ResetAutoFailoverHealthState();
         ClearConnectionMetrics();
         CancelConnectionWarmup();
         _lastConnectionMutationUtc = DateTimeOffset.UtcNow;
@@ -666,7 +661,7 @@ public sealed partial class MainWindow
         switch (GetPrimaryAction())
         {
             case PrimaryActionKind.Connect:
-                await RunBusyActionAsync(_localization["StatusConnecting"], () => ConnectAsync(userInitiated: true));
+                await RunBusyActionAsync(_localization["StatusConnecting"], () => ConnectAsync(showUserErrors: true));
                 break;
 
             case PrimaryActionKind.Disconnect:
@@ -674,7 +669,7 @@ public sealed partial class MainWindow
                 break;
 
             case PrimaryActionKind.Retry:
-                await RunBusyActionAsync(_localization["StatusConnecting"], () => RetryConnectionAsync(suppressProfileErrorPopup: true));
+                await RunBusyActionAsync(_localization["StatusConnecting"], () => RetryConnectionAsync(showUserErrors: false));
                 break;
         }
     }

@@ -98,6 +98,6 @@ public sealed partial class MainWindow
         string ProfileId,
         string Address);
     private sealed record AutoFailoverSweepSelection(
-        VlessProfile TargetProfile,
+        VlessProfile? TargetProfile,
         bool KeepCurrentServer);
 }

@@ -118,7 +118,7 @@ namespace windows_clementine
         {
             _resumeReconnectCts?.Cancel();
             _resumeReconnectCts = new CancellationTokenSource();
-            _isResumeReconnectPending = true;
+            _resumeReconnectPending = true;
 
             var cancellationToken = _resumeReconnectCts.Token;
 
@@ -183,11 +183,11 @@ namespace windows_clementine
 
         private void ScheduleServerSwitchReconnect(VlessProfile targetProfile)
         {
-            _switchCancellationSource?.Cancel();
-            _switchCancellationSource?.Dispose();
-            _switchCancellationSource = new CancellationTokenSource();
+            _serverSwitchCts?.Cancel();
+            _serverSwitchCts?.Dispose();
+            _serverSwitchCts = new CancellationTokenSource();
 
-            var cancellationSource = _switchCancellationSource;
+            var cancellationSource = _serverSwitchCts;
 
             _ = Task.Run(async () =>
             {
