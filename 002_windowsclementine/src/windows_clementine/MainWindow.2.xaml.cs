@@ -315,11 +315,7 @@ public sealed partial class MainWindow
         _ = DispatcherQueue.TryEnqueue(() =>
         {
             RestoreWindow();
-<<<<<<< HEAD
             EnsureSubscriptionFreshAsync(force: false, maxAge: TimeSpan.FromSeconds(90), showErrors: false);
-=======
-            EnsureSubscriptionFreshAsync(force: false, maxAge: ConnectSubscriptionMaxAge, showErrors: false);
->>>>>>> issue-19
         });
     }
 
@@ -328,11 +324,7 @@ public sealed partial class MainWindow
         _ = DispatcherQueue.TryEnqueue(() =>
         {
             RestoreWindow();
-<<<<<<< HEAD
             EnsureSubscriptionFreshAsync(force: false, maxAge: TimeSpan.FromSeconds(90), showErrors: false);
-=======
-            EnsureSubscriptionFreshAsync(force: false, maxAge: ConnectSubscriptionMaxAge, showErrors: false);
->>>>>>> issue-19
         });
     }
 
