@@ -74,9 +74,18 @@ public sealed partial class MainWindow
             return;
         }
 
-        (string? EmailCode, string? RecoveryCode) secondFactorInputCurrent = currentUser.TwoFactorEnabled
-            ? ResolveSecondFactorInput(secondFactorBox?.Text ?? string.Empty)
-            : (null, null);
+        (string? EmailCode, string? RecoveryCode) secondFactorInputCurrent;
+        try
+        {
+            secondFactorInputCurrent = currentUser.TwoFactorEnabled
+                ? ResolveSecondFactorInput(secondFactorBox?.Text ?? string.Empty)
+                : (null, null);
+        }
+        catch (InvalidOperationException exception)
+        {
+            await ShowMessageAsync(_localization["SecurityChangeEmailTitle"], exception.Message);
+            return;
+        }
 
         SetBusy(true, _localization["SecuritySendingEmailChangeCodeStatus"]);
         PendingEmailChangeResponse pendingResponse;
@@ -386,8 +395,16 @@ public sealed partial class MainWindow
             return;
         }
 
-        (string? EmailCode, string? RecoveryCode) secondFactorInput =
-            ResolveSecondFactorInput(secondFactorBox.Text);
+        (string? EmailCode, string? RecoveryCode) secondFactorInput;
+        try
+        {
+            secondFactorInput = ResolveSecondFactorInput(secondFactorBox.Text);
+        }
+        catch (InvalidOperationException exception)
+        {
+            await ShowMessageAsync(_localization["AccountTwoFactorDisableButton"], exception.Message);
+            return;
+        }
         SetBusy(true, _localization["SecurityDisablingTwoFactorStatus"]);
         try
         {

@@ -299,7 +299,15 @@ public sealed partial class MainWindow : Window
         string? recoveryCode = null;
         if (user.TwoFactorEnabled)
         {
-            (twoFactorCode, recoveryCode) = ResolveSecondFactorInput(secondFactorBox?.Text ?? string.Empty);
+            try
+            {
+                (twoFactorCode, recoveryCode) = ResolveSecondFactorInput(secondFactorBox?.Text ?? string.Empty);
+            }
+            catch (InvalidOperationException exception)
+            {
+                await ShowMessageAsync(_localization["AccountDeleteDialogTitle"], exception.Message);
+                return;
+            }
         }
 
         SetBusy(true, _localization["AccountDeletingStatus"]);
