@@ -189,6 +189,7 @@ public sealed partial class MainWindow
         AuthForgotPasswordCompleteButton.Content = _localization["AuthResetPasswordButton"];
         AuthForgotPasswordResendButton.Content = _localization["AuthResendCodeButton"];
         AuthForgotPasswordCompleteBackButton.Content = _localization["AuthBackButton"];
+        _unnamedElementTexts.ForEach(setText => setText());
 
         UpdateAuthUi();
         UpdateUpdateUi();
