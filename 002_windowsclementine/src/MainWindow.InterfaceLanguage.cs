@@ -27,7 +27,7 @@ public sealed partial class MainWindow
         _subscriptionMessage = null;
         _subscriptionMessageIsError = false;
         _isSubscriptionBusy = false;
-        _subscriptionSelectedDeviceLimit = 1;
+        _subscriptionSelectedDeviceLimit = 0;
         _lastSubscriptionSummarySyncUtc = DateTimeOffset.MinValue;
         UpdateSubscriptionManagementUi();
     }

@@ -263,9 +263,10 @@ public sealed partial class MainWindow
             _notificationPollLock.Release();
         }
 
+        // Not awaited: the question waits for the user, and the live channel, start-up and exit must not.
         foreach (var notification in fresh)
         {
-            await ShowAccountNotificationAsync(notification);
+            _ = ShowAccountNotificationAsync(notification);
         }
     }
 

@@ -651,6 +651,7 @@ public sealed partial class MainWindow
         _subscriptionRefreshWarningKind = SubscriptionRefreshWarningKind.None;
         _shownNotificationIds.Clear();
         _notificationsBaselined = false;
+        _notificationPreferences = null;
         _shownSupportMessageIds.Clear();
         ResetSubscriptionManagementState();
         ClearProfilesInMemory();
