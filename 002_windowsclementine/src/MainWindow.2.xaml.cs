@@ -308,7 +308,7 @@ public sealed partial class MainWindow : Window
                         {
                             AppendLog($"Restoring VPN after resume using auto mode via {autoProfile.DisplayName} (attempt {attempt}/{ResumeReconnectMaxAttempts}).");
                             SelectProfile(autoProfile, false, false);
-                            await ConnectAsync(autoProfile);
+                            await ConnectAsync(autoProfile, showUserErrors: false);
                         }
                     }
                     else
@@ -317,7 +317,7 @@ public sealed partial class MainWindow : Window
                         if (_profiles.Count == 0 || _profiles.Contains(targetProfile))
                             SelectProfile(targetProfile, false, false);
 
-                        await ConnectAsync(targetProfile);
+                        await ConnectAsync(targetProfile, showUserErrors: false);
                     }
 
                     if (_isConnected && _activeProfile is not null)

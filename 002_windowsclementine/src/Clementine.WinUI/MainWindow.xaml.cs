@@ -522,6 +522,7 @@ public sealed partial class MainWindow : Window
     }
     private async Task RunAutoFailoverConfirmAsync(CancellationToken cancellationToken)
     {
+        await Task.Delay(AutoFailoverConfirmDelay, cancellationToken);
         if (cancellationToken.IsCancellationRequested)
         {
             return;
