@@ -15,7 +15,7 @@ namespace windows_clementine;
 /// </summary>
 public sealed partial class App : Application, IXamlMetadataProvider
 {
-    private readonly XamlControlsXamlMetaDataProvider _xamlMetadataProvider = new();
+    private readonly XamlControlsXamlMetaDataProvider _xamlMetadataProvider = CreateXamlMetadataProvider();
     private readonly object _signalLock = new();
     private MainWindow? _window;
     private bool _pendingActivation;
@@ -120,6 +120,13 @@ public sealed partial class App : Application, IXamlMetadataProvider
         {
             HandlePrimaryInstanceSignal(requestShutdown: false);
         }
+    }
+
+    /// <summary>What the XAML compiler's generated provider does first: the controls' pre-activation, then the provider.</summary>
+    private static XamlControlsXamlMetaDataProvider CreateXamlMetadataProvider()
+    {
+        XamlControlsXamlMetaDataProvider.Initialize();
+        return new XamlControlsXamlMetaDataProvider();
     }
 
     public IXamlType GetXamlType(Type type) => _xamlMetadataProvider.GetXamlType(type);
