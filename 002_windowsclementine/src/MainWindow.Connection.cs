@@ -355,18 +355,6 @@ public sealed partial class MainWindow
 
     private sealed class LoopbackPortAllocator
     {
-        public int AllocateLoopbackPort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            try
-            {
-                return ((IPEndPoint)listener.LocalEndpoint).Port;
-            }
-            finally
-            {
-                listener.Stop();
-            }
-        }
+        public int AllocateLoopbackPort() => XrayService.GetFreeLoopbackPort();
     }
 }
