@@ -150,7 +150,7 @@ public sealed partial class MainWindow : Window
             var notification = new Windows.UI.Notifications.ToastNotification(xml);
             AppendLog($"Local toast -> notification center: {title}");
             Windows.UI.Notifications.ToastNotificationManager
-                .CreateToastNotifier(NotificationIdentity.AppUserModelId)
+                .CreateToastNotifier("Clementine.VPN")
                 .Show(notification);
         }
         catch (Exception ex)

@@ -27,7 +27,7 @@ public sealed partial class MainWindow
         _subscriptionMessage = null;
         _subscriptionMessageIsError = false;
         _isSubscriptionBusy = false;
-        _subscriptionSelectedDeviceLimit = 0;
+        _subscriptionSelectedDeviceLimit = 1;
         _lastSubscriptionSummarySyncUtc = DateTimeOffset.MinValue;
         UpdateSubscriptionManagementUi();
     }
@@ -121,8 +121,6 @@ public sealed partial class MainWindow
             DevicesUsageText = BuildDevicesUsageText(summaryConnectedDevicesCount, summaryDeviceLimit),
             CurrentDeviceLimitText = BuildCurrentDeviceLimitText(summaryDeviceLimit),
             SelectedDeviceLimit = selectedDeviceLimit,
-            MinDeviceLimit = NormalizeSubscriptionSelectedDeviceLimit(summary, 1),
-            MaxDeviceLimit = NormalizeSubscriptionSelectedDeviceLimit(summary, int.MaxValue),
             PendingPaymentUrl = summary?.PendingCheckout?.PaymentUrl,
             LatestReceiptUrl = summary?.LatestReceipt?.ReceiptUrl,
             CheckoutActionText = BuildCheckoutActionText(resolvedStatus),
@@ -287,7 +285,7 @@ public sealed partial class MainWindow
 
         if (!string.IsNullOrWhiteSpace(quote.BlockedReason))
         {
-            return _localization.TranslateServerError(quote.BlockedReason);
+            return quote.BlockedReason;
         }
 
         if (quote.DisplayAmountMinor == null || quote.DisplayMonthlyAmountMinor == null)

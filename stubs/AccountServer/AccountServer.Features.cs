@@ -116,7 +116,7 @@ public sealed partial class AccountServer
             latestReceipt = paid is null ? null : new { receiptUrl = $"{BaseAddress}receipts/{paid.Id}" },
             pendingCheckout = pending is null ? null : OrderView(pending),
             allowedProviders = new[] { "yookassa", "heleket" },
-            isAdmin = s.Device.Role == "admin", adminCount = s.User.Devices.Count(d => d.Role == "admin"), adminLimit = MaxAdminDevices
+            isAdmin = s.Device.Role == "admin"
         };
     }
 

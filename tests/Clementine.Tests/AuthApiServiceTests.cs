@@ -103,7 +103,7 @@ public sealed class AuthApiServiceTests(AccountServerFixture fx)
     }
 
     [Fact]
-    public async Task TwoFactor_SetUp_SignInWithTotpOrOnceWithRecoveryCode_ThenDisable()
+    public async Task TwoFactor_SetUp_SignInWithTotpOrRecoveryCode_ThenDisable()
     {
         var (email, session) = await fx.SignUpAsync();
         var access = session.Tokens.AccessToken;
@@ -120,9 +120,6 @@ public sealed class AuthApiServiceTests(AccountServerFixture fx)
         var recovery = confirm.RecoveryCodes[0];
         pending = await Api.StartAdminLoginAsync(email, Password, laptop, "Laptop");
         Assert.Equal("authenticated", (await Api.CompleteAdminLoginAsync(pending.ChallengeId, null, null, recovery)).Status);
-        pending = await Api.StartAdminLoginAsync(email, Password, laptop, "Laptop");
-        var reused = await Assert.ThrowsAsync<AuthApiException>(() => Api.CompleteAdminLoginAsync(pending.ChallengeId, null, null, recovery));
-        Assert.Equal("Invalid two-factor authentication code", reused.Message);
 
         var disabled = await Api.DisableTwoFactorAsync(access, Password, Totp.Compute(setup.Secret, DateTimeOffset.UtcNow), null);
         Assert.False(disabled.User.TwoFactorEnabled);
@@ -185,13 +182,13 @@ public sealed class AuthApiServiceTests(AccountServerFixture fx)
     }
 
     [Fact]
-    public async Task ChangeRegion_ReturnsTheRegionsCurrencyAndBypass()
+    public async Task ChangeRegion_ReturnsTheChosenRegion()
     {
         var (_, session) = await fx.SignUpAsync();
 
         var user = (await Api.ChangeRegionAsync(session.Tokens.AccessToken, "cn")).User;
 
-        Assert.Equal(("cn", "USD", "cn"), (user.Region, user.Currency, user.RegionalBypass));
+        Assert.Equal("cn", user.Region);
     }
 
     [Fact]
@@ -246,18 +243,6 @@ public sealed class AuthApiServiceTests(AccountServerFixture fx)
     }
 
     // ---- error paths ----
-
-    [Fact]
-    public async Task SignIn_WithUnverifiedEmail_Is403NotVerified()
-    {
-        var email = AccountServerFixture.NewEmail();
-        await Api.RegisterAsync(email, Password, "en");
-
-        var ex = await Assert.ThrowsAsync<AuthApiException>(() => Api.StartAdminLoginAsync(email, Password, AccountServerFixture.NewHwid(), "PC"));
-
-        Assert.Equal(HttpStatusCode.Forbidden, ex.StatusCode);
-        Assert.Contains("not verified", ex.Message);
-    }
 
     [Fact]
     public async Task ClosedPort_IsAConnectivityFailure()

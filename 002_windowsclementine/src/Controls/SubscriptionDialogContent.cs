@@ -199,8 +199,6 @@ public sealed class SubscriptionDialogContent : UserControl
             _twoFactorButton.Content = state.TwoFactorActionText;
             _twoFactorButton.IsEnabled = state.TwoFactorActionEnabled;
 
-            _deviceLimitNumberBox.Minimum = state.MinDeviceLimit;
-            _deviceLimitNumberBox.Maximum = state.MaxDeviceLimit;
             _deviceLimitNumberBox.Value = state.SelectedDeviceLimit;
             _deviceLimitNumberBox.IsEnabled = state.RefreshEnabled;
             _currentDeviceLimitTextBlock.Text = _localization["SubscriptionCurrentDeviceLimitLabel"] + ": " + state.CurrentDeviceLimitText;

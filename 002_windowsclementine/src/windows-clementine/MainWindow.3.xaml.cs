@@ -360,7 +360,7 @@ public sealed partial class MainWindow : Window
             return;
         }
 
-        await OpenSubscriptionWindowAsync(showCheckoutStep: true);
+        await OpenSubscriptionWindowAsync(forceRefresh: true, showCheckoutStep: true);
     }
 
     private async void OnOpenSupportEmailClicked(object sender, RoutedEventArgs e)

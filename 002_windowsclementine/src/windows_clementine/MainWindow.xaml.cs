@@ -33,14 +33,23 @@ public sealed partial class MainWindow : Window
                ?? _localization["SubscriptionUnknownValue"];
     }
 
-    private Task OpenSubscriptionWindowAsync(bool showCheckoutStep = false)
+    private Task OpenSubscriptionWindowAsync(bool forceRefresh = false, bool showCheckoutStep = false)
     {
+        // forceRefresh reloads a summary already held (status, expiry, pending payment) before the checkout's prices load.
+        Func<Task> loadCheckout = forceRefresh
+            ? async () =>
+            {
+                await RefreshSubscriptionManagementAsync(showUserErrors: false);
+                await EnsureSubscriptionCheckoutReadyAsync();
+            }
+            : EnsureSubscriptionCheckoutReadyAsync;
+
         if (_subscriptionDialogContent is not null && SubscriptionOverlay.Visibility == Visibility.Visible)
         {
             if (showCheckoutStep)
             {
                 _subscriptionDialogContent.ShowCheckoutStep();
-                _ = RunSubscriptionActionAsync(_localization["SubscriptionLoadingPaymentOptions"], EnsureSubscriptionCheckoutReadyAsync);
+                _ = RunSubscriptionActionAsync(_localization["SubscriptionLoadingPaymentOptions"], loadCheckout);
             }
 
             UpdateSubscriptionManagementUi();
@@ -98,9 +107,9 @@ public sealed partial class MainWindow : Window
         {
             _ = RunSubscriptionActionAsync(
                 _localization["SubscriptionLoadingPaymentOptions"],
-                EnsureSubscriptionCheckoutReadyAsync);
+                loadCheckout);
         }
-        else if (_subscriptionSummary is null && !_isSubscriptionBusy)
+        else if ((forceRefresh || _subscriptionSummary is null) && !_isSubscriptionBusy)
         {
             _ = RunSubscriptionActionAsync(
                 _localization["SubscriptionRefreshing"],

@@ -68,12 +68,6 @@ public sealed class SubscriptionSummaryResponse
 
     [JsonPropertyName("isAdmin")]
     public bool IsAdmin { get; init; }
-
-    [JsonPropertyName("adminCount")]
-    public int AdminCount { get; init; }
-
-    [JsonPropertyName("adminLimit")]
-    public int? AdminLimit { get; init; }
 }
 
 public sealed class SubscriptionQuoteResponse

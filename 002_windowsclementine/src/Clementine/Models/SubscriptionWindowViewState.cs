@@ -41,8 +41,6 @@ public sealed class SubscriptionWindowViewState
     public required string DevicesUsageText { get; init; }
     public required string CurrentDeviceLimitText { get; init; }
     public required int SelectedDeviceLimit { get; init; }
-    public int MinDeviceLimit { get; init; } = 1;
-    public int MaxDeviceLimit { get; init; } = int.MaxValue;
     public string? PendingPaymentUrl { get; init; }
     public string? LatestReceiptUrl { get; init; }
     public required string CheckoutActionText { get; init; }

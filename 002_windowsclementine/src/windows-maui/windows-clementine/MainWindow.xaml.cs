@@ -652,6 +652,7 @@ public sealed partial class MainWindow
         _shownNotificationIds.Clear();
         _notificationsBaselined = false;
         _notificationPreferences = null;
+        ApplyNotificationPreferencesToUi();
         _shownSupportMessageIds.Clear();
         ResetSubscriptionManagementState();
         ClearProfilesInMemory();

@@ -133,7 +133,7 @@ public sealed partial class MainWindow : Window
     private NotificationChannelOption[] _otherChannelOptions = Array.Empty<NotificationChannelOption>();
     private SupportNotificationMode _supportNotificationMode = SupportNotificationMode.Both;
     private readonly SemaphoreSlim _subscriptionActionLock = new(1, 1);
-    private int _subscriptionSelectedDeviceLimit = 0;
+    private int _subscriptionSelectedDeviceLimit = 1;
     private DateTimeOffset _lastSubscriptionSummarySyncUtc = DateTimeOffset.MinValue;
     private readonly SemaphoreSlim _supportPollLock = new(1, 1);
     private readonly HashSet<string> _shownSupportMessageIds = new(StringComparer.Ordinal);
