@@ -92,4 +92,23 @@ public sealed class SubscriptionServiceTests : IClassFixture<AccountServerFixtur
         Assert.Equal((VlessProfile.HysteriaProtocol, "secret", "salamander", "pw", "20000-30000", true, "NL"),
             (hysteria.Protocol, hysteria.HysteriaAuth, hysteria.HysteriaObfsType, hysteria.HysteriaObfsPassword, hysteria.HysteriaHopPorts, hysteria.AllowInsecure, hysteria.CountryCode));
     }
+
+    [Fact]
+    public async Task GamingLine_IsTheVlessNodeWithItsUdpExit_SurvivesTheCache_AndABadPortListIsSkipped()
+    {
+        static string GamingLine(string ports) => $"{GamingRoute.SelectionId}?vless={Uri.EscapeDataString(Frankfurt)}&proxy={Uri.EscapeDataString(Amsterdam)}" +
+                                                  $"&ports={ports}&cidrs=203.0.113.0/24,198.51.100.7/32";
+        var gaming = GamingLine("27015-27030,3478");
+        await _service.SaveCachedProfilesAsync(_service.ParseProfiles(string.Join('\n', gaming, GamingLine("27015,400-500"), Amsterdam)));
+
+        var profiles = await _service.LoadCachedProfilesAsync();
+
+        Assert.Equal([gaming, Amsterdam], profiles.Select(profile => profile.OriginalLink));
+        var lane = profiles[0];
+        Assert.Equal(("Finland · Gaming", VlessProfile.VlessProtocol, "de1.example.net", GamingRoute.SelectionId),
+            (lane.DisplayName, lane.Protocol, lane.Host, lane.EffectiveLocationKey));
+        Assert.Equal((Amsterdam, "nl.example.net", true, "27015-27030,3478"),
+            (lane.Gaming!.ProxyLink, lane.Gaming.GameOutbound.Host, lane.Gaming.GameOutbound.IsHysteria2, lane.Gaming.UdpPorts));
+        Assert.Equal(["203.0.113.0/24", "198.51.100.7/32"], lane.Gaming.ProxyUdpCidrs);
+    }
 }

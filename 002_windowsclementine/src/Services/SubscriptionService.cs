@@ -97,9 +97,33 @@ public sealed class SubscriptionService : IDisposable
         _ => AppLanguage.English
     };
 
+    /// <summary>A vless or hysteria2 link, or the gaming lane's line:
+    /// <c>clementine-game://finland?vless=…&amp;proxy=…&amp;ports=…&amp;cidrs=…</c>, the node's VLESS link and its UDP exit's
+    /// hysteria2 link escaped, the UDP ports and the proxied UDP CIDRs comma-separated.</summary>
     private static VlessProfile? TryParseLink(string link, AppLanguage language)
     {
-        if (!Uri.TryCreate(link, UriKind.Absolute, out var uri) || uri.Port <= 0 || string.IsNullOrEmpty(uri.UserInfo))
+        if (!Uri.TryCreate(link, UriKind.Absolute, out var uri))
+        {
+            return null;
+        }
+
+        var query = QueryOf(uri);
+        string? Param(string name) => query.TryGetValue(name, out var value) && value.Length > 0 ? value : null;
+        GamingRoute? gaming = null;
+        if (link.StartsWith(GamingRoute.SelectionId + "?", StringComparison.OrdinalIgnoreCase))
+        {
+            var ports = Param("ports") ?? string.Empty;
+            if (!GamingRoute.IsValidUdpPortList(ports) || Param("proxy") is not { } proxyLink || TryParseLink(proxyLink, language) is not { } exit
+                || Param("vless") is not { } nodeLink || !Uri.TryCreate(nodeLink, UriKind.Absolute, out uri))
+            {
+                return null;
+            }
+
+            gaming = new GamingRoute(proxyLink, exit, ports, Param("cidrs")?.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries) ?? []);
+            query = QueryOf(uri);
+        }
+
+        if (uri.Port <= 0 || string.IsNullOrEmpty(uri.UserInfo))
         {
             return null;
         }
@@ -109,12 +133,6 @@ public sealed class SubscriptionService : IDisposable
         {
             return null;
         }
-
-        var query = uri.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries)
-            .Select(pair => pair.Split('=', 2))
-            .GroupBy(pair => pair[0], StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(group => group.Key, group => Uri.UnescapeDataString(group.First().ElementAtOrDefault(1) ?? string.Empty), StringComparer.OrdinalIgnoreCase);
-        string? Param(string name) => query.TryGetValue(name, out var value) && value.Length > 0 ? value : null;
 
         var host = uri.Host.Trim('[', ']');
         var userInfo = Uri.UnescapeDataString(uri.UserInfo);
@@ -135,7 +153,7 @@ public sealed class SubscriptionService : IDisposable
         return new VlessProfile
         {
             OriginalLink = link,
-            DisplayName = displayName,
+            DisplayName = gaming is null ? displayName : LocalizationService.Current["GamingFinland"],
             LocationFlagEmoji = flag,
             CountryCode = countryCode,
             RouteHint = routeHint,
@@ -163,7 +181,13 @@ public sealed class SubscriptionService : IDisposable
             HysteriaAuth = hysteria ? userInfo : null,
             HysteriaObfsType = Param("obfs"),
             HysteriaObfsPassword = Param("obfs-password"),
-            HysteriaHopPorts = Param("mport")
+            HysteriaHopPorts = Param("mport"),
+            Gaming = gaming
         };
     }
+
+    private static Dictionary<string, string> QueryOf(Uri uri) => uri.Query.TrimStart('?').Split('&', StringSplitOptions.RemoveEmptyEntries)
+        .Select(pair => pair.Split('=', 2))
+        .GroupBy(pair => pair[0], StringComparer.OrdinalIgnoreCase)
+        .ToDictionary(group => group.Key, group => Uri.UnescapeDataString(group.First().ElementAtOrDefault(1) ?? string.Empty), StringComparer.OrdinalIgnoreCase);
 }
