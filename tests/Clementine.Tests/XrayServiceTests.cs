@@ -124,6 +124,37 @@ public class XrayServiceTests
         }
     }
 
+    [Fact]
+    public async Task ProbeOnAMissingCore_InstallsItFirst_AndAFailedInstallComesBackAsFailedResults()
+    {
+        TestPaths.Use();
+        using var xray = new XrayService(_ => { });
+        VlessProfile[] nodes = [Node("a.example"), Node("b.example")];
+
+        var results = await xray.ProbeProfilesAsync(nodes, null, CancellationToken.None);
+
+        Assert.Equal(nodes, results.Select(result => result.Profile));
+        Assert.All(results, result => Assert.False(result.Success));
+        Assert.All(results, result => Assert.StartsWith("The Xray core is missing", result.Error));
+    }
+
+    [Fact]
+    public async Task PrepareHandsBackThePoolTheCoreWasStartedWith_AndLeavesItsConfigAlone()
+    {
+        TestPaths.Use();
+        using var xray = new XrayService(_ => { });
+        VlessProfile[] started = [Node("a.example"), Node("b.example")];
+        var uplink = new OutboundInterfaceInfo { InterfaceName = "Ethernet", InterfaceIndex = 4, GatewayAddress = "192.0.2.1", LocalAddress = "192.0.2.10" };
+        await xray.StartTunAsync(started, uplink, new ClientSettings(), new Dictionary<string, string>());
+        var config = await File.ReadAllTextAsync(xray.ConfigPath);
+
+        var refreshed = Node("c.example");
+        var prepared = await xray.PrepareAsync(refreshed, new ClientSettings(), 0, 0, [refreshed, started[1]], true, null, null, []);
+
+        Assert.Equal(started, prepared.AppliedPool);
+        Assert.Equal(config, await File.ReadAllTextAsync(xray.ConfigPath));
+    }
+
     private static async Task AnswerOnceAsync(TcpListener proxy, string status)
     {
         using var client = await proxy.AcceptTcpClientAsync();

@@ -184,7 +184,6 @@ public sealed partial class MainWindow : Window
 
         SystemBackdrop = new MicaBackdrop { Kind = MicaKind.BaseAlt };
         ProfilesListView.ItemsSource = _serverRows;
-        AdvancedPingProfilesButton.Click += OnPingProfilesButtonClicked;
         SplitTunnelAppsListView.ItemsSource = _splitTunnelApps;
         InitializeSubscriptionManagementControls();
 
