@@ -33,10 +33,8 @@ public sealed partial class App : Application, IXamlMetadataProvider
         Resources.MergedDictionaries.Add(new XamlControlsResources());
         AddAppResources();
 
-        var launchedFromStartup = Environment.GetCommandLineArgs()
-            .Any(argument => string.Equals(argument, "--startup", StringComparison.OrdinalIgnoreCase));
         // The window shows itself, or stays in the tray on a silent start.
-        var window = new MainWindow(launchedFromStartup);
+        var window = new MainWindow(Program.StartupLaunchRequested);
         window.AppClosed += (_, _) => Exit();
 
         bool shutdown, activation;
@@ -58,9 +56,6 @@ public sealed partial class App : Application, IXamlMetadataProvider
     /// <summary>The keys the window and its controls read, on the WinUI styles.</summary>
     private void AddAppResources()
     {
-        Resources["SpacingXSmall"] = 4d;
-        Resources["SpacingSmall"] = 8d;
-        Resources["SpacingLarge"] = 16d;
         Resources["SegmentedModeButtonStyle"] = BasedOn(typeof(Button), "DefaultButtonStyle");
         Resources["SegmentedModeButtonActiveStyle"] = BasedOn(typeof(Button), "AccentButtonStyle");
         var capsule = BasedOn(typeof(Button), "AccentButtonStyle");

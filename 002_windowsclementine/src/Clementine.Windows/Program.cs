@@ -21,6 +21,7 @@ public static class Program
     private static bool _startupLaunchRequested;
     private static bool _shutdownLaunchRequested;
     private static readonly object SingleInstanceSignalLock = new();
+    internal static bool StartupLaunchRequested => _startupLaunchRequested;
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
     static extern IntPtr CreateEvent(IntPtr lpEventAttributes, bool bManualReset, bool bInitialState, string lpName);
     [DllImport("kernel32.dll")]

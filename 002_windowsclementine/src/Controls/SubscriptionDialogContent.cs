@@ -4,6 +4,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using windows_clementine.Models;
 using windows_clementine.Services;
+using static windows_clementine.Controls.SettingsRow;
 
 namespace windows_clementine;
 
@@ -120,7 +121,6 @@ public sealed class SubscriptionDialogContent : UserControl
             HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled,
             VerticalScrollBarVisibility = ScrollBarVisibility.Auto
         };
-        ApplyStaticText();
     }
 
     public Action? OpenCheckoutRequested { get; set; }
@@ -445,11 +445,6 @@ public sealed class SubscriptionDialogContent : UserControl
             Style = TryFindStyle("BodyTextBlockStyle"),
             TextWrapping = TextWrapping.WrapWholeWords
         };
-    }
-
-    private static Style? TryFindStyle(string resourceKey)
-    {
-        return Application.Current.Resources.TryGetValue(resourceKey, out var value) ? value as Style : null;
     }
 
     private static Brush? TryFindBrush(string resourceKey)

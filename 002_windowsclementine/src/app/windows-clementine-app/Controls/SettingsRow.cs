@@ -133,7 +133,7 @@ public sealed class SettingsRow : UserControl
         ((SettingsRow)sender).ApplyControlWidth(args.NewValue is double width ? width : double.NaN);
     }
 
-    private static Style? TryFindStyle(string resourceKey)
+    internal static Style? TryFindStyle(string resourceKey)
     {
         return Application.Current.Resources.TryGetValue(resourceKey, out var value) ? value as Style : null;
     }
