@@ -4,7 +4,6 @@ using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.Text.Json;
 
 namespace windows_clementine.Services;
@@ -43,14 +42,7 @@ public sealed class TunRoutingService
 
     public Action<string>? Log { get; set; }
 
-    public bool IsElevated
-    {
-        get
-        {
-            using var identity = WindowsIdentity.GetCurrent();
-            return new WindowsPrincipal(identity).IsInRole(WindowsBuiltInRole.Administrator);
-        }
-    }
+    public bool IsElevated => ProtectedDirectory.IsElevated();
 
     public IReadOnlyList<string> DetectRunningVpnProcessNames(string ownCorePath)
     {
@@ -422,7 +414,7 @@ public sealed class TunRoutingService
         return matches;
     }
 
-    private static string? TryGetPath(Process process)
+    internal static string? TryGetPath(Process process)
     {
         try
         {

@@ -14,7 +14,7 @@ internal static class ProtectedDirectory
         return ApplyRestrictedAccess(path);
     }
 
-    static bool IsElevated()
+    internal static bool IsElevated()
     {
         try
         {

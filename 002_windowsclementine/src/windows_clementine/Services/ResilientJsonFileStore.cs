@@ -209,7 +209,7 @@ internal static class ResilientJsonFileStore
         }
     }
 
-    static void TryDelete(string path)
+    internal static void TryDelete(string path)
     {
         try
         {
