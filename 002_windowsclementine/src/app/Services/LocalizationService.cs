@@ -47,12 +47,7 @@ public sealed partial class LocalizationService
         _ => _systemLanguage is "ru" or "ar" or "zh" ? _systemLanguage : "en"
     };
 
-    public string TranslateServerError(Exception exception) => exception switch
-    {
-        AuthApiException { IsConnectivityFailure: true } => this["AccountApiUnreachableMessage"],
-        AuthApiException or InvalidOperationException => TranslateServerError(exception.Message),
-        _ => DescribeException(exception)
-    };
+    public string TranslateServerError(Exception exception) => DescribeException(exception);
 
     public string TranslateServerError(string? message)
     {
@@ -89,7 +84,8 @@ public sealed partial class LocalizationService
 
     public string DescribeException(Exception exception) => exception switch
     {
-        AuthApiException or InvalidOperationException => TranslateServerError(exception),
+        AuthApiException { IsConnectivityFailure: true } => this["AccountApiUnreachableMessage"],
+        AuthApiException or InvalidOperationException => TranslateServerError(exception.Message),
         HttpRequestException or SocketException => this["ErrorNetworkUnavailable"],
         { InnerException: HttpRequestException or SocketException } => this["ErrorNetworkUnavailable"],
         UpdateServiceException { IsConnectivityFailure: true } => this["ErrorNetworkUnavailable"],
