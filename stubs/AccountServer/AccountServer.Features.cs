@@ -144,7 +144,7 @@ public sealed partial class AccountServer
             ? ToMinor((MonthlyRub(limit) - MonthlyRub(state.DeviceLimit)) * (state.PeriodEnd - DateTimeOffset.UtcNow).TotalDays / PeriodDays)
             : null;
         var blockedReason = limit < user.Devices.Count ? "Device limit reached. Remove a device from your account first." : null;
-        return new Price(limit, provider, currency, monthly + (delta ?? 0), blockedReason, new
+        return new Price(limit, blockedReason, new
         {
             kind = upgrade ? "upgrade" : state.Paid ? "renewal" : "new", provider, displayCurrency = currency,
             displayAmountMinor = monthly + (delta ?? 0), displayMonthlyAmountMinor = monthly, displayUpgradeDeltaMinor = delta,
@@ -157,7 +157,7 @@ public sealed partial class AccountServer
         var price = PriceOrder(s.User, r);
         if (price.BlockedReason is not null)
             throw new ApiError(409, price.BlockedReason);
-        var order = new Order(Guid.NewGuid().ToString("N"), price.DeviceLimit, price.Provider, price.Currency, price.AmountMinor);
+        var order = new Order(Guid.NewGuid().ToString("N"), price.DeviceLimit);
         order.PaymentUrl = $"{BaseAddress}pay/{order.Id}";
         State(s.User).Orders.Add(order);
         return new { orderId = order.Id, paymentUrl = order.PaymentUrl, openMode = "browser" };
@@ -326,9 +326,9 @@ public sealed partial class AccountServer
                     : null;
     }
 
-    private sealed record Price(int DeviceLimit, string Provider, string Currency, long AmountMinor, string? BlockedReason, object View);
+    private sealed record Price(int DeviceLimit, string? BlockedReason, object View);
 
-    private sealed record Order(string Id, int DeviceLimit, string Provider, string Currency, long AmountMinor)
+    private sealed record Order(string Id, int DeviceLimit)
     {
         public string Status { get; set; } = "pending";
         public string PaymentUrl { get; set; } = "";
