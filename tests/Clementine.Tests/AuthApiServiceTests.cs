@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using Clementine.Stubs.AccountServer;
 using windows_clementine.Models;
@@ -32,14 +31,7 @@ public sealed class AccountServerFixture : IAsyncLifetime
     public static string NewHwid() => Convert.ToHexString(RandomNumberGenerator.GetBytes(32)).ToLowerInvariant();
 
     /// <summary>A loopback address whose port nothing listens on.</summary>
-    public static Uri ClosedPortAddress()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return new Uri($"http://127.0.0.1:{port}/");
-    }
+    public static Uri ClosedPortAddress() => new($"http://127.0.0.1:{XrayService.GetFreeLoopbackPort()}/");
 
     public async Task<(string Email, AuthSessionResponse Session)> SignUpAsync(string? hwid = null)
     {

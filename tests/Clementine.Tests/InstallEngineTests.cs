@@ -20,7 +20,7 @@ public class InstallEngineTests
         var options = new MaintenanceOptions(MaintenanceAction.Install, install, setup, false, false, false);
         try
         {
-            InstallEngine.Install(options, new ListProgress(reports));
+            InstallEngine.Install(options, new SyncProgress<InstallProgress>(reports.Add));
         }
         catch (PlatformNotSupportedException) when (!OperatingSystem.IsWindows())
         {
@@ -32,10 +32,5 @@ public class InstallEngineTests
         Assert.True(File.Exists(Path.Combine(install, "Clementine.Maintenance.exe")));
         Assert.Equal(OperatingSystem.IsWindows() ? [10, 30, 60, 80, 100] : [10, 30, 60], reports.Select(r => r.Percent));
         Directory.Delete(root, recursive: true);
-    }
-
-    private sealed class ListProgress(List<InstallProgress> reports) : IProgress<InstallProgress>
-    {
-        public void Report(InstallProgress value) => reports.Add(value);
     }
 }

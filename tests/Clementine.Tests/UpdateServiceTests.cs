@@ -36,7 +36,7 @@ public sealed class UpdateServiceTests : IAsyncDisposable
         Publish("99.2.0", installer, downloadUrl: $"{_url}/installers/missing.exe");
         var reports = new List<UpdateDownloadProgress>();
 
-        var path = await service.DownloadInstallerAsync((await service.GetLatestWindowsReleaseAsync())!, new SyncProgress(reports.Add));
+        var path = await service.DownloadInstallerAsync((await service.GetLatestWindowsReleaseAsync())!, new SyncProgress<UpdateDownloadProgress>(reports.Add));
 
         Assert.Equal(AppPaths.GetInstallerDownloadPath("99.2.0"), path);
         Assert.Equal(installer, await File.ReadAllBytesAsync(path));
@@ -105,9 +105,10 @@ public sealed class UpdateServiceTests : IAsyncDisposable
             await _server.DisposeAsync();
         Directory.Delete(_releaseDirectory, recursive: true);
     }
+}
 
-    private sealed class SyncProgress(Action<UpdateDownloadProgress> report) : IProgress<UpdateDownloadProgress>
-    {
-        public void Report(UpdateDownloadProgress value) => report(value);
-    }
+/// <summary>Reports on the caller's thread, so a test reads every report when the call returns.</summary>
+internal sealed class SyncProgress<T>(Action<T> report) : IProgress<T>
+{
+    public void Report(T value) => report(value);
 }
