@@ -6,7 +6,7 @@ namespace windows_clementine.Services;
 
 /// <summary>
 /// The signed-in account's server list: vless and hysteria2 links, one a line, fetched from the account server
-/// with the stored session's access token, cached in <see cref="AppPaths.SubscriptionCachePath"/>, and named through
+/// with the session's access token, cached in <see cref="AppPaths.SubscriptionCachePath"/>, and named through
 /// the links' location remarks.
 /// </summary>
 public sealed class SubscriptionService : IDisposable
@@ -14,11 +14,6 @@ public sealed class SubscriptionService : IDisposable
     private const string ServerListPath = "subscription/servers";
     private readonly Func<CancellationToken, Task<string?>> _accessTokenSource;
     private readonly HttpClient _httpClient;
-
-    public SubscriptionService()
-        : this(async ct => (await new AuthSessionStore().LoadAsync(ct).ConfigureAwait(false))?.AccessToken, AuthApiService.ConfiguredBaseAddress)
-    {
-    }
 
     internal SubscriptionService(Func<CancellationToken, Task<string?>> accessTokenSource, Uri baseAddress)
     {

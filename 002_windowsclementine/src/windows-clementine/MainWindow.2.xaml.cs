@@ -777,8 +777,6 @@ public sealed partial class MainWindow
         {
             AppendLog(_isConnected ? "Refreshing servers in the background..." : "Refreshing saved server list...");
 
-            // The service reads the saved session's token: renew it first when it is about to expire.
-            await EnsureValidAccountSessionAsync();
             var profiles = await _subscriptionService.RefreshAsync();
 
             // Late-applying a list fetched while another path already took it would

@@ -48,7 +48,7 @@ public sealed partial class MainWindow : Window
     private readonly DeviceIdentityService _deviceIdentityService = new();
     private readonly Microsoft.UI.System.ThemeSettings? _themeSettings;
     private readonly SettingsStore _settingsStore = new();
-    private readonly SubscriptionService _subscriptionService = new();
+    private readonly SubscriptionService _subscriptionService;
     private readonly SmartConnectService _smartConnectService = new();
     private readonly GeoCountryResolver _geoCountryResolver = new();
     private readonly SystemProxyService _systemProxyService = new();
@@ -150,6 +150,8 @@ public sealed partial class MainWindow : Window
     public MainWindow(bool launchedFromStartup = false)
     {
         _launchedFromStartup = launchedFromStartup;
+        // The server list is fetched with the session's token, renewed first when it is about to expire.
+        _subscriptionService = new SubscriptionService(_ => EnsureValidAccountSessionAsync(), AuthApiService.ConfiguredBaseAddress);
         InitializeComponent();
 
         _authSessionManager = new AuthSessionManager(_authApiService, _authSessionStore, _deviceIdentityService);
