@@ -97,10 +97,10 @@ public sealed partial class MainWindow
     private DateTimeOffset _recoveryEpisodeStartedUtc;
     private VlessProfile? _recoveryEpisodeProfile;
 
-    // The running core: TUN (always, in this client) and its balancer (a pool of more than one node).
+    // The running core: TUN (always, in this client) and its balancer (a pool of more than one node); no upstream chain.
     private bool _isTunnelActive;
-    private bool _coreBalancingActive;
-    private bool _upstreamChainActive;
+    private bool _coreBalancingActive => _coreBalancerCandidates.Count > 0;
+    private bool _upstreamChainActive => false;
     private bool _lastEstablishedTunnelActive;
     private bool _lastEstablishedCoreBalancingActive;
     private string? _lastEstablishedCoreConfigPath;

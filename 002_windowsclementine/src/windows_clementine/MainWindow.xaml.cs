@@ -109,7 +109,7 @@ public sealed partial class MainWindow : Window
                 _localization["SubscriptionLoadingPaymentOptions"],
                 loadCheckout);
         }
-        else if ((forceRefresh || _subscriptionSummary is null) && !_isSubscriptionBusy)
+        else if (_subscriptionSummary is null && !_isSubscriptionBusy)
         {
             _ = RunSubscriptionActionAsync(
                 _localization["SubscriptionRefreshing"],

@@ -437,8 +437,6 @@ public sealed partial class MainWindow : UiWindow
         _coreBalancerCandidates = candidates.Count > 1 ? candidates : Array.Empty<VlessProfile>();
         _runningTunnelPool = candidates.ToArray();
         _isTunnelActive = true;
-        _coreBalancingActive = _coreBalancerCandidates.Count > 0;
-        _upstreamChainActive = false;
     }
 
     private void ClearCoreBalancerState()
@@ -446,8 +444,6 @@ public sealed partial class MainWindow : UiWindow
         _coreBalancerCandidates = Array.Empty<VlessProfile>();
         _runningTunnelPool = Array.Empty<VlessProfile>();
         _isTunnelActive = false;
-        _coreBalancingActive = false;
-        _upstreamChainActive = false;
     }
 
     private void FollowCoreBalancerIfNeeded()
