@@ -122,24 +122,7 @@ public sealed partial class MainWindow
             return;
         }
 
-        DateTimeOffset? lastRenderedDay = null;
-        foreach (var message in response.Messages.OrderBy(item => item.CreatedAt))
-        {
-            var localCreatedAt = message.CreatedAt?.ToLocalTime() ?? DateTimeOffset.Now;
-            if (lastRenderedDay?.Date != localCreatedAt.Date)
-            {
-                lastRenderedDay = localCreatedAt;
-                context.MessagesListView.Items.Add(CreateSupportDayDivider(localCreatedAt));
-            }
-
-            if (IsSupportReply(message))
-            {
-                _shownSupportMessageIds.Add(message.Id);
-            }
-
-            context.MessagesListView.Items.Add(CreateSupportMessageBubble(message));
-        }
-
+        AddSupportMessageItems(context.MessagesListView.Items, response.Messages);
         RestoreListViewScrollState(context.MessagesListView, (0, true));
     }
 

@@ -360,15 +360,22 @@ public sealed partial class MainWindow
         }
 
         SupportEmptyStatePanel.Visibility = WinUiVisibility.Collapsed;
+        AddSupportMessageItems(SupportMessagesListView.Items, response.Messages);
+        RestoreListViewScrollState(SupportMessagesListView, scrollState);
+    }
+
+    /// <summary>The messages in time order under their day dividers; the replies among them count as seen.</summary>
+    private void AddSupportMessageItems(ItemCollection items, IReadOnlyList<SupportMessageItem> messages)
+    {
         DateTimeOffset? lastRenderedDay = null;
 
-        foreach (var message in response.Messages.OrderBy(item => item.CreatedAt))
+        foreach (var message in messages.OrderBy(item => item.CreatedAt))
         {
             var localCreatedAt = message.CreatedAt?.ToLocalTime() ?? DateTimeOffset.Now;
             if (!lastRenderedDay.HasValue || lastRenderedDay.Value.Date != localCreatedAt.Date)
             {
                 lastRenderedDay = localCreatedAt;
-                SupportMessagesListView.Items.Add(CreateSupportDayDivider(localCreatedAt));
+                items.Add(CreateSupportDayDivider(localCreatedAt));
             }
 
             if (string.Equals(message.AuthorType, "admin", StringComparison.OrdinalIgnoreCase))
@@ -376,10 +383,8 @@ public sealed partial class MainWindow
                 _shownSupportMessageIds.Add(message.Id);
             }
 
-            SupportMessagesListView.Items.Add(CreateSupportMessageBubble(message));
+            items.Add(CreateSupportMessageBubble(message));
         }
-
-        RestoreListViewScrollState(SupportMessagesListView, scrollState);
     }
 
     private async Task ShowSupportDialogAsync()
