@@ -437,10 +437,13 @@ public sealed partial class MainWindow : Window
             if (isSyncingSelection)
                 return;
 
+            // Apps that the search hides keep their selection.
+            var hiddenSelection = chosenPaths.Except(filteredApps.Select(app => app.ExecutablePath), StringComparer.OrdinalIgnoreCase);
             chosenPaths = new HashSet<string>(
                 appsListView.SelectedItems
                     .OfType<RunningProcessApp>()
-                    .Select(app => app.ExecutablePath),
+                    .Select(app => app.ExecutablePath)
+                    .Concat(hiddenSelection),
                 StringComparer.OrdinalIgnoreCase);
 
             if (dialog is not null)
