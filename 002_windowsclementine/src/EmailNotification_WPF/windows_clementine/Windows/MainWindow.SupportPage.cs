@@ -98,8 +98,8 @@ public sealed partial class MainWindow
             return;
         }
 
-        var messageBody = SupportComposerTextBox.Text?.Trim();
-        if (string.IsNullOrWhiteSpace(messageBody))
+        var messageBody = SupportComposerTextBox.Text?.Trim() ?? string.Empty;
+        if (string.IsNullOrWhiteSpace(messageBody) && _selectedSupportAttachment is null)
         {
             return;
         }
