@@ -60,9 +60,13 @@ public sealed class GeoCountryResolver : IDisposable
 
             return _cachedCountryCode;
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
         {
             throw;
+        }
+        catch (OperationCanceledException)
+        {
+            return _cachedCountryCode;
         }
         catch (IOException)
         {
