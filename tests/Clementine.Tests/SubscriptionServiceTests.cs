@@ -81,6 +81,14 @@ public sealed class SubscriptionServiceTests : IClassFixture<AccountServerFixtur
     }
 
     [Fact]
+    public void ANamelessLocation_TakesItsCountryFromTheHost()
+    {
+        var location = CountryVisualService.ResolveLegacyLocation(null, "node.example.nl", AppLanguage.English);
+
+        Assert.Equal(("legacy-group:nodeexamplenl", "NL"), (location.GroupKey, location.CountryCode));
+    }
+
+    [Fact]
     public void MalformedLines_AreSkipped_WithoutLosingTheRest()
     {
         var payload = string.Join("\r\n", Frankfurt, "not a link", "vless://no-port@de.example.net#x", "trojan://pw@de.example.net:443#x", "vless://de.example.net:443#no-id", Amsterdam);

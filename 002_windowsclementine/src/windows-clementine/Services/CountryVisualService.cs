@@ -103,7 +103,7 @@ public static class CountryVisualService
     {
         if (string.IsNullOrWhiteSpace(displayName))
         {
-            return displayName!;
+            return displayName ?? string.Empty;
         }
 
         var cleaned = RemoveLeadingFlagRunes(displayName).Trim();
@@ -143,7 +143,7 @@ public static class CountryVisualService
     private static string? TryReadLeadingFlagCode(string? value)
     {
         var letters = new StringBuilder(2);
-        foreach (var rune in value!.TrimStart().EnumerateRunes())
+        foreach (var rune in (value ?? string.Empty).TrimStart().EnumerateRunes())
         {
             if (rune.Value is < 0x1F1E6 or > 0x1F1FF)
             {
@@ -162,9 +162,9 @@ public static class CountryVisualService
 
     private static string RemoveLeadingFlagRunes(string? value)
     {
-        var result = new StringBuilder(value!.Length);
+        var result = new StringBuilder(value?.Length ?? 0);
         var prefix = true;
-        foreach (var rune in value.EnumerateRunes())
+        foreach (var rune in (value ?? string.Empty).EnumerateRunes())
         {
             if (prefix)
             {
