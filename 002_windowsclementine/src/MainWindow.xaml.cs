@@ -1,654 +1,726 @@
-using Microsoft.UI.Dispatching;
+using System.Collections.ObjectModel;
+using System.Diagnostics.CodeAnalysis;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using Microsoft.UI;
+using Microsoft.UI.Composition.SystemBackdrops;
+using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
-using System;
-using System.Collections.Generic;
-using System.Linq;
-using System.Net;
-using System.Threading;
-using System.Threading.Tasks;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Data;
+using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.Win32;
+using QRCoder;
+using Windows.Graphics;
+using Windows.ApplicationModel.DataTransfer;
+using Windows.ApplicationModel;
+using Windows.Storage;
+using Windows.Storage.Pickers;
+using Windows.System;
+using Windows.UI;
+using WinRT.Interop;
 using windows_clementine.Models;
 using windows_clementine.Services;
 using windows_clementine.ViewModels;
+using ClientSettings = windows_clementine.Services.ClientSettings;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
+using DispatcherQueuePriority = Microsoft.UI.Dispatching.DispatcherQueuePriority;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
+using XamlApplication = Microsoft.UI.Xaml.Application;
 
 namespace windows_clementine;
 
 public sealed partial class MainWindow : Window
 {
-    private async Task ShutdownAndCloseAsync()
+    public event EventHandler? AppClosed;
+
+    private readonly ObservableCollection<VlessProfile> _profiles = [];
+    private readonly ObservableCollection<ServerListItem> _serverRows = [];
+    private readonly ObservableCollection<SplitTunnelAppItem> _splitTunnelApps = [];
+    private readonly LocalizationService _localization = LocalizationService.Current;
+    private readonly AuthApiService _authApiService = new();
+    private readonly AuthSessionManager _authSessionManager;
+    private readonly LiveEventsClient _liveEventsClient;
+    private readonly AuthSessionStore _authSessionStore = new();
+    private readonly DeviceIdentityService _deviceIdentityService = new();
+    private readonly Microsoft.UI.System.ThemeSettings? _themeSettings;
+    private readonly SettingsStore _settingsStore = new();
+    private readonly SubscriptionService _subscriptionService;
+    private readonly SmartConnectService _smartConnectService = new();
+    private readonly GeoCountryResolver _geoCountryResolver = new();
+    private readonly SystemProxyService _systemProxyService = new();
+    private readonly UpdateService _updateService = new();
+    private readonly TrayIconService _trayIconService;
+    private readonly TunRoutingService _tunRoutingService = new();
+    private readonly KillSwitchService _killSwitchService = new();
+    private readonly DispatcherTimer _subscriptionRefreshTimer = new();
+    private readonly DispatcherTimer _connectionHealthTimer = new();
+    private readonly DispatcherTimer _connectionDurationTimer = new();
+    private readonly DispatcherTimer _supportSendCooldownTimer = new();
+    private readonly AutoStartService _autoStartService = new();
+    private readonly NetworkChangeWatcher _networkChangeWatcher = new();
+    private readonly SemaphoreSlim _actionLock = new(1, 1);
+    private readonly SemaphoreSlim _connectGate = new(1, 1);
+    private readonly SemaphoreSlim _settingsSaveLock = new(1, 1);
+    private readonly SemaphoreSlim _refreshLock = new(1, 1);
+    private readonly object _logLock = new();
+    private readonly Dictionary<string, TimeSpan?> _profileProbeLatencyByOriginalLink = new(StringComparer.Ordinal);
+    private ClientSettings _settings = new();
+    private bool _isConnected;
+    private bool _isBusy;
+    private string _busyStatusText = string.Empty;
+    private DateTimeOffset _busySinceUtc = DateTimeOffset.MinValue;
+    private int? _busyGlobalProgressValue;
+    private int? _busyGlobalProgressMaximum;
+    private bool _startupCompleted;
+    private bool _launchedFromStartup;
+    private bool _isRecoveryLoginVisible;
+    private bool _isAppClosing;
+    private string _connectionErrorMessage;
+    private string _authStatusMessage = string.Empty;
+    private string _pendingVerificationEmail = string.Empty;
+    private string _pendingAdminLoginEmail = string.Empty;
+    private string _pendingAdminLoginChallengeId = string.Empty;
+    private bool _pendingAdminLoginRemember;
+    private string _pendingPasswordResetEmail = string.Empty;
+    private string _pendingPasswordResetChallengeId = string.Empty;
+    private bool _updateIsChecking;
+    private bool _updateIsReady;
+    private bool _updateIsInstalling;
+    private string _updateStateText;
+    private string _updateStatusErrorMessage = string.Empty;
+    private string _availableUpdateVersion;
+    private string _availableUpdateDownloadUrl;
+    private DateTimeOffset _lastDeviceNetworkProbeUtc = DateTimeOffset.MinValue;
+    private readonly DispatcherTimer _killSwitchHeartbeatTimer = new();
+    private int _updateDownloadPercent = -1;
+    private bool _isTrayReconnectInProgress;
+    private DateTimeOffset _connectionWarmupGuardUntilUtc = DateTimeOffset.MinValue;
+    private DateTimeOffset _lastPublicIpRefreshAttemptUtc = DateTimeOffset.MinValue;
+    private long _connectionGeneration;
+    private object? _settingsSnapshotSignature;
+    private int _pendingSettingsSaveObservers;
+    private DateTimeOffset _lastConnectionMutationUtc = DateTimeOffset.MinValue;
+    private DateTimeOffset _lastReconnectAttemptUtc = DateTimeOffset.MinValue;
+    private DateTimeOffset _lastInterfaceSwitchAttemptUtc = DateTimeOffset.MinValue;
+    private DateTimeOffset _lastUplinkChangeUtc = DateTimeOffset.MinValue;
+    private DateTimeOffset _lastAutoFailoverRequestUtc = DateTimeOffset.MinValue;
+    private DateTimeOffset _supportSendCooldownUntilUtc = DateTimeOffset.MinValue;
+    private int _minimumWindowWidth = MinimumWindowBaseWidth;
+    private int _minimumWindowHeight = MinimumWindowBaseHeight;
+    private IReadOnlyList<VlessProfile> _coreBalancerCandidates = Array.Empty<VlessProfile>();
+    private IReadOnlyList<VlessProfile> _runningTunnelPool = Array.Empty<VlessProfile>();
+    private string _coreSelectedServerId;
+    private bool _coreMalfunction;
+    private string _perServerRiskLabel;
+    private string _clusterRiskSummary;
+    private string _burstRiskSummary;
+    private DateTimeOffset _lastCoreSelectionPollUtc = DateTimeOffset.MinValue;
+    private readonly ConnectionTelemetryService _connectionTelemetryService = new();
+    private string? _connectionAttemptId;
+    private string? _connectionAttemptTriggerOverride;
+    private int _connectionAttemptSmartWinnerIndex;
+    private int _connectionAttemptSmartPoolSize;
+    private bool _connectionAttemptOutcomeRecorded = true;
+    private DateTimeOffset _lastConnectionTelemetryFlushUtc = DateTimeOffset.MinValue;
+    private long _logBytesWritten = -1;
+    private readonly SemaphoreSlim _dialogGate = new(1, 1);
+    private readonly SemaphoreSlim _notificationPollLock = new(1, 1);
+    private readonly HashSet<string> _shownNotificationIds = new(StringComparer.Ordinal);
+    private NotificationChannelOption[] _otherChannelOptions = Array.Empty<NotificationChannelOption>();
+    private SupportNotificationMode _supportNotificationMode = SupportNotificationMode.Both;
+    private readonly SemaphoreSlim _subscriptionActionLock = new(1, 1);
+    private int _subscriptionSelectedDeviceLimit = 1;
+    private DateTimeOffset _lastSubscriptionSummarySyncUtc = DateTimeOffset.MinValue;
+    private readonly SemaphoreSlim _supportPollLock = new(1, 1);
+    private readonly HashSet<string> _shownSupportMessageIds = new(StringComparer.Ordinal);
+    private readonly Dictionary<string, byte[]> _supportAttachmentBytesCache = new(StringComparer.Ordinal);
+    private DateTimeOffset _lastTelemetryPollUtc = DateTimeOffset.MinValue;
+    private DateTimeOffset _effectiveRegionPinnedUntilUtc = DateTimeOffset.MinValue;
+
+    private AuthSessionSnapshot? _authSession
     {
-        if (_shutdownStarted)
+        get => _authSessionManager.CurrentSession;
+        set => _authSessionManager.SetCurrentSession(value);
+    }
+
+    public MainWindow(bool launchedFromStartup = false)
+    {
+        _launchedFromStartup = launchedFromStartup;
+        // The server list is fetched with the session's token, renewed first when it is about to expire.
+        _subscriptionService = new SubscriptionService(_ => EnsureValidAccountSessionAsync(), AuthApiService.ConfiguredBaseAddress);
+        InitializeComponent();
+
+        _authSessionManager = new AuthSessionManager(_authApiService, _authSessionStore, _deviceIdentityService);
+        _liveEventsClient = new LiveEventsClient(
+            _authApiService,
+            async _ =>
+            {
+                // Asked from the live channel's thread; the session belongs to the UI thread.
+                string? accessToken = null;
+                await EnqueueOnUiAsync(async () => accessToken = await EnsureValidAccountSessionAsync());
+                return accessToken;
+            },
+            HandleLiveAuthorizationFailureAsync,
+            HandleLiveEventAsync,
+            AppendLog,
+            () => EnqueueOnUiAsync(BootstrapLiveAccountStateAsync));
+
+        RootLayout.ActualThemeChanged += OnRootLayoutActualThemeChanged;
+        _appWindow = GetAppWindow();
+        _themeSettings = CreateThemeSettings();
+        if (_themeSettings is not null)
+        {
+            _themeSettings.Changed += OnThemeSettingsChanged;
+        }
+
+        ConfigureMinimumWindowSizeHook();
+
+        _trayIconService = new TrayIconService(_localization["AppShortName"], AppPaths.AppIconPath);
+        _xrayService = new XrayService(AppendLog);
+        _xrayService.ProcessExited += OnXrayProcessExited;
+        _xrayService.UplinkBindingDegraded += OnUplinkBindingDegraded;
+
+        SystemBackdrop = new MicaBackdrop { Kind = MicaKind.BaseAlt };
+        ProfilesListView.ItemsSource = _serverRows;
+        SplitTunnelAppsListView.ItemsSource = _splitTunnelApps;
+        InitializeSubscriptionManagementControls();
+
+        SystemEvents.PowerModeChanged += OnPowerModeChanged;
+        NetworkChange.NetworkAddressChanged += OnNetworkAddressChanged;
+        _networkChangeWatcher.NetworkChanged += OnWatchedNetworkChanged;
+        _networkChangeWatcher.Start();
+        NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
+
+        _trayIconService.DisconnectRequested += OnTrayDisconnectRequested;
+        _trayIconService.AutoConnectRequested += OnTrayAutoConnectRequested;
+        _trayIconService.ManualConnectRequested += OnTrayManualConnectRequested;
+        _trayIconService.ShowRequested += ShowFromTray;
+        _trayIconService.ExitRequested += ExitFromTray;
+        _trayIconService.ServerRequested += OnTrayServerRequested;
+
+        _subscriptionRefreshTimer.Interval = BackgroundSubscriptionRefreshInterval;
+        _subscriptionRefreshTimer.Tick += OnSubscriptionRefreshTimerTick;
+        _subscriptionRefreshTimer.Start();
+
+        _connectionHealthTimer.Interval = ConnectionHealthCheckInterval;
+        _connectionHealthTimer.Tick += OnConnectionHealthTimerTick;
+        _connectionHealthTimer.Start();
+
+        _killSwitchHeartbeatTimer.Interval = KillSwitchHeartbeatInterval;
+        _killSwitchHeartbeatTimer.Tick += (_, _) =>
+        {
+            EnsureKillSwitchStateAsync();
+            _killSwitchService.RescanIfEngagedAsync(CancellationToken.None);
+        };
+        _killSwitchHeartbeatTimer.Start();
+
+        _connectionDurationTimer.Interval = TimeSpan.FromSeconds(1);
+        _connectionDurationTimer.Tick += (_, _) =>
+        {
+            UpdateAdvancedConnectionInfo();
+            RetryActivePublicIpIfNeeded();
+            RefreshCoreTelemetryIfNeeded();
+            FollowCoreBalancerIfNeeded();
+            FlushPendingEpisodeOutcomeIfDue();
+            ClearStuckBusyStateIfNeeded();
+            ExpireStuckRecoveryEpisodeIfNeeded();
+        };
+        _connectionDurationTimer.Start();
+
+        _supportSendCooldownTimer.Interval = TimeSpan.FromSeconds(1);
+        _supportSendCooldownTimer.Tick += OnSupportSendCooldownTimerTick;
+
+        ConfigureWindowChrome();
+        ConfigureKeyboardShortcuts();
+        ApplyStaticText();
+        _authApiService.SetPreferredLocale(_localization.GetApiLocale());
+        PopulateSettingsControls();
+        ApplyRequestedTheme();
+        UpdateUiState();
+
+        Closed += OnWindowClosed;
+        InitializeAsync();
+    }
+
+    private void OnDeleteAccountButtonClicked(object sender, RoutedEventArgs e)
+    {
+        _ = ShowDeleteAccountDialogAsync();
+    }
+
+    private async Task ShowDeleteAccountDialogAsync()
+    {
+        var user = _authSession?.User;
+        if (user is null || !HasAdminDeviceSession() || _isBusy)
         {
             return;
         }
 
-        _shutdownStarted = true;
-        _disconnectRequested = true;
-
-        _subscriptionRefreshTimer.Stop();
-        _connectionHealthTimer.Stop();
-        _connectionDurationTimer.Stop();
-        _supportSendCooldownTimer.Stop();
-        _killSwitchHeartbeatTimer.Stop();
-        _networkChangeReconnectCts?.Cancel();
-        _serverSwitchCts?.Cancel();
-        _resumeReconnectCts?.Cancel();
-        _publicIpRefreshCts?.Cancel();
-        _autoFailoverConfirmCts?.Cancel();
-        _killSwitchNotifyDelayCts?.Cancel();
-        await _liveEventsClient.StopAsync();
-
-        try
+        var passwordBox = new PasswordBox { Header = _localization["SecurityCurrentPasswordLabel"] };
+        var panel = new StackPanel { Spacing = 12 };
+        panel.Children.Add(new TextBlock
         {
-            await PersistSettingsSilentlyAsync();
-            await StopConnectionInfrastructureAsync(true);
-            await _systemProxyService.RestoreAsync();
-            if (_killSwitchService.IsEngaged)
-            {
-                await _killSwitchService.DisengageAsync();
-            }
-        }
-        catch (Exception ex)
-        {
-            AppendLog($"Shutdown cleanup error: {ex.Message}");
-        }
-        finally
-        {
-            RootLayout.ActualThemeChanged -= OnRootLayoutActualThemeChanged;
-            DisposeTrayIcon();
-        }
-
-        await EnqueueOnUiAsync(() =>
-        {
-            _allowWindowClose = true;
-            Close();
+            Text = _localization.Format("AccountDeleteDialogMessage", user.Email),
+            TextWrapping = TextWrapping.Wrap
         });
-    }
+        panel.Children.Add(passwordBox);
 
-    private void DisposeTrayIcon()
-    {
-        if (_trayDisposed)
+        TextBox? secondFactorBox = null;
+        if (user.TwoFactorEnabled)
+        {
+            secondFactorBox = new TextBox { Header = _localization["SecuritySecondFactorCodeLabel"] };
+            panel.Children.Add(secondFactorBox);
+        }
+
+        var dialog = new ContentDialog
+        {
+            XamlRoot = RootLayout.XamlRoot,
+            Title = _localization["AccountDeleteDialogTitle"],
+            Content = panel,
+            PrimaryButtonText = _localization["AccountDeleteConfirmButton"],
+            CloseButtonText = _localization["DialogCancel"],
+            DefaultButton = ContentDialogButton.Close
+        };
+
+        if (await ShowDialogAsync(dialog) != ContentDialogResult.Primary)
         {
             return;
         }
 
-        _trayDisposed = true;
-        _trayIconService.Dispose();
-    }
-
-    private Task EnqueueOnUiAsync(System.Action action)
-    {
-        var completionSource = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-
-        if (!DispatcherQueue.TryEnqueue(() =>
-            {
-                try
-                {
-                    action();
-                    completionSource.SetResult();
-                }
-                catch (Exception ex)
-                {
-                    completionSource.SetException(ex);
-                }
-            }))
-        {
-            completionSource.SetException(new InvalidOperationException("Could not enqueue a UI operation."));
-        }
-
-        return completionSource.Task;
-    }
-
-    private Task EnqueueOnUiAsync(Func<Task> action)
-    {
-        var completionSource = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-
-        if (!DispatcherQueue.TryEnqueue(() => RunQueuedUiActionAsync(action, completionSource)))
-        {
-            completionSource.SetException(new InvalidOperationException("Could not enqueue a UI operation."));
-        }
-
-        return completionSource.Task;
-    }
-
-    private void EnqueueOnUiAndForget(
-        Func<Task> action,
-        string failureContext,
-        DispatcherQueuePriority priority = DispatcherQueuePriority.Normal)
-    {
-        if (!DispatcherQueue.TryEnqueue(priority, () => RunQueuedUiActionAsync(action, failureContext)))
-        {
-            AppendLog($"{failureContext}: UI dispatcher is not available.");
-        }
-    }
-
-    private async Task RunQueuedUiActionAsync(
-        Func<Task> action,
-        TaskCompletionSource completionSource)
-    {
-        try
-        {
-            await action();
-            completionSource.SetResult();
-        }
-        catch (Exception ex)
-        {
-            completionSource.SetException(ex);
-        }
-    }
-
-    private async Task RunQueuedUiActionAsync(
-        Func<Task> action,
-        string failureContext)
-    {
-        try
-        {
-            await action();
-        }
-        catch (OperationCanceledException)
-        {
-            // Shutdown/navigation cancelation is expected for queued UI work.
-        }
-        catch (Exception ex)
-        {
-            AppendLog($"{failureContext}: {ex.Message}");
-        }
-    }
-
-    private void CancelAndDispose(ref CancellationTokenSource? cancellationTokenSource)
-    {
-        cancellationTokenSource?.Cancel();
-        cancellationTokenSource?.Dispose();
-        cancellationTokenSource = null;
-    }
-
-    private void DisposeOwnedServices()
-    {
-        if (_ownedServicesDisposed)
-        {
-            return;
-        }
-
-        _ownedServicesDisposed = true;
-        _authSessionManager.Dispose();
-        _authApiService.Dispose();
-        _liveEventsClient.Dispose();
-        _subscriptionService.Dispose();
-        _geoCountryResolver.Dispose();
-        _updateService.Dispose();
-        _xrayService.Dispose();
-    }
-
-    private void StartLiveEventsDelivery()
-    {
-        if (!HasAuthenticatedSession() || _shutdownStarted)
-        {
-            return;
-        }
-
-        _liveEventsClient.Start();
-    }
-
-    private async Task StopLiveEventsDeliveryAsync()
-    {
-        await _liveEventsClient.StopAsync();
-    }
-
-    private async Task BootstrapLiveAccountStateAsync()
-    {
-        if (!HasAuthenticatedSession() || _shutdownStarted)
-        {
-            return;
-        }
-
-        if (HasAdminDeviceSession())
-        {
-            var preferencesAccessToken = await EnsureValidAccountSessionAsync();
-            if (!string.IsNullOrWhiteSpace(preferencesAccessToken))
-            {
-                await LoadNotificationPreferencesAsync(preferencesAccessToken);
-            }
-
-            await PollNotificationsAsync();
-        }
-
-        await ValidateCurrentDeviceSessionAsync();
-        await PrimeSupportNotificationStateAsync();
-    }
-
-    private async Task RefreshCurrentUserProfileAsync(string? authoritativeRegion = null)
-    {
-        if (!HasAuthenticatedSession() || _shutdownStarted)
-        {
-            return;
-        }
-
-        var accessToken = await EnsureValidAccountSessionAsync();
+        var accessToken = await EnsureValidAdminAccessTokenAsync();
         if (string.IsNullOrWhiteSpace(accessToken))
         {
             return;
         }
 
+        string? twoFactorCode = null;
+        string? recoveryCode = null;
+        if (user.TwoFactorEnabled)
+        {
+            try
+            {
+                (twoFactorCode, recoveryCode) = ResolveSecondFactorInput(secondFactorBox?.Text ?? string.Empty);
+            }
+            catch (InvalidOperationException exception)
+            {
+                await ShowMessageAsync(_localization["AccountDeleteDialogTitle"], exception.Message);
+                return;
+            }
+        }
+
+        SetBusy(true, _localization["AccountDeletingStatus"]);
         try
         {
-            var me = await _authApiService.GetCurrentUserAsync(accessToken);
-            await ApplyUpdatedUserProfileAsync(me.User, true, true, authoritativeRegion);
+            await _authApiService.DeleteAccountAsync(accessToken, passwordBox.Password, twoFactorCode, recoveryCode, CancellationToken.None);
         }
         catch (AuthApiException ex)
         {
-            await HandleSubscriptionApiExceptionAsync(ex, showUserErrors: false);
+            AppendLog("Account deletion refused: " + ex.Message);
+            await HandleSubscriptionApiExceptionAsync(ex, true, null);
+            return;
+        }
+        finally
+        {
+            SetBusy(false, null);
+        }
+
+        AppendLog("The account was deleted at the user's request.");
+        await ResetSignedOutStateAsync(null, null, false);
+        await ShowMessageAsync(_localization["AccountDeleteSectionTitle"], _localization["AccountDeletedMessage"], null, null);
+    }
+
+    private async void OnInviteDeviceButtonClicked(object sender, RoutedEventArgs e)
+    {
+        if (_isBusy || !HasAdminDeviceSession())
+        {
+            return;
+        }
+
+        await ShowInviteDeviceDialogAsync();
+    }
+
+    private async void OnChangeEmailButtonClicked(object sender, RoutedEventArgs e)
+    {
+        if (_isBusy || !HasAdminDeviceSession())
+        {
+            return;
+        }
+
+        await ShowChangeEmailDialogAsync();
+    }
+
+    private async void OnTwoFactorButtonClicked(object sender, RoutedEventArgs e)
+    {
+        if (_isBusy || !HasAdminDeviceSession())
+        {
+            return;
+        }
+
+        if (_authSession?.User.TwoFactorEnabled == true)
+        {
+            await ShowDisableTwoFactorDialogAsync();
+        }
+        else
+        {
+            await ShowEnableTwoFactorDialogAsync();
         }
     }
 
-    private async Task HandleLiveEventAsync(LiveEventEnvelope envelope)
+    private async Task<string?> EnsureValidAdminAccessTokenAsync()
     {
-        await EnqueueOnUiAsync(async () =>
+        if (!HasAdminDeviceSession())
         {
-            switch (envelope.Type)
-            {
-                case "notification.created":
-                    await HandleNotificationCreatedEventAsync(envelope);
-                    break;
-                case "notification.read":
-                    if (!HasAdminDeviceSession())
-                    {
-                        break;
-                    }
+            return null;
+        }
 
-                    await PollNotificationsAsync();
-                    break;
-                case "support.message.created":
-                    await HandleSupportMessageCreatedEventAsync(envelope);
-                    break;
-                case "profile.updated":
-                    await RefreshCurrentUserProfileAsync();
-                    if (!HasAdminDeviceSession())
-                    {
-                        break;
-                    }
-
-                    await LoadNotificationPreferencesAsync();
-                    break;
-                case "devices.updated":
-                    await RefreshCurrentUserProfileAsync();
-                    await RefreshSubscriptionManagementAsync(false);
-                    break;
-                case "subscription.updated":
-                    string? authoritativeRegion = null;
-                    if (IsRegionChangedEvent(envelope.Payload))
-                    {
-                        authoritativeRegion = GetRegionFromPayload(envelope.Payload);
-                        if (!string.IsNullOrEmpty(authoritativeRegion))
-                        {
-                            _effectiveRegion = authoritativeRegion;
-                        }
-                    }
-                    await RefreshCurrentUserProfileAsync(authoritativeRegion);
-                    await RefreshSubscriptionManagementAsync(false);
-                    break;
-                case "session.invalidated":
-                    await HandleLiveAuthorizationFailureAsync(
-                        new AuthApiException(
-                            ResolveLiveInvalidationMessage(envelope.Payload),
-                            HttpStatusCode.Unauthorized));
-                    break;
-                case "release.available":
-                    CheckForUpdatesAsync(false);
-                    break;
-                case "servers.updated":
-                    await RefreshProfilesAsync(false);
-                    break;
-                case "system.connected":
-                    break;
-            }
-        });
+        return await EnsureValidAccountSessionAsync();
     }
 
-    private async Task HandleLiveAuthorizationFailureAsync(AuthApiException exception)
+    private async Task<bool> PersistUpdatedUserAsync(AuthUserProfile updatedUser, bool pinEffectiveRegion = false)
     {
-        await EnqueueOnUiAsync(async () =>
+        if (_authSession is null)
         {
-            if (!HasAuthenticatedSession())
+            return false;
+        }
+
+        var previousRegion = string.IsNullOrWhiteSpace(_authSession.User.Region) ? "ru" : _authSession.User.Region;
+        var nextRegion = string.IsNullOrWhiteSpace(updatedUser.Region) ? "ru" : updatedUser.Region;
+        var regionChanged = !string.Equals(previousRegion, nextRegion, StringComparison.OrdinalIgnoreCase);
+        if (regionChanged)
+        {
+            _effectiveRegion = nextRegion;
+        }
+
+        if (pinEffectiveRegion)
+        {
+            _effectiveRegion = nextRegion;
+            _effectiveRegionPinnedUntilUtc = DateTimeOffset.UtcNow + EffectiveRegionPinDuration;
+        }
+
+        _authSession = _authSession with { User = updatedUser, SavedAtUtc = DateTimeOffset.UtcNow };
+        _authSessionManager.SetCurrentSession(_authSession);
+        await _authSessionManager.PersistCurrentSessionAsync(CancellationToken.None);
+        await SyncRegionalBypassFromRegionAsync(updatedUser);
+        UpdateUiState();
+        return regionChanged;
+    }
+
+    private async Task<bool> ApplyUpdatedUserProfileAsync(
+        AuthUserProfile updatedUser,
+        bool refreshProfilesOnRegionChange,
+        bool showReconnectNoticeOnRegionChange,
+        string? authoritativeRegion = null)
+    {
+        var pinnedEffectiveRegionApplied = false;
+        var resolvedUser = ResolveIncomingUserProfile(updatedUser, authoritativeRegion, ref pinnedEffectiveRegionApplied);
+        var regionChanged = await PersistUpdatedUserAsync(
+            resolvedUser,
+            !string.IsNullOrWhiteSpace(authoritativeRegion) || pinnedEffectiveRegionApplied);
+
+        if (IsSubscriptionExpired())
+        {
+            await DisconnectBecauseSubscriptionExpiredAsync();
+        }
+
+        if (!regionChanged || !refreshProfilesOnRegionChange)
+        {
+            return regionChanged;
+        }
+
+        var previousProfileSignature = BuildCurrentProfileSignature();
+        PrepareServerSelectionForRegionChange();
+        await RefreshProfilesForRegionChangeAsync(previousProfileSignature);
+
+        if (showReconnectNoticeOnRegionChange)
+        {
+            if (IsMainWindowActivelyVisible())
+            {
+                if (_isConnected)
+                {
+                    await ShowMessageAsync(_localization["AccountRegionTitle"], _localization["RegionReconnectNotice"], null, null);
+                }
+            }
+            else
+            {
+                ShowLocalToast(_localization["AccountRegionTitle"], _localization["RegionReconnectNotice"], true);
+            }
+        }
+
+        return true;
+    }
+
+    private void PrepareServerSelectionForRegionChange()
+    {
+        _settings.LastSuccessfulProfileOriginalLink = string.Empty;
+        _profileProbeLatencyByOriginalLink.Clear();
+    }
+
+    private string BuildCurrentProfileSignature()
+    {
+        return string.Join(
+            "\n",
+            _profiles
+                .Select(profile => profile.OriginalLink)
+                .Where(link => !string.IsNullOrWhiteSpace(link))
+                .OrderBy(link => link, StringComparer.Ordinal));
+    }
+
+    private async Task RefreshProfilesForRegionChangeAsync(string previousProfileSignature)
+    {
+        await _subscriptionService.ClearCachedPayloadAsync(CancellationToken.None);
+        await RefreshProfilesAsync(false);
+        if (!IsPreviousServerListStillApplied(previousProfileSignature))
+        {
+            return;
+        }
+
+        foreach (var delay in RegionChangeRefreshRetryDelays)
+        {
+            AppendLog($"Region change refresh still returned the previous server list. Retrying in {delay.TotalSeconds:0}s.");
+            await Task.Delay(delay);
+            await _subscriptionService.ClearCachedPayloadAsync(CancellationToken.None);
+            await RefreshProfilesAsync(false);
+            if (!IsPreviousServerListStillApplied(previousProfileSignature))
             {
                 return;
             }
+        }
 
-            var email = _authSession?.User.Email;
-            await ResetSignedOutStateAsync(email, _localization.TranslateServerError(exception), true);
+        AppendLog("Region change refresh kept the previous server list after retries. Clementine will retry on the next refresh.");
+    }
+
+    private bool IsPreviousServerListStillApplied(string previousProfileSignature)
+    {
+        if (string.IsNullOrWhiteSpace(previousProfileSignature) || _profiles.Count == 0)
+        {
+            return false;
+        }
+
+        return string.Equals(BuildCurrentProfileSignature(), previousProfileSignature, StringComparison.Ordinal);
+    }
+
+    private AuthUserProfile ResolveIncomingUserProfile(
+        AuthUserProfile updatedUser,
+        string? authoritativeRegion,
+        ref bool pinnedEffectiveRegionApplied)
+    {
+        if (!string.IsNullOrWhiteSpace(authoritativeRegion))
+        {
+            return ApplyAuthoritativeRegionToProfile(updatedUser, authoritativeRegion);
+        }
+
+        if (ShouldPreferPinnedEffectiveRegion(updatedUser.Region, out var pinnedRegion))
+        {
+            pinnedEffectiveRegionApplied = true;
+            AppendLog($"Region sync ignored stale profile region '{NormalizeRegionKey(updatedUser.Region)}' and kept '{pinnedRegion}'.");
+            return ApplyAuthoritativeRegionToProfile(updatedUser, pinnedRegion);
+        }
+
+        return updatedUser;
+    }
+
+    private bool ShouldPreferPinnedEffectiveRegion(string? incomingRegion, out string pinnedRegion)
+    {
+        pinnedRegion = NormalizeRegionKey(_effectiveRegion);
+        if (string.IsNullOrWhiteSpace(_effectiveRegion) || DateTimeOffset.UtcNow >= _effectiveRegionPinnedUntilUtc)
+        {
+            return false;
+        }
+
+        return !string.Equals(pinnedRegion, NormalizeRegionKey(incomingRegion), StringComparison.Ordinal);
+    }
+
+    private static AuthUserProfile ApplyAuthoritativeRegionToProfile(AuthUserProfile user, string region)
+    {
+        var normalizedRegion = NormalizeRegionKey(region);
+        return new AuthUserProfile
+        {
+            Id = user.Id,
+            Email = user.Email,
+            CreatedAt = user.CreatedAt,
+            EmailVerifiedAt = user.EmailVerifiedAt,
+            VpnUserId = user.VpnUserId,
+            VpnUsername = user.VpnUsername,
+            SubscriptionExpiresAt = user.SubscriptionExpiresAt,
+            SubscriptionStatus = user.SubscriptionStatus,
+            Region = normalizedRegion,
+            Currency = CurrencyForRegion(normalizedRegion),
+            RegionalBypass = RegionalBypassForRegion(normalizedRegion),
+            CurrentDeviceId = user.CurrentDeviceId,
+            CurrentDeviceRole = user.CurrentDeviceRole,
+            IsAdminDevice = user.IsAdminDevice,
+            TwoFactorEnabled = user.TwoFactorEnabled,
+            ConnectedDevicesCount = user.ConnectedDevicesCount,
+            DeviceLimit = user.DeviceLimit,
+            ConnectedDevices = user.ConnectedDevices,
+            ClientHwidBoundAt = user.ClientHwidBoundAt,
+            ClientDeviceName = user.ClientDeviceName
+        };
+    }
+
+    private static string NormalizeRegionKey(string? region)
+    {
+        return region?.Trim().ToLowerInvariant() switch
+        {
+            "cn" => "cn",
+            "ir" => "ir",
+            "world" => "world",
+            _ => "ru"
+        };
+    }
+
+    private static string CurrencyForRegion(string region)
+    {
+        return NormalizeRegionKey(region) == "ru" ? "RUB" : "USD";
+    }
+
+    private static string RegionalBypassForRegion(string region)
+    {
+        return NormalizeRegionKey(region) switch
+        {
+            "cn" => "cn",
+            "ir" => "ir",
+            "world" => "off",
+            _ => "ru"
+        };
+    }
+
+    private async Task SyncRegionalBypassFromRegionAsync(AuthUserProfile user)
+    {
+        if (_settings.RegionalBypassChosenByUser)
+        {
+            return;
+        }
+
+        var bypassRussian = user.RegionalBypass == "ru";
+        var bypassIranian = user.RegionalBypass == "ir";
+        var bypassChinese = user.RegionalBypass == "cn";
+        if (_settings.BypassRussianSites == bypassRussian
+            && _settings.BypassIranianSites == bypassIranian
+            && _settings.BypassChineseSites == bypassChinese)
+        {
+            return;
+        }
+
+        _settings.BypassRussianSites = bypassRussian;
+        _settings.BypassIranianSites = bypassIranian;
+        _settings.BypassChineseSites = bypassChinese;
+        await PersistSettingsAsync();
+    }
+
+    private async Task ShowInviteDeviceDialogAsync()
+    {
+        var accessToken = await EnsureValidAdminAccessTokenAsync();
+        if (string.IsNullOrWhiteSpace(accessToken))
+        {
+            return;
+        }
+
+        var codeTextBox = new TextBox
+        {
+            PlaceholderText = _localization["SecurityPairingCodeLabel"],
+            MaxLength = 6
+        };
+        var previewText = new TextBlock
+        {
+            TextWrapping = TextWrapping.WrapWholeWords,
+            Visibility = Visibility.Collapsed
+        };
+        var errorText = new TextBlock
+        {
+            Foreground = new SolidColorBrush(Microsoft.UI.Colors.OrangeRed),
+            TextWrapping = TextWrapping.WrapWholeWords,
+            Visibility = Visibility.Collapsed
+        };
+
+        var panel = new StackPanel { Spacing = 10 };
+        panel.Children.Add(new TextBlock
+        {
+            Text = _localization["SecurityPairingEnterCodeDescription"],
+            TextWrapping = TextWrapping.WrapWholeWords
         });
-    }
+        panel.Children.Add(codeTextBox);
+        panel.Children.Add(previewText);
+        panel.Children.Add(errorText);
 
-    private static string? GetRegionFromPayload(System.Text.Json.JsonElement? payload)
-    {
-        if (payload is { ValueKind: System.Text.Json.JsonValueKind.Object } element
-            && element.TryGetProperty("region", out var regionElement)
-            && regionElement.ValueKind == System.Text.Json.JsonValueKind.String)
+        var dialog = new ContentDialog
         {
-            return regionElement.GetString();
-        }
-        return null;
-    }
+            XamlRoot = RootLayout.XamlRoot,
+            Title = _localization["SecurityInviteTitle"],
+            Content = panel,
+            PrimaryButtonText = _localization["AuthContinueButton"],
+            CloseButtonText = _localization["DialogCancel"]
+        };
 
-    private static bool IsRegionChangedEvent(System.Text.Json.JsonElement? payload)
-    {
-        if (payload is { ValueKind: System.Text.Json.JsonValueKind.Object } element
-            && element.TryGetProperty("reason", out var reasonElement)
-            && reasonElement.ValueKind == System.Text.Json.JsonValueKind.String)
+        var previewShown = false;
+        var approved = false;
+        dialog.PrimaryButtonClick += async (sender, args) =>
         {
-            return string.Equals(reasonElement.GetString(), "region_changed", StringComparison.Ordinal);
-        }
-        return false;
-    }
-
-    private string ResolveLiveInvalidationMessage(System.Text.Json.JsonElement? payload)
-    {
-        var reason = payload is { ValueKind: System.Text.Json.JsonValueKind.Object } element
-                     && element.TryGetProperty("reason", out var reasonElement)
-                     && reasonElement.ValueKind == System.Text.Json.JsonValueKind.String
-            ? reasonElement.GetString()
-            : null;
-
-        var normalizedReason = reason?.Trim().ToLowerInvariant() ?? string.Empty;
-        if (normalizedReason.Contains("device", StringComparison.Ordinal)
-            || normalizedReason.Contains("removed", StringComparison.Ordinal)
-            || normalizedReason.Contains("kicked", StringComparison.Ordinal)
-            || normalizedReason.Contains("demote", StringComparison.Ordinal))
-        {
-            return _localization["SubscriptionCurrentDeviceRemovedMessage"];
-        }
-
-        return _localization["AuthSessionExpiredMessage"];
-    }
-
-    private IReadOnlyList<IReadOnlyList<VlessProfile>> BuildOrderedLocationGroups(IEnumerable<VlessProfile> profiles)
-    {
-        var groups = new List<IReadOnlyList<VlessProfile>>();
-        var groupMap = new Dictionary<string, List<VlessProfile>>(StringComparer.OrdinalIgnoreCase);
-
-        foreach (var profile in profiles)
-        {
-            var key = profile.EffectiveLocationKey;
-            if (!groupMap.TryGetValue(key, out var group))
+            var deferral = args.GetDeferral();
+            try
             {
-                group = [];
-                groupMap[key] = group;
-                groups.Add(group);
+                var code = codeTextBox.Text.Trim().ToUpperInvariant();
+                if (code.Length != 6)
+                {
+                    errorText.Text = _localization["SecurityPairingCodeInvalid"];
+                    errorText.Visibility = Visibility.Visible;
+                    args.Cancel = true;
+                    return;
+                }
+
+                if (!previewShown)
+                {
+                    try
+                    {
+                        var lookup = await _authApiService.LookupDevicePairingAsync(accessToken, code, CancellationToken.None);
+                        var deviceName = string.IsNullOrWhiteSpace(lookup.DeviceName)
+                            ? _localization["AccountUnknownValue"]
+                            : lookup.DeviceName;
+                        previewText.Text = string.IsNullOrWhiteSpace(lookup.DeviceOs)
+                            ? deviceName
+                            : deviceName + " • " + lookup.DeviceOs;
+                        previewText.Visibility = Visibility.Visible;
+                        errorText.Visibility = Visibility.Collapsed;
+                        previewShown = true;
+                        sender.PrimaryButtonText = _localization["SecurityPairingAddButton"];
+                        args.Cancel = true;
+                    }
+                    catch (AuthApiException ex)
+                    {
+                        errorText.Text = _localization.TranslateServerError(ex);
+                        errorText.Visibility = Visibility.Visible;
+                        args.Cancel = true;
+                    }
+
+                    return;
+                }
+
+                try
+                {
+                    await _authApiService.ApproveDevicePairingAsync(accessToken, code, CancellationToken.None);
+                    approved = true;
+                }
+                catch (AuthApiException ex)
+                {
+                    errorText.Text = _localization.TranslateServerError(ex);
+                    errorText.Visibility = Visibility.Visible;
+                    args.Cancel = true;
+                }
             }
-
-            group.Add(profile);
-        }
-
-        return groups
-            .Select(OrderLocationVariants)
-            .OrderByDescending(variants => variants[0].Gaming is not null)
-            .ThenBy(GetLocationSortKey, StringComparer.InvariantCultureIgnoreCase)
-            .ThenBy(variants => variants[0].RouteHint?.Trim() ?? string.Empty, StringComparer.InvariantCultureIgnoreCase)
-            .ToArray();
-    }
-
-    private static string GetLocationSortKey(IReadOnlyList<VlessProfile> variants)
-    {
-        return LocationGrouping.SortKey(variants.Select(variant => variant.DisplayName).ToArray());
-    }
-
-    private VlessProfile[] GetOrderedLocationVariants(IEnumerable<VlessProfile> profiles, string locationKey)
-    {
-        return OrderLocationVariants(profiles.Where(profile =>
-            string.Equals(profile.EffectiveLocationKey, locationKey, StringComparison.OrdinalIgnoreCase)));
-    }
-
-    private VlessProfile ResolvePreferredProfileForLocation(
-        IReadOnlyList<VlessProfile> variants,
-        VlessProfile? selectedProfile = null)
-    {
-        if (variants.Count == 0)
-        {
-            throw new InvalidOperationException("Location group cannot be empty.");
-        }
-
-        var locationKey = variants[0].EffectiveLocationKey;
-
-        if (selectedProfile is not null &&
-            !ShouldUseAutomaticSelectionForLocation(locationKey) &&
-            string.Equals(selectedProfile.EffectiveLocationKey, locationKey, StringComparison.OrdinalIgnoreCase))
-        {
-            return selectedProfile;
-        }
-
-        var fastestReachableVariant = TryResolveFastestReachableVariant(variants);
-
-        var savedFingerprint = GetSavedPreferredVariantFingerprint(locationKey);
-        if (!string.IsNullOrWhiteSpace(savedFingerprint))
-        {
-            var savedVariant = variants.FirstOrDefault(profile => profile.MatchesVariantFingerprint(savedFingerprint));
-            if (savedVariant is not null &&
-                (fastestReachableVariant is null || HasSuccessfulProbe(savedVariant)))
+            finally
             {
-                return savedVariant;
+                deferral.Complete();
             }
-        }
+        };
 
-        var manualSelectionSnapshot = _settings.ManualSelectionSnapshot;
-        if (manualSelectionSnapshot is not null &&
-            string.Equals(manualSelectionSnapshot.LocationKey, locationKey, StringComparison.OrdinalIgnoreCase) &&
-            !string.IsNullOrWhiteSpace(manualSelectionSnapshot.VariantFingerprint))
+        await ShowDialogAsync(dialog);
+        if (approved)
         {
-            var manualVariant = variants.FirstOrDefault(profile => profile.MatchesVariantFingerprint(manualSelectionSnapshot.VariantFingerprint));
-            if (manualVariant is not null &&
-                (fastestReachableVariant is null || HasSuccessfulProbe(manualVariant)))
-            {
-                return manualVariant;
-            }
+            AppendLog("Device pairing approved.");
+            await RefreshSubscriptionManagementAsync(false);
         }
-
-        return fastestReachableVariant ?? variants[0];
-    }
-
-    private VlessProfile ResolveAutomaticProfileForLocation(IReadOnlyList<VlessProfile> variants)
-    {
-        if (variants.Count == 0)
-        {
-            throw new InvalidOperationException("Location group cannot be empty.");
-        }
-
-        // Automatic selection probes the variants instead of relying on the
-        // user's saved variant preference.
-        return TryResolveFastestReachableVariant(variants) ?? variants[0];
-    }
-
-    private bool ApplyPreferredProfileToServerRow(VlessProfile profile)
-    {
-        var row = FindServerRowByLocationKey(profile.EffectiveLocationKey);
-        if (row is null)
-        {
-            return false;
-        }
-
-        var updated = row.TrySetPreferredProfile(profile);
-        if (updated)
-        {
-            row.SetResolvedAddress(TryGetCachedProfileAddress(profile));
-        }
-
-        return updated;
-    }
-
-    private ServerListItem? FindServerRowByLocationKey(string? locationKey)
-    {
-        if (string.IsNullOrWhiteSpace(locationKey))
-        {
-            return null;
-        }
-
-        return _serverRows.FirstOrDefault(row => string.Equals(row.LocationKey, locationKey, StringComparison.OrdinalIgnoreCase));
-    }
-
-
-    private void RememberPreferredVariant(VlessProfile profile)
-    {
-        var locationKey = profile.EffectiveLocationKey;
-        if (string.IsNullOrWhiteSpace(locationKey))
-        {
-            return;
-        }
-
-        _settings.SelectedLocationKey = locationKey;
-        _settings.PreferredVariantFingerprintsByLocationKey[locationKey] = profile.VariantFingerprint;
-    }
-
-    private void RememberAutomaticLocationSelection(string? locationKey)
-    {
-        if (string.IsNullOrWhiteSpace(locationKey))
-        {
-            return;
-        }
-
-        _settings.SelectedLocationKey = locationKey;
-        _settings.PreferredVariantFingerprintsByLocationKey.Remove(locationKey);
-    }
-
-    private string? GetSavedPreferredVariantFingerprint(string? locationKey)
-    {
-        if (string.IsNullOrWhiteSpace(locationKey))
-        {
-            return null;
-        }
-
-        return _settings.PreferredVariantFingerprintsByLocationKey.TryGetValue(locationKey, out var fingerprint)
-            ? fingerprint
-            : null;
-    }
-
-
-    private bool ShouldUseAutomaticSelectionForLocation(string? locationKey)
-    {
-        if (string.IsNullOrWhiteSpace(locationKey))
-        {
-            return false;
-        }
-
-        var manualSelectionSnapshot = _settings.ManualSelectionSnapshot;
-        if (manualSelectionSnapshot is not null &&
-            string.Equals(manualSelectionSnapshot.LocationKey, locationKey, StringComparison.OrdinalIgnoreCase))
-        {
-            return IsAutomaticLocationSelection(manualSelectionSnapshot);
-        }
-
-        return string.Equals(_settings.SelectedLocationKey, locationKey, StringComparison.OrdinalIgnoreCase) &&
-               string.IsNullOrWhiteSpace(GetSavedPreferredVariantFingerprint(locationKey));
-    }
-
-
-    private static bool IsAutomaticLocationSelection(ManualProfileSelectionSnapshot? snapshot)
-    {
-        return snapshot is not null &&
-               !string.IsNullOrWhiteSpace(snapshot.LocationKey) &&
-               string.IsNullOrWhiteSpace(snapshot.VariantFingerprint);
-    }
-
-    private void RebuildServerRows(VlessProfile? selectedProfile = null)
-    {
-        _serverRows.Clear();
-
-        var orderedLocations = BuildOrderedLocationGroups(_profiles);
-        var fallbackTitles = LocationGrouping.BuildTitles(orderedLocations.Select(variants => new LocationGroupSource(
-            variants[0].LocationFlagEmoji,
-            variants[0].RouteHint,
-            variants.Select(variant => variant.DisplayName).ToArray())).ToArray());
-
-        for (var index = 0; index < orderedLocations.Count; index++)
-        {
-            var variants = orderedLocations[index];
-            var preferredProfile = ResolvePreferredProfileForLocation(variants, selectedProfile);
-            var isGamingRow = preferredProfile.Gaming is not null;
-            _serverRows.Add(new ServerListItem(
-                variants,
-                preferredProfile,
-                _settings.DiagnosticsMode,
-                IsManualLocationModeActive(),
-                TryGetCachedProfileAddress(preferredProfile),
-                isGamingRow ? preferredProfile.DisplayName : fallbackTitles[index],
-                isGamingRow
-                    ? _localization["GamingSection"]
-                    : index == 1 && orderedLocations[0][0].Gaming is not null ? _localization["GamingLocations"] : null));
-        }
-
-        if (selectedProfile is not null)
-        {
-            ApplySelectedProfileVisualState(selectedProfile);
-        }
-    }
-
-
-    private TrayServerItem[] BuildTrayServerItems(VlessProfile selectedProfile)
-    {
-        var orderedLocations = BuildOrderedLocationGroups(_profiles);
-        if (orderedLocations.Count == 0)
-        {
-            return Array.Empty<TrayServerItem>();
-        }
-
-        var titles = LocationGrouping.BuildTitles(orderedLocations.Select(variants => new LocationGroupSource(
-            variants[0].LocationFlagEmoji,
-            variants[0].RouteHint,
-            variants.Select(variant => variant.DisplayName).ToArray())).ToArray());
-
-        var trayItems = new TrayServerItem[orderedLocations.Count];
-
-        for (var index = 0; index < orderedLocations.Count; index++)
-        {
-            var variants = orderedLocations[index];
-            var preferredProfile = ResolvePreferredProfileForLocation(variants, selectedProfile);
-            var isLocationSelected = selectedProfile is not null &&
-                                     variants.Any(variant => string.Equals(variant.OriginalLink, selectedProfile.OriginalLink, StringComparison.Ordinal));
-
-            trayItems[index] = new TrayServerItem(
-                preferredProfile.OriginalLink,
-                titles[index],
-                variants[0].CountryCode,
-                isLocationSelected,
-                BuildTrayVariants(variants, selectedProfile));
-        }
-
-        return trayItems;
-    }
-
-    private IReadOnlyList<TrayServerVariant> BuildTrayVariants(
-        IReadOnlyList<VlessProfile> variants,
-        VlessProfile? selectedProfile)
-    {
-        if (!_settings.DiagnosticsMode || variants.Count < 2)
-        {
-            return Array.Empty<TrayServerVariant>();
-        }
-
-        return variants.Select(variant => new TrayServerVariant(
-            variant.OriginalLink,
-            BuildVariantMenuLabel(variant),
-            selectedProfile is not null &&
-            string.Equals(variant.OriginalLink, selectedProfile.OriginalLink, StringComparison.Ordinal))).ToArray();
-    }
-
-    private string ResolveLocationTitle(VlessProfile profile)
-    {
-        var orderedLocations = BuildOrderedLocationGroups(_profiles);
-        if (orderedLocations.Count == 0)
-        {
-            return profile.DisplayName;
-        }
-
-        var titles = LocationGrouping.BuildTitles(orderedLocations.Select(variants => new LocationGroupSource(
-            variants[0].LocationFlagEmoji,
-            variants[0].RouteHint,
-            variants.Select(variant => variant.DisplayName).ToArray())).ToArray());
-
-        for (var index = 0; index < orderedLocations.Count; index++)
-        {
-            if (orderedLocations[index].Any(variant => string.Equals(variant.OriginalLink, profile.OriginalLink, StringComparison.Ordinal)))
-            {
-                return titles[index];
-            }
-        }
-
-        return profile.DisplayName;
     }
 }
