@@ -52,7 +52,7 @@ internal static class CrashReportService
     {
         var log = new StringBuilder();
 
-        foreach (var process in SafeGetProcesses("clementinexray"))
+        foreach (var process in SafeGetProcesses(AppPaths.XrayProcessName))
         {
             try
             {
