@@ -72,8 +72,7 @@ internal static class ProtectedDirectory
             security.GetAccessRules(includeExplicit: true, includeInherited: false, typeof(System.Security.Principal.SecurityIdentifier));
 
         var collected = new System.Security.AccessControl.FileSystemAccessRule[rules.Count];
-        System.Security.AccessControl.AuthorizationRule[] targetArray = collected;
-        rules.CopyTo(targetArray, 0);
+        rules.CopyTo(collected, 0);
         return collected;
     }
 
