@@ -36,10 +36,10 @@ public static class Program
     {
         StartupTrace.Mark("main enter");
 
-        StartupTrace.Step("InitializeComWrappers", () => WinRT.ComWrappersSupport.InitializeComWrappers());
+        StartupTrace.Step("InitializeComWrappers", () => ComWrappersSupport.InitializeComWrappers());
         // The application identity is applied before any notification code runs.
         StartupTrace.Step("NotificationIdentity.Apply",
-            () => windows_clementine.Services.NotificationIdentity.Apply("Clementine"));
+            () => NotificationIdentity.Apply("Clementine"));
         _usePreviewInstance = args.Any(argument => string.Equals(argument, "--preview-instance", StringComparison.OrdinalIgnoreCase));
         _startupLaunchRequested = args.Any(argument => string.Equals(argument, "--startup", StringComparison.OrdinalIgnoreCase));
         _shutdownLaunchRequested = args.Any(argument => string.Equals(argument, "--shutdown", StringComparison.OrdinalIgnoreCase));
