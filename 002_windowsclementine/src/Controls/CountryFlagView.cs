@@ -79,9 +79,9 @@ public sealed class CountryFlagView : UserControl
             return BuildFallbackFlag(countryCode);
         }
 
-        var image = new Microsoft.UI.Xaml.Controls.Image
+        var image = new Image
         {
-            Stretch = Microsoft.UI.Xaml.Media.Stretch.UniformToFill
+            Stretch = Stretch.UniformToFill
         };
 
         var source = new SvgImageSource(new Uri($"ms-appx:///Assets/Flags/{countryCode}.svg"));
