@@ -172,14 +172,14 @@ public sealed class KillSwitchService
                 };
                 Check(NativeMethods.FwpmSubLayerAdd0(engine, in sublayer, IntPtr.Zero), "FwpmSubLayerAdd0");
 
-                var conditionXrayApp = Cond(FWPM_CONDITION_ALE_APP_ID, 0, FWP_BYTE_BLOB_TYPE, (ulong)xrayAppId.ToInt64());
-                var conditionSelfApp = Cond(FWPM_CONDITION_ALE_APP_ID, 0, FWP_BYTE_BLOB_TYPE, (ulong)selfAppId.ToInt64());
-                var conditionLoopbackV4 = Cond(FWPM_CONDITION_IP_REMOTE_ADDRESS, 0, FWP_V4_ADDR_MASK, (ulong)loopbackV4Mask.ToInt64());
-                var conditionLoopbackV6 = Cond(FWPM_CONDITION_IP_REMOTE_ADDRESS, 0, FWP_V6_ADDR_MASK, (ulong)loopbackV6Mask.ToInt64());
-                var conditionUdp = Cond(FWPM_CONDITION_IP_PROTOCOL, 0, FWP_UINT8, IPPROTO_UDP);
-                var conditionTcp = Cond(FWPM_CONDITION_IP_PROTOCOL, 0, FWP_UINT8, IPPROTO_TCP);
-                var conditionRemotePortDhcp = Cond(FWPM_CONDITION_IP_REMOTE_PORT, 0, FWP_UINT16, 67);
-                var conditionRemotePortDns = Cond(FWPM_CONDITION_IP_REMOTE_PORT, 0, FWP_UINT16, 53);
+                var conditionXrayApp = Cond(FWPM_CONDITION_ALE_APP_ID, FWP_MATCH_EQUAL, FWP_BYTE_BLOB_TYPE, (ulong)xrayAppId.ToInt64());
+                var conditionSelfApp = Cond(FWPM_CONDITION_ALE_APP_ID, FWP_MATCH_EQUAL, FWP_BYTE_BLOB_TYPE, (ulong)selfAppId.ToInt64());
+                var conditionLoopbackV4 = Cond(FWPM_CONDITION_IP_REMOTE_ADDRESS, FWP_MATCH_EQUAL, FWP_V4_ADDR_MASK, (ulong)loopbackV4Mask.ToInt64());
+                var conditionLoopbackV6 = Cond(FWPM_CONDITION_IP_REMOTE_ADDRESS, FWP_MATCH_EQUAL, FWP_V6_ADDR_MASK, (ulong)loopbackV6Mask.ToInt64());
+                var conditionUdp = Cond(FWPM_CONDITION_IP_PROTOCOL, FWP_MATCH_EQUAL, FWP_UINT8, IPPROTO_UDP);
+                var conditionTcp = Cond(FWPM_CONDITION_IP_PROTOCOL, FWP_MATCH_EQUAL, FWP_UINT8, IPPROTO_TCP);
+                var conditionRemotePortDhcp = Cond(FWPM_CONDITION_IP_REMOTE_PORT, FWP_MATCH_EQUAL, FWP_UINT16, 67);
+                var conditionRemotePortDns = Cond(FWPM_CONDITION_IP_REMOTE_PORT, FWP_MATCH_EQUAL, FWP_UINT16, 53);
 
                 void AddPrimary(Guid layer, string name, uint action, byte weight, FWPM_FILTER_CONDITION0[] conditions) =>
                     Check(AddFilter(engine, layer, name, action, weight, conditions), $"FwpmFilterAdd0('{name}')");
@@ -207,7 +207,7 @@ public sealed class KillSwitchService
                 AddOptional(FWPM_LAYER_ALE_AUTH_CONNECT_V4, "KS permit dhcp v4", FWP_ACTION_PERMIT, 12, [conditionUdp, conditionRemotePortDhcp]);
 
                 Func<FWPM_FILTER_CONDITION0, FWPM_FILTER_CONDITION0[]> dnsConditions = dnsClientAppId != IntPtr.Zero
-                    ? proto => [proto, conditionRemotePortDns, Cond(FWPM_CONDITION_ALE_APP_ID, 0, FWP_BYTE_BLOB_TYPE, (ulong)dnsClientAppId.ToInt64())]
+                    ? proto => [proto, conditionRemotePortDns, Cond(FWPM_CONDITION_ALE_APP_ID, FWP_MATCH_EQUAL, FWP_BYTE_BLOB_TYPE, (ulong)dnsClientAppId.ToInt64())]
                     : proto => [proto, conditionRemotePortDns];
 
                 AddOptional(FWPM_LAYER_ALE_AUTH_CONNECT_V4, "KS permit dns-udp v4", FWP_ACTION_PERMIT, 11, dnsConditions(conditionUdp));
@@ -296,7 +296,7 @@ public sealed class KillSwitchService
             displayData = new FWPM_DISPLAY_DATA0 { name = name, description = name },
             layerKey = layer,
             subLayerKey = SubLayerGuid,
-            weight = new FWP_VALUE0 { type = 1, value = weight }, // UINT8 explicit weight
+            weight = new FWP_VALUE0 { type = FWP_UINT8, value = weight }, // UINT8 explicit weight
             action = new FWPM_ACTION0 { type = action, filterType = Guid.Empty }
         };
 
