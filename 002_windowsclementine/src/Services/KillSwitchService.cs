@@ -43,8 +43,7 @@ public sealed class KillSwitchService
                 return;
             }
 
-            var handle = await Task.Run(EngageCore, cancellationToken).ConfigureAwait(false);
-            _engineHandle = handle;
+            _engineHandle = await Task.Run(EngageCore, cancellationToken).ConfigureAwait(false);
             IsEngaged = true;
             await SaveMarkerAsync(cancellationToken).ConfigureAwait(false);
         }
