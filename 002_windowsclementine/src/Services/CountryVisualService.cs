@@ -135,8 +135,8 @@ public static class CountryVisualService
             return null;
         }
 
-        var first = new System.Text.Rune(0x1F1E6 + normalized[0] - 'A').ToString();
-        var second = new System.Text.Rune(0x1F1E6 + normalized[1] - 'A').ToString();
+        var first = new Rune(0x1F1E6 + normalized[0] - 'A').ToString();
+        var second = new Rune(0x1F1E6 + normalized[1] - 'A').ToString();
         return first + second;
     }
 
