@@ -12,15 +12,15 @@ namespace windows_clementine.ViewModels;
 
 public sealed class ServerListItem : INotifyPropertyChanged
 {
-    private static readonly Brush AvailableBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 16, 124, 65));
-    private static readonly Brush UnavailableBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 196, 43, 28));
-    private static readonly Brush TransparentBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(0, 0, 0, 0));
-    private static readonly Brush ProbeUnknownBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 140, 140, 140));
-    private static readonly Brush ProbePendingBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 232, 163, 47));
-    private static readonly Brush ProbeHealthyBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 16, 163, 74));
-    private static readonly Brush ProbeModerateBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 223, 152, 35));
-    private static readonly Brush ProbeSlowBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 206, 78, 48));
-    private static readonly Brush ProbeFailedBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 196, 43, 28));
+    private static readonly Brush AvailableBrush = new SolidColorBrush(ColorHelper.FromArgb(255, 16, 124, 65));
+    private static readonly Brush UnavailableBrush = new SolidColorBrush(ColorHelper.FromArgb(255, 196, 43, 28));
+    private static readonly Brush TransparentBrush = new SolidColorBrush(ColorHelper.FromArgb(0, 0, 0, 0));
+    private static readonly Brush ProbeUnknownBrush = new SolidColorBrush(ColorHelper.FromArgb(255, 140, 140, 140));
+    private static readonly Brush ProbePendingBrush = new SolidColorBrush(ColorHelper.FromArgb(255, 232, 163, 47));
+    private static readonly Brush ProbeHealthyBrush = new SolidColorBrush(ColorHelper.FromArgb(255, 16, 163, 74));
+    private static readonly Brush ProbeModerateBrush = new SolidColorBrush(ColorHelper.FromArgb(255, 223, 152, 35));
+    private static readonly Brush ProbeSlowBrush = new SolidColorBrush(ColorHelper.FromArgb(255, 206, 78, 48));
+    private static readonly Brush ProbeFailedBrush = new SolidColorBrush(ColorHelper.FromArgb(255, 196, 43, 28));
     private const string UnknownAddressText = "IP: -";
     private const string UnknownProbeText = "Ping: -";
 

@@ -10,12 +10,12 @@ namespace windows_clementine.ViewModels;
 
 public sealed class ServerVariantListItem : INotifyPropertyChanged
 {
-    private static readonly Brush ProbeUnknownBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 140, 140, 140));
-    private static readonly Brush ProbePendingBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 232, 163, 47));
-    private static readonly Brush ProbeHealthyBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 16, 163, 74));
-    private static readonly Brush ProbeModerateBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 223, 152, 35));
-    private static readonly Brush ProbeSlowBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 206, 78, 48));
-    private static readonly Brush ProbeFailedBrush = new SolidColorBrush(Microsoft.UI.ColorHelper.FromArgb(255, 196, 43, 28));
+    private static readonly Brush ProbeUnknownBrush = new SolidColorBrush(ColorHelper.FromArgb(255, 140, 140, 140));
+    private static readonly Brush ProbePendingBrush = new SolidColorBrush(ColorHelper.FromArgb(255, 232, 163, 47));
+    private static readonly Brush ProbeHealthyBrush = new SolidColorBrush(ColorHelper.FromArgb(255, 16, 163, 74));
+    private static readonly Brush ProbeModerateBrush = new SolidColorBrush(ColorHelper.FromArgb(255, 223, 152, 35));
+    private static readonly Brush ProbeSlowBrush = new SolidColorBrush(ColorHelper.FromArgb(255, 206, 78, 48));
+    private static readonly Brush ProbeFailedBrush = new SolidColorBrush(ColorHelper.FromArgb(255, 196, 43, 28));
     private bool _isPreferred;
     private ProbeStatusState _probeStatusState = ProbeStatusState.Unknown;
     private string _probeText = "Ping: -";
