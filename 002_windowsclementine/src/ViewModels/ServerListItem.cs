@@ -479,8 +479,7 @@ public sealed class ServerListItem : INotifyPropertyChanged
     {
         if (latency is TimeSpan value)
         {
-            var milliseconds = value.TotalMilliseconds;
-            return milliseconds switch
+            return value.TotalMilliseconds switch
             {
                 <= 180 => ProbeStatusState.Healthy,
                 <= 300 => ProbeStatusState.Moderate,
