@@ -401,7 +401,7 @@ public sealed partial class MainWindow
 
     private async Task<bool> TryClearVpnConflictAsync(IReadOnlyList<string> otherVpnProcesses, bool showUserErrors)
     {
-        var conflicts = _tunRoutingService.DetectActiveConflicts("Clementine VPN");
+        var conflicts = _tunRoutingService.DetectActiveConflicts(XrayService.PrimaryTunInterfaceName);
         if (conflicts.Count == 0)
         {
             return true;
@@ -463,7 +463,7 @@ public sealed partial class MainWindow
         var deadline = DateTimeOffset.UtcNow + VpnConflictClearTimeout;
         while (true)
         {
-            if (_tunRoutingService.DetectActiveConflicts("Clementine VPN").Count == 0)
+            if (_tunRoutingService.DetectActiveConflicts(XrayService.PrimaryTunInterfaceName).Count == 0)
             {
                 return true;
             }
