@@ -89,8 +89,7 @@ public sealed partial class MainWindow : UiWindow
 
     private static bool MeetsPasswordPolicy(string password)
     {
-        var length = password.Length;
-        return length is >= 8 and <= 128;
+        return password.Length is >= 8 and <= 128;
     }
 
     private bool ShouldKeepSavedSessionOnRestoreFailure(AuthApiException exception)
@@ -397,7 +396,7 @@ public sealed partial class MainWindow : UiWindow
         if (connectionMode == ConnectionMode.Auto)
         {
             var ordered = _smartConnectService.OrderProfiles(_profiles, _settings.LastSuccessfulProfileOriginalLink, await TryResolveUserCountryCodeForAutoAsync());
-            return LogPool("Auto mode", AutoModeCandidates.Build(selectedProfile, ordered, 16));
+            return LogPool("Auto mode", AutoModeCandidates.Build(selectedProfile, ordered, AutoModeCandidates.MaxCandidates));
         }
 
         return LogPool($"Location '{selectedProfile.EffectiveLocationKey}'", BuildManualModeCandidates(selectedProfile));
@@ -414,7 +413,7 @@ public sealed partial class MainWindow : UiWindow
             .Where(profile => string.Equals(profile.EffectiveLocationKey, selectedProfile.EffectiveLocationKey, StringComparison.OrdinalIgnoreCase))
             .ToArray();
 
-        return AutoModeCandidates.BuildForLocation(selectedProfile, OrderLocationVariants(locationProfiles), 16);
+        return AutoModeCandidates.BuildForLocation(selectedProfile, OrderLocationVariants(locationProfiles), AutoModeCandidates.MaxCandidates);
     }
 
     private bool IsRunningTunnelPoolSameAs(IReadOnlyList<VlessProfile> pool)
