@@ -74,7 +74,7 @@ public sealed partial class MainWindow
             return;
         }
 
-        (string? EmailCode, string? RecoveryCode) secondFactorInputCurrent;
+        (string? TotpCode, string? RecoveryCode) secondFactorInputCurrent;
         try
         {
             secondFactorInputCurrent = currentUser.TwoFactorEnabled
@@ -95,7 +95,7 @@ public sealed partial class MainWindow
                 accessToken,
                 newEmailBox.Text.Trim(),
                 passwordBox.Password,
-                secondFactorInputCurrent.EmailCode,
+                secondFactorInputCurrent.TotpCode,
                 secondFactorInputCurrent.RecoveryCode,
                 CancellationToken.None);
         }
@@ -395,7 +395,7 @@ public sealed partial class MainWindow
             return;
         }
 
-        (string? EmailCode, string? RecoveryCode) secondFactorInput;
+        (string? TotpCode, string? RecoveryCode) secondFactorInput;
         try
         {
             secondFactorInput = ResolveSecondFactorInput(secondFactorBox.Text);
@@ -411,7 +411,7 @@ public sealed partial class MainWindow
             AuthUserEnvelopeResponse disableResponse = await _authApiService.DisableTwoFactorAsync(
                 accessToken,
                 passwordBox.Password,
-                secondFactorInput.EmailCode,
+                secondFactorInput.TotpCode,
                 secondFactorInput.RecoveryCode,
                 CancellationToken.None);
             await PersistUpdatedUserAsync(disableResponse.User, false);
