@@ -53,7 +53,7 @@ public sealed partial class MainWindow
         }
 
         var code = AuthSignInCodeTextBox.Text.Trim();
-        var second = AuthSignInTotpCodeTextBox.Text.Trim();
+        var secondFactor = AuthSignInTotpCodeTextBox.Text.Trim();
         if (!_pendingAdminLoginTotpOnly)
         {
             if (code.Length != 6 || !code.All(char.IsDigit))
@@ -62,7 +62,7 @@ public sealed partial class MainWindow
             }
         }
 
-        var (totpCode, recoveryCode) = ResolveSecondFactorInput(second);
+        var (totpCode, recoveryCode) = ResolveSecondFactorInput(secondFactor);
         await CompletePendingAdminLoginAsync(
             _pendingAdminLoginTotpOnly ? null : code,
             totpCode,
