@@ -290,8 +290,8 @@ public sealed partial class MainWindow : Window
         bool changeSucceeded = false;
         try
         {
-            var validRegionToken = await EnsureValidAccountSessionAsync();
-            if (string.IsNullOrWhiteSpace(validRegionToken))
+            var accessToken = await EnsureValidAccountSessionAsync();
+            if (string.IsNullOrWhiteSpace(accessToken))
             {
                 return;
             }
@@ -301,7 +301,7 @@ public sealed partial class MainWindow : Window
                 await DisconnectAsync();
             }
 
-            var response = await _authApiService.ChangeRegionAsync(validRegionToken, option.Region);
+            var response = await _authApiService.ChangeRegionAsync(accessToken, option.Region);
             await ApplyUpdatedUserProfileAsync(response.User, true, false, option.Region);
             changeSucceeded = true;
             AppendLog($"Account region updated: {option.Region}");
