@@ -10,7 +10,6 @@ using Microsoft.UI.Xaml.Media;
 using Microsoft.Win32;
 using QRCoder;
 using DrawingIcon = global::System.Drawing.Icon;
-using SystemDrawingIcon = global::System.Drawing.Icon;
 using DrawingApplication = global::System.Windows.Forms.Application;
 using DrawingStandardIcon = global::System.Drawing.SystemIcons;
 using SelectionChangedEventArgs = Microsoft.UI.Xaml.Controls.SelectionChangedEventArgs;
