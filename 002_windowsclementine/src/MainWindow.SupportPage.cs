@@ -24,8 +24,8 @@ public sealed partial class MainWindow
 
         SetSupportPageBusy(true);
 
-        var accountSession = await EnsureValidAccountSessionAsync();
-        if (string.IsNullOrWhiteSpace(accountSession))
+        var accessToken = await EnsureValidAccountSessionAsync();
+        if (string.IsNullOrWhiteSpace(accessToken))
         {
             SetSupportPageBusy(false);
             return;
@@ -35,7 +35,7 @@ public sealed partial class MainWindow
         {
             try
             {
-                var response = await _authApiService.GetSupportMessagesAsync(accountSession, markAsRead);
+                var response = await _authApiService.GetSupportMessagesAsync(accessToken, markAsRead);
                 ApplySupportPageResponse(response);
                 ShowSupportPageStatus(string.Empty, InfoBarSeverity.Informational, false);
             }
@@ -105,8 +105,8 @@ public sealed partial class MainWindow
         }
 
         SetSupportPageBusy(true);
-        var accountSession = await EnsureValidAccountSessionAsync();
-        if (string.IsNullOrWhiteSpace(accountSession))
+        var accessToken = await EnsureValidAccountSessionAsync();
+        if (string.IsNullOrWhiteSpace(accessToken))
         {
             SetSupportPageBusy(false);
             return;
@@ -115,7 +115,7 @@ public sealed partial class MainWindow
         try
         {
             await _authApiService.PostSupportMessageAsync(
-                accountSession,
+                accessToken,
                 messageBody,
                 _selectedSupportAttachment?.FileName,
                 _selectedSupportAttachment?.MimeType,
@@ -557,8 +557,8 @@ public sealed partial class MainWindow
 
         SetSupportDialogBusy(context, true);
 
-        var accountSession = await EnsureValidAccountSessionAsync();
-        if (string.IsNullOrWhiteSpace(accountSession))
+        var accessToken = await EnsureValidAccountSessionAsync();
+        if (string.IsNullOrWhiteSpace(accessToken))
         {
             SetSupportDialogBusy(context, false);
             return;
@@ -568,7 +568,7 @@ public sealed partial class MainWindow
         {
             try
             {
-                var response = await _authApiService.GetSupportMessagesAsync(accountSession, markAsRead);
+                var response = await _authApiService.GetSupportMessagesAsync(accessToken, markAsRead);
                 ApplySupportDialogResponse(context, response);
                 ShowSupportDialogStatus(context, string.Empty, InfoBarSeverity.Informational, isOpen: false);
             }
@@ -613,8 +613,8 @@ public sealed partial class MainWindow
 
         SetSupportDialogBusy(context, true);
 
-        var accountSession = await EnsureValidAccountSessionAsync();
-        if (string.IsNullOrWhiteSpace(accountSession))
+        var accessToken = await EnsureValidAccountSessionAsync();
+        if (string.IsNullOrWhiteSpace(accessToken))
         {
             SetSupportDialogBusy(context, false);
             return;
@@ -622,7 +622,7 @@ public sealed partial class MainWindow
 
         try
         {
-            await _authApiService.PostSupportMessageAsync(accountSession, messageBody);
+            await _authApiService.PostSupportMessageAsync(accessToken, messageBody);
             StartSupportSendCooldown();
             context.ComposerTextBox.Text = string.Empty;
             ShowSupportDialogStatus(context, _localization["SupportDialogSentMessage"], InfoBarSeverity.Success, isOpen: true);
@@ -656,8 +656,8 @@ public sealed partial class MainWindow
             return;
         }
 
-        var accountSession = await EnsureValidAccountSessionAsync();
-        if (string.IsNullOrWhiteSpace(accountSession))
+        var accessToken = await EnsureValidAccountSessionAsync();
+        if (string.IsNullOrWhiteSpace(accessToken))
         {
             return;
         }
@@ -665,7 +665,7 @@ public sealed partial class MainWindow
         try
         {
             var updated = await _authApiService.UpdateSupportPreferencesAsync(
-                accountSession,
+                accessToken,
                 option.Mode);
 
             _supportNotificationMode = updated.Mode;
