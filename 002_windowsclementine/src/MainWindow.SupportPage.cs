@@ -42,11 +42,11 @@ public sealed partial class MainWindow
             catch (AuthApiException exception)
             {
                 AppendLog("Support page load warning: " + exception.Message);
-                var styledMessage = _localization.TranslateServerError(exception);
-                ShowSupportPageStatus(styledMessage, InfoBarSeverity.Error, isOpen: true);
+                var errorMessage = _localization.TranslateServerError(exception);
+                ShowSupportPageStatus(errorMessage, InfoBarSeverity.Error, isOpen: true);
                 if (showUserErrors)
                 {
-                    await ShowMessageAsync(_localization["ErrorTitle"], styledMessage);
+                    await ShowMessageAsync(_localization["ErrorTitle"], errorMessage);
                 }
             }
             catch (Exception exception)
@@ -575,11 +575,11 @@ public sealed partial class MainWindow
             catch (AuthApiException exception)
             {
                 AppendLog("Support dialog load warning: " + exception.Message);
-                var styledMessage = _localization.TranslateServerError(exception);
-                ShowSupportDialogStatus(context, styledMessage, InfoBarSeverity.Error, isOpen: true);
+                var errorMessage = _localization.TranslateServerError(exception);
+                ShowSupportDialogStatus(context, errorMessage, InfoBarSeverity.Error, isOpen: true);
                 if (showUserErrors)
                 {
-                    await ShowMessageAsync(_localization["ErrorTitle"], styledMessage);
+                    await ShowMessageAsync(_localization["ErrorTitle"], errorMessage);
                 }
             }
             catch (Exception exception)
