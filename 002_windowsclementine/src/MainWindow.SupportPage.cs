@@ -168,7 +168,7 @@ public sealed partial class MainWindow
         SetSelectedSupportAttachment(null);
     }
 
-    private async System.Threading.Tasks.Task PickSupportAttachmentAsync()
+    private async Task PickSupportAttachmentAsync()
     {
         string filePath;
         try
