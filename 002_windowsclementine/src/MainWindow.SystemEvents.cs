@@ -582,10 +582,10 @@ namespace windows_clementine
                 return;
             }
 
-            if (IsNetworkChangeSelfNoise(out var elapsedMs))
+            if (IsNetworkChangeSelfNoise(out var elapsedSinceMutation))
             {
                 AppendLog($"{reason} Reconnect skipped because VPN routes are still settling " +
-                          $"({elapsedMs.TotalSeconds:0}s).");
+                          $"({elapsedSinceMutation.TotalSeconds:0}s).");
                 return;
             }
 
