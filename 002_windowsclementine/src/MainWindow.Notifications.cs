@@ -144,9 +144,9 @@ public sealed partial class MainWindow : Window
         {
             var xml = new Windows.Data.Xml.Dom.XmlDocument();
             xml.LoadXml("<toast><visual><binding template=\"ToastGeneric\"><text></text><text></text></binding></visual></toast>");
-            var bindingNodes = xml.GetElementsByTagName("text");
-            bindingNodes[0].AppendChild(xml.CreateTextNode(title));
-            bindingNodes[1].AppendChild(xml.CreateTextNode(text));
+            var textNodes = xml.GetElementsByTagName("text");
+            textNodes[0].AppendChild(xml.CreateTextNode(title));
+            textNodes[1].AppendChild(xml.CreateTextNode(text));
             var notification = new Windows.UI.Notifications.ToastNotification(xml);
             AppendLog($"Local toast -> notification center: {title}");
             Windows.UI.Notifications.ToastNotificationManager
