@@ -24,7 +24,7 @@ public sealed partial class MainWindow
         string message,
         string primaryButtonText,
         string? closeButtonText,
-        bool closeCodeWindowOnPrimaryAction)
+        bool closeSubscriptionWindowOnPrimaryAction)
     {
         var result = await ShowMessageAsync(title, message, primaryButtonText, closeButtonText ?? _localization["DialogCancel"]);
         if (result != ContentDialogResult.Primary)
@@ -32,7 +32,7 @@ public sealed partial class MainWindow
             return false;
         }
 
-        if (closeCodeWindowOnPrimaryAction)
+        if (closeSubscriptionWindowOnPrimaryAction)
         {
             HideSubscriptionWindow();
         }

@@ -313,7 +313,7 @@ public sealed partial class MainWindow : Window
                 _localization["SubscriptionRemoveCurrentDeviceMessage"],
                 _localization["SubscriptionRemoveCurrentDeviceAction"],
                 null,
-                closeCodeWindowOnPrimaryAction: true);
+                closeSubscriptionWindowOnPrimaryAction: true);
 
             if (!confirmed)
             {
@@ -410,7 +410,7 @@ public sealed partial class MainWindow : Window
             message,
             _localization["SubscriptionAdminLimitConfirmAction"],
             _localization["DialogCancel"],
-            closeCodeWindowOnPrimaryAction: false);
+            closeSubscriptionWindowOnPrimaryAction: false);
 
         if (!confirmed)
         {
@@ -796,7 +796,7 @@ public sealed partial class MainWindow : Window
                     _localization["SubscriptionRemoveCurrentDeviceMessage"],
                     _localization["SubscriptionRemoveCurrentDeviceAction"],
                     null,
-                    closeCodeWindowOnPrimaryAction: true);
+                    closeSubscriptionWindowOnPrimaryAction: true);
                 if (!confirmed)
                 {
                     return;
