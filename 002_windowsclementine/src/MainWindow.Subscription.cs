@@ -40,7 +40,7 @@ public sealed partial class MainWindow
         return true;
     }
 
-    private Task AppendCodeLogAsync(string category, string message)
+    private Task AppendCategorizedLogAsync(string category, string message)
     {
         AppendLog($"[{category}] {message}");
         return Task.CompletedTask;

@@ -320,7 +320,7 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            await AppendCodeLogAsync("auth", "Current subscription device removal confirmed from subscription window.");
+            await AppendCategorizedLogAsync("auth", "Current subscription device removal confirmed from subscription window.");
         }
 
         var accessToken = await EnsureValidAccountSessionAsync();
@@ -802,7 +802,7 @@ public sealed partial class MainWindow : Window
                     return;
                 }
 
-                await AppendCodeLogAsync("auth", "Current subscription device removal confirmed from subscription window.");
+                await AppendCategorizedLogAsync("auth", "Current subscription device removal confirmed from subscription window.");
             }
 
             await RunSubscriptionActionAsync(
@@ -811,7 +811,7 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception exception)
         {
-            await AppendCodeLogAsync("ui", $"Failed to handle subscription device removal prompt: {exception}");
+            await AppendCategorizedLogAsync("ui", $"Failed to handle subscription device removal prompt: {exception}");
             await ShowMessageAsync(_localization["ErrorTitle"], _localization.GenericError);
         }
     }
