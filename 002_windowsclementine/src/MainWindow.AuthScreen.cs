@@ -499,7 +499,7 @@ public sealed partial class MainWindow : UiWindow
         SelectProfile(profile, true, false);
         _settings.LastSuccessfulProfileOriginalLink = profile.OriginalLink;
         await PersistSettingsSilentlyAsync();
-        NotifyIfAutoServerChanged(profile);
+        RememberAutoConnectedProfile(profile);
         ShowAutoServerSwitchBanner(profile);
         CompleteRecoveryEpisodeRestored(profile);
         InvalidateActivePublicIp();

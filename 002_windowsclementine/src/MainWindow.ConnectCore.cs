@@ -277,7 +277,7 @@ public sealed partial class MainWindow
 
                 SchedulePostConnectWarmup();
                 SchedulePostConnectRefresh();
-                NotifyIfAutoServerChanged(selectedProfile);
+                RememberAutoConnectedProfile(selectedProfile);
                 CompleteRecoveryEpisodeRestored(selectedProfile);
                 return;
             }

@@ -81,7 +81,7 @@ public sealed partial class MainWindow : Window
         return SupportNotificationMode.None;
     }
 
-    private void NotifyIfAutoServerChanged(VlessProfile? newProfile)
+    private void RememberAutoConnectedProfile(VlessProfile? newProfile)
     {
         _lastAutoConnectedProfile = _settings.ConnectionMode == ConnectionMode.Auto ? newProfile : null;
     }
