@@ -293,8 +293,8 @@ public sealed partial class MainWindow
             return _localization["SubscriptionQuotePending"];
         }
 
-        var displayAmountMinor = quote.DisplayAmountMinor!.Value;
-        var displayMonthlyAmountMinor = quote.DisplayMonthlyAmountMinor!.Value;
+        var displayAmountMinor = quote.DisplayAmountMinor.Value;
+        var displayMonthlyAmountMinor = quote.DisplayMonthlyAmountMinor.Value;
         var displayAmount = FormatSubscriptionAmount(displayAmountMinor, quote.DisplayCurrency);
         var monthlyAmount = FormatSubscriptionAmount(displayMonthlyAmountMinor, quote.DisplayCurrency);
         if (displayAmountMinor == displayMonthlyAmountMinor)
