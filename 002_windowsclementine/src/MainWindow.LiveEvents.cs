@@ -75,7 +75,7 @@ public sealed partial class MainWindow : Window
         _trayIconService.Dispose();
     }
 
-    private Task EnqueueOnUiAsync(System.Action action)
+    private Task EnqueueOnUiAsync(Action action)
     {
         var completionSource = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
 
