@@ -18,17 +18,14 @@ using Windows.Graphics;
 using Windows.Storage.Streams;
 
 using UiBrush = Microsoft.UI.Xaml.Media.Brush;
-using UiColor = Microsoft.UI.Colors;
 using UiSolidColorBrush = Microsoft.UI.Xaml.Media.SolidColorBrush;
 using Windows.UI;
 using System.Runtime.InteropServices;
-using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using Microsoft.UI.Input;
 using Windows.UI.Input;
 using Microsoft.UI.Xaml.Input;
-using windows_clementine.Services;
 using QRCoder;
 
 namespace windows_clementine
