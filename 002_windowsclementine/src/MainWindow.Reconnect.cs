@@ -52,7 +52,7 @@ namespace windows_clementine
                 {
                     var targetOffset = scrollState.forceToBottom
                         ? scrollViewer.ScrollableHeight
-                        : Math.Min(scrollState.Item2 ?? 0, scrollViewer.ScrollableHeight);
+                        : Math.Min(scrollState._logScrollOffset ?? 0, scrollViewer.ScrollableHeight);
 
                     // Do not animate: a new log line must not scroll with a curve.
                     _ = scrollViewer.ChangeView(null, targetOffset, null, disableAnimation: true);

@@ -651,7 +651,7 @@ public sealed partial class MainWindow : Window
 
         var outcome = _pendingEpisodeOutcome.Value;
         _pendingEpisodeOutcome = null;
-        ShowEpisodeOutcomeToast(outcome.Item1, outcome.Item2, outcome.Item3);
+        ShowEpisodeOutcomeToast(outcome.Title, outcome.Message, outcome.IsWarning);
     }
 
     private void HoldEpisodeOutcome(string title, string message, bool isWarning)

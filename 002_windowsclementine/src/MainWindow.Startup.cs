@@ -46,7 +46,7 @@ public sealed partial class MainWindow
 
                 var keyText = new TextBlock
                 {
-                    Text = ShortcutHelp[i].Item1,
+                    Text = ShortcutHelp[i].KeySpec,
                     FontFamily = new FontFamily("Consolas"),
                     Style = (Style)Application.Current.Resources["BodyStrongTextBlockStyle"]
                 };
@@ -56,7 +56,7 @@ public sealed partial class MainWindow
 
                 var descriptionText = new TextBlock
                 {
-                    Text = _localization[ShortcutHelp[i].Item2],
+                    Text = _localization[ShortcutHelp[i].LocKey],
                     TextWrapping = TextWrapping.Wrap,
                     Style = (Style)Application.Current.Resources["BodyTextBlockStyle"]
                 };
