@@ -782,7 +782,7 @@ public sealed partial class MainWindow : Window
     {
         try
         {
-            ((FrameworkElement)RootLayout).ActualThemeChanged -= OnRootLayoutActualThemeChanged;
+            RootLayout.ActualThemeChanged -= OnRootLayoutActualThemeChanged;
             // Static publishers hold their subscribers strongly, so these must be removed
             // for the window to be released.
             SystemEvents.PowerModeChanged -= OnPowerModeChanged;
