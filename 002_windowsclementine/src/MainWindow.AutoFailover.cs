@@ -423,14 +423,13 @@ public sealed partial class MainWindow
             // Prefer another variant of the same location first. Only when that fails do we
             // expand to the full pool — a location swap is the last resort.
             var locationVariants = GetOrderedLocationVariants(_profiles, failedProfile.EffectiveLocationKey);
-            var localSelection = await SelectAutoFailoverProfileByFullSweepAsync(
+            var selection = await SelectAutoFailoverProfileByFullSweepAsync(
                 locationVariants,
                 failedProfile,
                 _activeOutboundInterface,
                 "failover-local",
                 failedProfile,
                 userCountryCode);
-            var selection = localSelection;
             if (!HasPendingNetworkRecovery() && selection.TargetProfile == null)
             {
                 AppendLog("Auto mode found no reachable variant at the current location. Expanding the sweep to the full server list.");

@@ -97,13 +97,12 @@ public sealed partial class MainWindow
             Lap("Previous runtime and routes cleanup before auto selection");
         }
 
-        var connectTarget = explicitProfile;
-        if (connectTarget is null)
+        var selectedProfile = explicitProfile;
+        if (selectedProfile is null)
         {
-            connectTarget = await ResolveConnectionTargetProfileAsync(connectionMode);
+            selectedProfile = await ResolveConnectionTargetProfileAsync(connectionMode);
         }
 
-        var selectedProfile = connectTarget;
         if (explicitProfile is null && connectionMode == ConnectionMode.Auto)
         {
             Lap("Auto target selection");

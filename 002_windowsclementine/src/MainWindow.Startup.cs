@@ -78,13 +78,11 @@ public sealed partial class MainWindow
             content.Children.Add(grid);
             content.Children.Add(hint);
 
-            var dialogContent = content;
-
             var dialog = new ContentDialog
             {
                 XamlRoot = RootLayout.XamlRoot,
                 Title = _localization["ShortcutsDialogTitle"],
-                Content = dialogContent,
+                Content = content,
                 CloseButtonText = _localization["DialogOk"],
                 DefaultButton = ContentDialogButton.Close
             };
