@@ -296,7 +296,7 @@ public sealed partial class MainWindow : Window
             // route back.
             if (!await _tunRoutingService.IsTunDefaultRouteEffectiveAsync(CancellationToken.None))
             {
-                var conflicts = _tunRoutingService.DetectActiveConflicts("Clementine VPN");
+                var conflicts = _tunRoutingService.DetectActiveConflicts(XrayService.PrimaryTunInterfaceName);
                 if (conflicts.Count > 0)
                 {
                     if (!_foreignVpnOwnsEgressNotified)
