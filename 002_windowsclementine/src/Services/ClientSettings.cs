@@ -113,7 +113,7 @@ public sealed class ClientSettings
     }
 
     /// <summary>
-    /// Gets or sets the whether to launch in silent (tray-only) mode when windows start is on.
+    /// Gets or sets whether to launch in silent (tray-only) mode when windows start is on.
     /// </summary>
     /// <value>The current silent startup value.</value>
     public bool SilentStartup
