@@ -495,7 +495,10 @@ public sealed partial class MainWindow : Window
             }
             finally
             {
-                _isConnectionWarmupRunning = false;
+                if (!cancellationToken.IsCancellationRequested)
+                {
+                    _isConnectionWarmupRunning = false;
+                }
             }
         }, cancellationToken);
     }
