@@ -97,16 +97,19 @@ namespace windows_clementine
                 }
                 finally
                 {
-                    if (ReferenceEquals(_networkChangeReconnectCts, reconnectCancellationSource))
+                    DispatcherQueue.TryEnqueue(() =>
                     {
-                        reconnectCancellationSource.Dispose();
-                        _networkChangeReconnectCts = null;
-                        _isNetworkReconnectPending = false;
-                    }
-                    else
-                    {
-                        reconnectCancellationSource.Dispose();
-                    }
+                        if (ReferenceEquals(_networkChangeReconnectCts, reconnectCancellationSource))
+                        {
+                            reconnectCancellationSource.Dispose();
+                            _networkChangeReconnectCts = null;
+                            _isNetworkReconnectPending = false;
+                        }
+                        else
+                        {
+                            reconnectCancellationSource.Dispose();
+                        }
+                    });
                 }
             });
         }

@@ -458,10 +458,13 @@ namespace windows_clementine
                     }
                     finally
                     {
-                        if (ReferenceEquals(_networkChangeReconnectCts, reconnectCancellationSource))
+                        DispatcherQueue.TryEnqueue(() =>
                         {
-                            _isNetworkReconnectPending = false;
-                        }
+                            if (ReferenceEquals(_networkChangeReconnectCts, reconnectCancellationSource))
+                            {
+                                _isNetworkReconnectPending = false;
+                            }
+                        });
                     }
                 },
                 cancellationToken);
@@ -656,6 +659,11 @@ namespace windows_clementine
 
                 _networkChangeProbeFailedOnce = false;
                 _lastReconnectAttemptUtc = DateTimeOffset.UtcNow;
+                if (!_isConnected || _isBusy || _shutdownStarted || _activeProfile == null)
+                {
+                    return;
+                }
+
                 _resumeReconnectPending = true;
                 _resumeReconnectProfileId = _activeProfile.OriginalLink;
                 AppendLog($"{reason} VPN health check failed twice after the network change. " +
