@@ -93,7 +93,7 @@ public sealed partial class MainWindow
 
     private async void OnSupportSendButtonClicked(object sender, RoutedEventArgs e)
     {
-        if (_isSupportPageBusy || !HasAuthenticatedSession())
+        if (_isSupportPageBusy || !HasAuthenticatedSession() || IsSupportSendCooldownActive())
         {
             return;
         }
@@ -124,8 +124,8 @@ public sealed partial class MainWindow
             StartSupportSendCooldown();
             SupportComposerTextBox.Text = string.Empty;
             SetSelectedSupportAttachment(null);
-            ShowSupportPageStatus(_localization["SupportDialogSentMessage"], InfoBarSeverity.Success, isOpen: true);
             await LoadSupportPageAsync(showUserErrors: false, markAsRead: true);
+            ShowSupportPageStatus(_localization["SupportDialogSentMessage"], InfoBarSeverity.Success, isOpen: true);
         }
         catch (AuthApiException exception)
         {
@@ -625,8 +625,8 @@ public sealed partial class MainWindow
             await _authApiService.PostSupportMessageAsync(accessToken, messageBody);
             StartSupportSendCooldown();
             context.ComposerTextBox.Text = string.Empty;
-            ShowSupportDialogStatus(context, _localization["SupportDialogSentMessage"], InfoBarSeverity.Success, isOpen: true);
             await LoadSupportDialogAsync(context, showUserErrors: false, markAsRead: true);
+            ShowSupportDialogStatus(context, _localization["SupportDialogSentMessage"], InfoBarSeverity.Success, isOpen: true);
         }
         catch (AuthApiException exception)
         {
