@@ -531,7 +531,7 @@ public sealed partial class MainWindow
             {
                 _activeProfile = refreshedActive;
             }
-            else if (_activeProfile is null && _isConnected)
+            else if (_isConnected)
             {
                 AppendLog("The active server disappeared from the refreshed subscription. Keeping the connection as is: the core still runs the previous config, and forgetting the server would disable health checks and failover.");
             }
@@ -779,7 +779,7 @@ public sealed partial class MainWindow
 
             // Late-applying a list fetched while another path already took it would
             // skip subscription parsing, server path learning and the core re-apply.
-            if (connectedBeforeRefresh && !_isConnected)
+            if (connectedBeforeRefresh != _isConnected)
             {
                 AppendLog("Fresh server list was not applied: the connection finished while it was loading. It will be picked up on the next refresh.");
                 return;
