@@ -294,7 +294,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task RemoveSubscriptionDeviceAsync(string deviceId)
+    private async Task RemoveSubscriptionDeviceAsync(string deviceId, bool currentDeviceRemovalConfirmed = false)
     {
         if (!HasAuthenticatedSession() || string.IsNullOrWhiteSpace(deviceId))
         {
@@ -306,7 +306,7 @@ public sealed partial class MainWindow : Window
             _subscriptionSummary?.CurrentDeviceId,
             StringComparison.Ordinal);
 
-        if (removingCurrentDevice)
+        if (removingCurrentDevice && !currentDeviceRemovalConfirmed)
         {
             var confirmed = await ShowConfirmationDialogAsync(
                 _localization["SubscriptionRemoveCurrentDeviceTitle"],
@@ -807,7 +807,7 @@ public sealed partial class MainWindow : Window
 
             await RunSubscriptionActionAsync(
                 _localization["SubscriptionRemovingDevice"],
-                () => RemoveSubscriptionDeviceAsync(deviceId));
+                () => RemoveSubscriptionDeviceAsync(deviceId, currentDeviceRemovalConfirmed: removingCurrentDevice));
         }
         catch (Exception exception)
         {
