@@ -657,6 +657,12 @@ public sealed partial class MainWindow : Window
 
         var previewShown = false;
         var approved = false;
+        codeTextBox.TextChanged += (_, _) =>
+        {
+            previewShown = false;
+            previewText.Visibility = Visibility.Collapsed;
+            dialog.PrimaryButtonText = _localization["AuthContinueButton"];
+        };
         dialog.PrimaryButtonClick += async (sender, args) =>
         {
             var deferral = args.GetDeferral();
