@@ -302,7 +302,6 @@ public sealed partial class MainWindow : Window
                         if (autoProfile is null)
                         {
                             AppendLog($"Auto-mode restore sweep found no reachable profile (attempt {attempt}/{ResumeReconnectMaxAttempts}).");
-                            continue;
                         }
                         else
                         {
@@ -467,6 +466,7 @@ public sealed partial class MainWindow : Window
                 filteredApps.Add(app);
             }
 
+            emptyTextBlock.Visibility = filteredApps.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
             appsListView.SelectedItems.Clear();
             foreach (var app in filteredApps.Where(app => previousSelection.Contains(app.ExecutablePath)))
             {
