@@ -31,7 +31,8 @@ internal static class InstallEngine
         dynamic shell = Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell", throwOnError: true)!)!;
         var programsFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms), "Clementine");
         Directory.CreateDirectory(programsFolder);
-        var uninstallArguments = "uninstall --dir \"" + installRoot + "\"";
+        // A trailing backslash (a drive root, or a directory given with one) would escape the closing quote; doubled, it stays.
+        var uninstallArguments = "uninstall --dir \"" + installRoot + (installRoot.EndsWith('\\') ? "\\\"" : "\"");
         CreateShortcut(shell, Path.Combine(programsFolder, "Clementine.lnk"), appPath, string.Empty);
         CreateShortcut(shell, Path.Combine(programsFolder, "Удалить Clementine.lnk"), maintenancePath, uninstallArguments);
         if (options.DesktopShortcut)
