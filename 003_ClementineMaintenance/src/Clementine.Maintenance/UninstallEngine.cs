@@ -49,9 +49,11 @@ internal static class UninstallEngine
     private static void ScheduleDirectoryDeletion(string installRoot)
     {
         var scriptPath = Path.Combine(Path.GetTempPath(), $"Clementine-Uninstall-{Guid.NewGuid():N}.cmd");
+        // cmd reads each line in the console code page; 65001 lets it read the UTF-8 (no BOM) WriteAllLines writes.
         var lines = new[]
         {
             "@echo off",
+            "chcp 65001 > nul",
             "ping 127.0.0.1 -n 4 > nul",
             "rmdir /s /q \"" + installRoot.Replace("%", "%%") + "\"",
             "del \"%~f0\"",
