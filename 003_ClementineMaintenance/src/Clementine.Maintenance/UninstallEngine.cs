@@ -64,6 +64,8 @@ internal static class UninstallEngine
         {
             FileName = "cmd.exe",
             Arguments = "/c \"" + scriptPath + "\"",
+            // Not the inherited one, which from the uninstall shortcut is the install folder cmd could then not remove.
+            WorkingDirectory = Path.GetTempPath(),
             UseShellExecute = false,
             CreateNoWindow = true,
             WindowStyle = ProcessWindowStyle.Hidden,
