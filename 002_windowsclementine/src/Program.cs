@@ -145,8 +145,14 @@ public static class Program
 
         Task.Run(() =>
         {
-            keyInstance.RedirectActivationToAsync(activationArguments).AsTask().Wait();
-            SetEvent(_redirectEventHandle);
+            try
+            {
+                keyInstance.RedirectActivationToAsync(activationArguments).AsTask().Wait();
+            }
+            finally
+            {
+                SetEvent(_redirectEventHandle);
+            }
         });
 
         CoWaitForMultipleObjects(0, uint.MaxValue, 1, [_redirectEventHandle], out _);
