@@ -63,7 +63,7 @@ public sealed class KillSwitchService
                 var handle = _engineHandle;
                 _engineHandle = IntPtr.Zero;
                 // Dynamic session ⇒ closing the handle removes the sublayer and all filters.
-                await Task.Run(() => NativeMethods.FwpmEngineClose0(handle), cancellationToken).ConfigureAwait(false);
+                await Task.Run(() => NativeMethods.FwpmEngineClose0(handle)).ConfigureAwait(false);
             }
 
             IsEngaged = false;
