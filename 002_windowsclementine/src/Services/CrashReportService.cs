@@ -74,8 +74,15 @@ internal static class CrashReportService
         {
             var tunRouting = new TunRoutingService();
             // Both route sets: the default routes and the pinned server route.
-            tunRouting.DisableAsync(CancellationToken.None, wait: true).GetAwaiter().GetResult();
-            tunRouting.DisablePinnedServerRouteAsync(CancellationToken.None, wait: true).GetAwaiter().GetResult();
+            try
+            {
+                tunRouting.DisableAsync(CancellationToken.None, wait: true).GetAwaiter().GetResult();
+            }
+            finally
+            {
+                tunRouting.DisablePinnedServerRouteAsync(CancellationToken.None, wait: true).GetAwaiter().GetResult();
+            }
+
             log.Append("routes removed; ");
         }
         catch (Exception exception)
