@@ -74,6 +74,7 @@ public sealed class VlessProfile
     /// </summary>
     public bool IsPlainTlsOverTcp =>
         !IsHysteria2 &&
+        string.IsNullOrWhiteSpace(Flow) &&
         Security.Equals("tls", StringComparison.OrdinalIgnoreCase) &&
         (NetworkType.Equals("tcp", StringComparison.OrdinalIgnoreCase) ||
          NetworkType.Equals("raw", StringComparison.OrdinalIgnoreCase));
