@@ -29,6 +29,14 @@ public sealed class UpdateServiceTests : IAsyncDisposable
     }
 
     [Fact]
+    public async Task ACancelledCheckIsACancellationNotAConnectivityFailure()
+    {
+        using var service = await StartAsync();
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => service.GetLatestWindowsReleaseAsync(new CancellationToken(true)));
+    }
+
+    [Fact]
     public async Task DownloadFallsBackToAMirrorReportsProgressAndVerifies()
     {
         using var service = await StartAsync();

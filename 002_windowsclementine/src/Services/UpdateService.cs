@@ -77,7 +77,7 @@ public sealed class UpdateService : IDisposable
         {
             throw;
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or JsonException && !cancellationToken.IsCancellationRequested)
         {
             throw new UpdateServiceException("Clementine could not reach the update service.", isConnectivityFailure: true, innerException: ex);
         }
