@@ -228,6 +228,7 @@ public sealed class ServerListItem : INotifyPropertyChanged
 
             _isSelected = value;
             OnPropertyChanged();
+            OnPropertyChanged(nameof(ConnectionTypeVisibility));
             OnPropertyChanged(nameof(SelectionMarkerOpacity));
             OnPropertyChanged(nameof(SelectionOverlayOpacity));
         }
