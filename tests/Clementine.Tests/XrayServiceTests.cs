@@ -1,5 +1,7 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Text.Json.Nodes;
 using windows_clementine.Models;
@@ -153,6 +155,39 @@ public class XrayServiceTests
 
         Assert.Equal(started, prepared.AppliedPool);
         Assert.Equal(config, await File.ReadAllTextAsync(xray.ConfigPath));
+    }
+
+    [Fact]
+    public void AutoRotationKeepsATlsNodeWithAVisionFlow()
+        => Assert.Equal(["a.example", "b.example"], AutoModeCandidates.Build(Node("a.example"), [Node("b.example", "tls")]).Select(profile => profile.Host));
+
+    [Fact]
+    public async Task ACoreThatNeverBecomesReadyIsKilledAndDisposed()
+    {
+        TestPaths.Use();
+        Directory.CreateDirectory(AppPaths.XrayDirectory);
+        File.WriteAllText(AppPaths.XrayExecutablePath, "#!/bin/sh\nexec sleep 30\n");
+        File.SetUnixFileMode(AppPaths.XrayExecutablePath, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        try
+        {
+            using var xray = new XrayService(_ => { });
+            var field = typeof(XrayService).GetField("_process", BindingFlags.NonPublic | BindingFlags.Instance)!;
+            var uplink = new OutboundInterfaceInfo { InterfaceName = "Ethernet", InterfaceIndex = 4, GatewayAddress = "192.0.2.1", LocalAddress = "192.0.2.10" };
+            var start = xray.StartTunAsync([Node("a.example")], uplink, new ClientSettings(), new Dictionary<string, string>());
+            Process? core = null;
+            while (core is null && !start.IsCompleted)
+            {
+                core = (Process?)field.GetValue(xray);
+                await Task.Delay(50);
+            }
+
+            Assert.False((await start).Success);
+            Assert.Throws<InvalidOperationException>(() => core!.Id);
+        }
+        finally
+        {
+            File.Delete(AppPaths.XrayExecutablePath);
+        }
     }
 
     private static async Task AnswerOnceAsync(TcpListener proxy, string status)
