@@ -171,7 +171,7 @@ namespace windows_clementine
                     SubscriptionStatus = summary.Status,
                     CurrentDeviceId = summary.CurrentDeviceId,
                     CurrentDeviceRole = currentDevice?.Role ?? _authSession.User.CurrentDeviceRole,
-                    IsAdminDevice = currentDevice?.Role is null ? _authSession.User.IsAdminDevice : string.Equals(currentDevice.Role, "admin", StringComparison.OrdinalIgnoreCase),
+                    IsAdminDevice = currentDevice?.Role is null ? _authSession.User.IsAdminDevice : currentDevice.IsAdmin,
                     TwoFactorEnabled = _authSession.User.TwoFactorEnabled,
                     ConnectedDevicesCount = summary.ConnectedDevicesCount,
                     DeviceLimit = summary.CurrentDeviceLimit,
