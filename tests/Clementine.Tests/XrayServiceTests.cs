@@ -25,6 +25,8 @@ public class XrayServiceTests
         ServerName = security == "reality" ? "www.example.com" : null
     };
 
+    private static readonly OutboundInterfaceInfo Uplink = new() { InterfaceName = "Ethernet", InterfaceIndex = 4, GatewayAddress = "192.0.2.1", LocalAddress = "192.0.2.10" };
+
     private static JsonObject Build(IReadOnlyList<VlessProfile> nodes, ClientSettings settings, Dictionary<string, string> pinned)
         => XrayService.BuildTunConfig(nodes, "Ethernet", settings, pinned, XrayService.PrimaryTunInterfaceName, 20001, 20002);
 
@@ -146,8 +148,7 @@ public class XrayServiceTests
         TestPaths.Use();
         using var xray = new XrayService(_ => { });
         VlessProfile[] started = [Node("a.example"), Node("b.example")];
-        var uplink = new OutboundInterfaceInfo { InterfaceName = "Ethernet", InterfaceIndex = 4, GatewayAddress = "192.0.2.1", LocalAddress = "192.0.2.10" };
-        await xray.StartTunAsync(started, uplink, new ClientSettings(), new Dictionary<string, string>());
+        await xray.StartTunAsync(started, Uplink, new ClientSettings(), new Dictionary<string, string>());
         var config = await File.ReadAllTextAsync(xray.ConfigPath);
 
         var refreshed = Node("c.example");
@@ -172,8 +173,7 @@ public class XrayServiceTests
         {
             using var xray = new XrayService(_ => { });
             var field = typeof(XrayService).GetField("_process", BindingFlags.NonPublic | BindingFlags.Instance)!;
-            var uplink = new OutboundInterfaceInfo { InterfaceName = "Ethernet", InterfaceIndex = 4, GatewayAddress = "192.0.2.1", LocalAddress = "192.0.2.10" };
-            var start = xray.StartTunAsync([Node("a.example")], uplink, new ClientSettings(), new Dictionary<string, string>());
+            var start = xray.StartTunAsync([Node("a.example")], Uplink, new ClientSettings(), new Dictionary<string, string>());
             Process? core = null;
             while (core is null && !start.IsCompleted)
             {
